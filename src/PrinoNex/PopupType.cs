@@ -1,0 +1,12 @@
+namespace PrinoNex;
+
+/// <summary>
+/// The four kinds of popup message.
+/// </summary>
+public enum PopupType
+{
+    Info,
+    Success,
+    Warning,
+    Error
+}
