@@ -441,7 +441,7 @@ namespace PrinoNex
             string kod = (cmbPozycjaVat?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? string.Empty;
             // The exemption basis field is shown for the "zw" rate, for any exempt line, or
             // whenever it already holds text, so an existing value is never hidden.
-            bool wymagana = kod == "zw" || pozycje.Any(x => x.IsKsefVatExempt) || !string.IsNullOrWhiteSpace(txtPodstawaZwolnieniaVat.Text);
+            bool wymagana = kod == "zw" || pozycje.Any(x => x.EfektywnyKodStawkiVat == "zw") || !string.IsNullOrWhiteSpace(txtPodstawaZwolnieniaVat.Text);
             Visibility visibility = wymagana ? Visibility.Visible : Visibility.Collapsed;
             lblPodstawaZwolnieniaVat.Visibility = visibility;
             txtPodstawaZwolnieniaVat.Visibility = visibility;

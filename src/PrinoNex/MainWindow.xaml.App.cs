@@ -18,12 +18,12 @@ public partial class MainWindow
         // Deposits are split by the return flag: issued packaging and returned packaging are
         // summed separately and stored as two totals rather than netted.
         decimal wartoscOpakowanWydanych = pozycjeKaucji
-            .Where(p => !p.CzyZwrotKaucji)
-            .Sum(p => p.WartoscCalkowita);
+            .Where(p => string.Equals(p.RodzajOperacji?.Trim(), "Wydane", StringComparison.OrdinalIgnoreCase))
+            .Sum(p => p.Wartosc);
 
         decimal wartoscOpakowanZwroconych = pozycjeKaucji
-            .Where(p => p.CzyZwrotKaucji)
-            .Sum(p => p.WartoscCalkowita);
+            .Where(p => !string.Equals(p.RodzajOperacji?.Trim(), "Wydane", StringComparison.OrdinalIgnoreCase))
+            .Sum(p => p.Wartosc);
 
         // New invoices take the PDF template and QR setting from the current application settings.
         var appSettings = AppSettings.Load();

@@ -470,12 +470,12 @@ namespace Fakturki.Services
 
         private static decimal RoznicaNetto(PozycjaFaktury pozycja)
         {
-            return pozycja.WartoscNettoKorekty(stanPrzed: false) - pozycja.WartoscNettoKorekty(stanPrzed: true);
+            return pozycja.WartoscNettoKorekty(przed: false) - pozycja.WartoscNettoKorekty(przed: true);
         }
 
         private static decimal RoznicaVat(PozycjaFaktury pozycja)
         {
-            return pozycja.VatKorekty(stanPrzed: false) - pozycja.VatKorekty(stanPrzed: true);
+            return pozycja.VatKorekty(przed: false) - pozycja.VatKorekty(przed: true);
         }
 
         private void DodajPodsumowanieVat(XElement fa, Faktura faktura, XNamespace tns, bool czyKorekta,

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PrinoNex;
+
+public partial class App : Application
+{
+}
