@@ -14,6 +14,10 @@ public abstract class TestBase : IDisposable
 {
     protected readonly string Root;
 
+    /// <summary>The stand-in server's address; .ci/run starts it there.</summary>
+    protected static readonly string StubsUrl =
+        (Environment.GetEnvironmentVariable("PRINONEX_STUBS_URL") ?? "http://127.0.0.1:5199").TrimEnd('/');
+
     protected TestBase()
     {
         Root = Path.Combine(Path.GetTempPath(), "prinonex-tests", Guid.NewGuid().ToString("N"));
