@@ -30,7 +30,7 @@ public static class CrashReporterService
         try
         {
             var settings = AppSettings.Load();
-            if (!settings.CrashReportingEnabled || string.IsNullOrWhiteSpace(settings.CrashReportUrl))
+            if (!settings.CrashReportingEnabled)
             {
                 return;
             }
