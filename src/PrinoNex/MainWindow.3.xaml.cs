@@ -466,7 +466,7 @@ namespace PrinoNex
 
         /// <summary>
         /// Both KSeF timers are stopped before any check, so none fires during the close prompt;
-        /// the purchase sync timer is set up again if the user stays.
+        /// both are started again if the user stays.
         /// </summary>
         private async void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
@@ -503,6 +503,7 @@ namespace PrinoNex
             else
             {
                 ConfigureKsefPurchaseSyncTimer();
+                _ksefOfflineQueueTimer.Start();
             }
         }
 

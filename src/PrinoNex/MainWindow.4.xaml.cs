@@ -139,7 +139,7 @@ namespace PrinoNex {
                 var confirmed = await PokazConfirmPopupAsync(
                     "Wysyłka ze środowiska testowego",
                     $"Aktywne środowisko to {GetEnvironmentDisplayName(settings.KsefEnvironment)}.\n\nCzy na pewno wysłać tę wiadomość do: {txtEmailRecipient.Text.Trim()}?",
-                    "Wyślij mimo to", "Anuluj", isDangerAction:false, focusCancel:true);
+                    "Wyślij mimo to", "Anuluj", false, true);
                 if (!confirmed) return;
             }
 
@@ -375,7 +375,7 @@ namespace PrinoNex {
             if (_edytowanyKontrahentId == 0) return;
             var confirmed = await PokazConfirmPopupAsync("Usuwanie kontrahenta",
                 "Usunąć kontrahenta z kartoteki? Istniejące faktury pozostaną bez zmian.",
-                "Usuń", "Anuluj", isDangerAction:false, focusCancel:true);
+                "Usuń", "Anuluj", false, true);
             if(!confirmed)return;
             db.DeleteKontrahent(_edytowanyKontrahentId);
             NowyKontrahent_Click(sender, e);

@@ -579,7 +579,7 @@ namespace PrinoNex
             // Switching the module off also resets the invoice to PLN at rate 1, so no foreign
             // currency stays selected where it can no longer be seen.
             if (!settings.EnableForeignCurrencyInvoices)
-                SetInvoiceCurrency("PLN", 1m);
+                SetInvoiceCurrency("PLN", 1m, null, string.Empty);
         }
 
         private string GetSelectedInvoiceCurrency()

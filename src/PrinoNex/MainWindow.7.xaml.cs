@@ -339,7 +339,7 @@ namespace PrinoNex
                 OdswiezFiltrKsef();
                 if (faktury.Count == 0)
                 {
-                    txtKsefSalesEmptyState.Text = "W wybranym zakresie nie znaleziono faktur sprzedażowych w KSeF. Możesz zmienić daty i sprawdzić ponownie.";
+                    txtKsefSalesEmptyState.Text = $"W wybranym zakresie nie znaleziono faktur {(czyZakupy ? "zakupowych" : "sprzedażowych")} w KSeF. Możesz zmienić daty i sprawdzić ponownie.";
                     KsefSalesEmptyState.Visibility = Visibility.Visible;
                 }
                 PokazKsefPopup(

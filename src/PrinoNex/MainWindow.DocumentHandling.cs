@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Fakturki.Data;
 using Fakturki.Models;
-using PrinoNex.Controls;
 using PrinoNex.Models;
 using PrinoNex.Services;
 using QRCoder;

@@ -1,6 +1,5 @@
 using Fakturki.Models;
 using Fakturki.Services;
-using PrinoNex.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -79,8 +78,8 @@ namespace PrinoNex
                             : string.Empty),
                         "Wyślij",
                         "Anuluj",
-                        showCancel: false,
-                        isError: true))
+                        false,
+                        true))
                     return;
 
                 // --- Zapisz / aktualizuj w historii po potwierdzeniu ---

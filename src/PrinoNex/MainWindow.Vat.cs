@@ -30,12 +30,10 @@ using Path = System.IO.Path;
 using Fakturki.Data;
 using PrinoNex.Models;
 using PrinoNex.Services;
-using PrinoNex.Views;
 using DrawingPoint = System.Windows.Point;
 using DrawingBrushes = System.Windows.Media.Brushes;
 using DrawingColor = System.Windows.Media.Color;
 using DrawingPen = System.Windows.Media.Pen;
-using PrinoNex.ViewModels;
 namespace PrinoNex
 {
     public partial class MainWindow
