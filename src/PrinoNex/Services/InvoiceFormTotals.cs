@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using System.Linq;
+using Fakturki.Models;
+
+namespace PrinoNex.Services;
+
+/// <summary>
+/// The totals the invoice form shows, worked out by the Faktura model from the form's lines, so
+/// the form shows what the saved invoice will hold.
+/// </summary>
+public sealed record InvoiceFormTotals(
+    decimal Netto,
+    decimal Vat,
+    decimal Brutto,
+    decimal OpakowaniaWydane,
+    decimal OpakowaniaZwrocone,
+    decimal RazemDoZaplaty)
+{
+    public static InvoiceFormTotals Compute(
+        IEnumerable<PozycjaFaktury> pozycje,
+        IEnumerable<PozycjaKaucji> pozycjeKaucji,
+        IEnumerable<PozycjaDodatkowegoRozliczenia> dodatkoweRozliczenia)
+    {
+        var kaucje = pozycjeKaucji.ToList();
+        // Deposits split as the saved invoice splits them (MainWindow.xaml.App.cs): "Wydane" is
+        // issued packaging, any other operation a return.
+        var faktura = new Faktura
+        {
+            Pozycje = pozycje.ToList(),
+            WartoscOpakowanWydanych = kaucje.Where(CzyWydane).Sum(p => p.Wartosc),
+            WartoscOpakowanZwroconych = kaucje.Where(p => !CzyWydane(p)).Sum(p => p.Wartosc),
+            DodatkoweRozliczenia = dodatkoweRozliczenia.ToList()
+        };
+        return new InvoiceFormTotals(faktura.SumaNetto, faktura.SumaVat, faktura.SumaBrutto,
+            faktura.WartoscOpakowanWydanych, faktura.WartoscOpakowanZwroconych, faktura.RazemDoZaplaty);
+    }
+
+    private static bool CzyWydane(PozycjaKaucji p) =>
+        string.Equals(p.RodzajOperacji?.Trim(), "Wydane", System.StringComparison.OrdinalIgnoreCase);
+}
