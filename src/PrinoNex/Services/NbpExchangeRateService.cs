@@ -17,7 +17,6 @@ public sealed class NbpExchangeRateService
 {
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://api.nbp.pl/api/"),
         Timeout = TimeSpan.FromSeconds(12),
     };
 
@@ -45,7 +44,7 @@ public sealed class NbpExchangeRateService
         var start = end.AddDays(-14);
         var url =
             $"exchangerates/rates/a/{code.ToLowerInvariant()}/{start:yyyy-MM-dd}/{end:yyyy-MM-dd}/?format=json";
-        using var response = await Http.GetAsync(url, cancellationToken);
+        using var response = await Http.GetAsync(new Uri(new Uri(Models.AppSettings.Load().NbpApiUrl), url), cancellationToken);
         // A 404 is turned into a readable message because the API answers 404 when no table falls
         // in the range.
         if (response.StatusCode == HttpStatusCode.NotFound)
