@@ -8,4 +8,9 @@ string dataFolder = Path.Combine(AppContext.BaseDirectory, "data");
 
 app.MapGet("/health", () => "ok");
 
+WhiteListStub.Map(app, dataFolder);
+GusStub.Map(app, dataFolder);
+KrsStub.Map(app, dataFolder);
+NbpStub.Map(app, dataFolder);
+
 app.Run();
