@@ -8,4 +8,7 @@ string dataFolder = Path.Combine(AppContext.BaseDirectory, "data");
 
 app.MapGet("/health", () => "ok");
 
+LicenseStub.Map(app, dataFolder);
+UpdateStub.Map(app, dataFolder);
+
 app.Run();
