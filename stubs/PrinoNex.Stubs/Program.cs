@@ -12,5 +12,7 @@ WhiteListStub.Map(app, dataFolder);
 GusStub.Map(app, dataFolder);
 KrsStub.Map(app, dataFolder);
 NbpStub.Map(app, dataFolder);
+LicenseStub.Map(app, dataFolder);
+UpdateStub.Map(app, dataFolder);
 
 app.Run();
