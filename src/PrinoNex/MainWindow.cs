@@ -510,7 +510,7 @@ namespace PrinoNex
             }
 
             var selected = dgvFaktury.SelectedItem as FakturaListaItem;
-            var window = new InvoiceMatchingWindow(db, selectedSalesInvoiceId: selected?.Id)
+            var window = new InvoiceMatchingWindow(db, selectedSaleId: selected?.Id)
             {
                 Owner = this
             };
