@@ -234,6 +234,34 @@ public partial class Database
         cmd.Parameters.AddWithValue("@id", invoiceId);
         cmd.ExecuteNonQuery();
     }
+
+    /// <summary>
+    /// Stores the classification of one cost, keyed on its FakturaKsefId. The payment date is
+    /// written as yyyy-MM-dd, the form GetKoszty parses back; an unpaid cost keeps none.
+    /// </summary>
+    public void UpdateKoszt(KosztListaItem koszt)
+    {
+        using SqliteConnection c = new(ConnectionString);
+        c.Open();
+        using SqliteCommand cmd = c.CreateCommand();
+        cmd.CommandText = """
+                UPDATE Koszty SET Kategoria=@category, Status=@status, ProcentKosztu=@cost,
+                    ProcentOdliczeniaVat=@vat, CzyOplacony=@paid, DataPlatnosci=@paymentDate,
+                    Notatka=@note, DataModyfikacji=@modified
+                WHERE FakturaKsefId=@id;
+                """;
+        cmd.Parameters.AddWithValue("@category", koszt.Category);
+        cmd.Parameters.AddWithValue("@status", koszt.Status);
+        cmd.Parameters.AddWithValue("@cost", koszt.CostPercent);
+        cmd.Parameters.AddWithValue("@vat", koszt.VatDeductionPercent);
+        cmd.Parameters.AddWithValue("@paid", koszt.IsPaid ? 1 : 0);
+        cmd.Parameters.AddWithValue("@paymentDate", koszt.PaymentDate.HasValue ? koszt.PaymentDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : DBNull.Value);
+        cmd.Parameters.AddWithValue("@note", koszt.Note ?? string.Empty);
+        cmd.Parameters.AddWithValue("@modified", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        cmd.Parameters.AddWithValue("@id", koszt.FakturaKsefId);
+        cmd.ExecuteNonQuery();
+    }
+
     public long SaveManualPurchaseCost(WarehouseReceiptSource source, IReadOnlyCollection<WarehouseImportLine> lines)
     {
         using SqliteConnection connection = new(ConnectionString);
