@@ -226,6 +226,7 @@ public class WarehouseTests : TestBase
         Assert.Equal("Do klasyfikacji", cost.Status);
         Assert.Equal(250m, cost.NetAmount);
         Assert.True(cost.IsManualPurchase);
+        Assert.True(_warehouse.HasActiveReceipt(cost.KsefNumber));
         var product = Assert.Single(_warehouse.GetProducts());
         Assert.Equal("MLY-1", product.Sku);
         Assert.Equal(2, product.Quantity);
@@ -237,5 +238,8 @@ public class WarehouseTests : TestBase
         Assert.Throws<InvalidOperationException>(() => _warehouse.SaveReceipt(source, lines, addToCosts: true));
         Assert.Single(_warehouse.GetDocuments());
         Assert.Equal(2, _warehouse.GetProducts().Single().Quantity);
+
+        _warehouse.CancelDocument(_warehouse.GetDocuments().Single().Id, "Zwrot");
+        Assert.False(_warehouse.HasActiveReceipt(cost.KsefNumber));
     }
 }

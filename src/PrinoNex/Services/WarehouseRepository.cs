@@ -492,6 +492,20 @@ public sealed class WarehouseRepository
     }
 
     /// <summary>
+    /// Whether an active PZ was received from the source (a KSeF number or a manual cost's MANUAL:
+    /// key); a cost is not to be deleted while it is.
+    /// </summary>
+    public bool HasActiveReceipt(string sourceKey)
+    {
+        using SqliteConnection c = Open();
+        using SqliteCommand cmd = c.CreateCommand();
+        cmd.CommandText = "SELECT EXISTS(SELECT 1 FROM MagazynDokumenty WHERE Typ='PZ' AND Status=@active AND ZrodloKlucz=@key AND ZrodloKlucz<>'');";
+        cmd.Parameters.AddWithValue("@active", Active);
+        cmd.Parameters.AddWithValue("@key", sourceKey ?? string.Empty);
+        return Convert.ToInt64(cmd.ExecuteScalar()) == 1;
+    }
+
+    /// <summary>
     /// One PZ from the included lines marked AddToWarehouse, each into its chosen product or a new
     /// one (found by exact SKU, else created and added to the catalog as a warehouse item). With
     /// addToCosts the purchase is also stored as a manual cost 'Do klasyfikacji', in the same
@@ -514,11 +528,24 @@ public sealed class WarehouseRepository
 
         using SqliteConnection c = Open();
         using SqliteTransaction tx = c.BeginTransaction();
+        string sourceKey = source.SourceKey ?? string.Empty;
         if (addToCosts)
-            Database.InsertManualPurchaseCost(c, tx, source, lines);
+        {
+            long costId = Database.InsertManualPurchaseCost(c, tx, source, lines);
+            // A purchase entered by hand has no key of its own: its PZ takes the cost's MANUAL: key,
+            // so the cost can tell while its PZ is active.
+            if (sourceKey.Length == 0)
+            {
+                using SqliteCommand key = c.CreateCommand();
+                key.Transaction = tx;
+                key.CommandText = "SELECT KsefNumber FROM FakturyKsef WHERE Id=@id;";
+                key.Parameters.AddWithValue("@id", costId);
+                sourceKey = (string)key.ExecuteScalar()!;
+            }
+        }
         if (receiptLines.Count > 0)
         {
-            long documentId = InsertDocument(c, tx, "PZ", source.DocumentDate, source.SourceType, source.SourceKey ?? string.Empty,
+            long documentId = InsertDocument(c, tx, "PZ", source.DocumentDate, source.SourceType, sourceKey,
                 source.DocumentNumber.Trim(), source.SourceType == "KSeF" ? source.SourceKey ?? string.Empty : string.Empty,
                 source.SupplierName.Trim(), source.SupplierNip.Trim(), source.SupplierAddress.Trim(), string.Empty, null);
             foreach (var line in receiptLines)
