@@ -37,17 +37,19 @@ namespace PrinoNex.Services
             f.ProceduraTrojstronnaUproszczona = WartoscElementu(annotations, "P_23") == "1";
             // Takes the first exemption basis present, in the order P_19A, P_19B, P_19C, and falls
             // back to an empty string.
+            var exemption = Element(annotations, "Zwolnienie");
             f.PodstawaZwolnieniaVat =
-                WartoscElementu(annotations, "P_19A") ??
-                WartoscElementu(annotations, "P_19B") ??
-                WartoscElementu(annotations, "P_19C") ??
+                WartoscElementu(exemption, "P_19A") ??
+                WartoscElementu(exemption, "P_19B") ??
+                WartoscElementu(exemption, "P_19C") ??
                 string.Empty;
             // The margin-scheme flags are checked in a fixed order and the first one equal to "1"
             // wins.
-            f.ProceduraMarzy = WartoscElementu(annotations, "P_PMarzy_2") == "1" ? "tourism"
-                : WartoscElementu(annotations, "P_PMarzy_3_1") == "1" ? "used"
-                : WartoscElementu(annotations, "P_PMarzy_3_2") == "1" ? "art"
-                : WartoscElementu(annotations, "P_PMarzy_3_3") == "1" ? "collectibles"
+            var margin = Element(annotations, "PMarzy");
+            f.ProceduraMarzy = WartoscElementu(margin, "P_PMarzy_2") == "1" ? "tourism"
+                : WartoscElementu(margin, "P_PMarzy_3_1") == "1" ? "used"
+                : WartoscElementu(margin, "P_PMarzy_3_2") == "1" ? "art"
+                : WartoscElementu(margin, "P_PMarzy_3_3") == "1" ? "collectibles"
                 : string.Empty;
 
             f.Numer = invoice?.Elements().FirstOrDefault(x => x.Name.LocalName == "P_2")?.Value;
