@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 using System.IO;
 using System.Text;
 using Fakturki.Models;

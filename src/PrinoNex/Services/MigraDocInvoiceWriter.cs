@@ -4,9 +4,10 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Fakturki.Services;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using QRCoder;
 
 namespace PrinoNex.Services;
@@ -22,8 +23,8 @@ internal static class MigraDocInvoiceWriter
         Colors.Black,
         Colors.White,
         Colors.Black,
-        Color.FromRgb(75, 85, 99),
-        Color.FromRgb(239, 246, 255),
+        new Color(75, 85, 99),
+        new Color(239, 246, 255),
         12,
         20,
         ParagraphAlignment.Center,
@@ -57,8 +58,8 @@ internal static class MigraDocInvoiceWriter
     /// </summary>
     private static InvoicePdfAppearance SelectAppearance(string? template) => (template?.Trim().ToLowerInvariant()) switch
     {
-        "modern" => new InvoicePdfAppearance("Modern", Color.FromRgb(148, 163, 184), Color.FromRgb(32, 78, 65), Colors.White, Color.FromRgb(71, 85, 105), Color.FromRgb(235, 231, 222), 11, 22, ParagraphAlignment.Left, 9, 9.5, 2.5, 22, 30),
-        "compact" => new InvoicePdfAppearance("Compact", Color.FromRgb(100, 116, 139), Color.FromRgb(15, 23, 42), Colors.White, Color.FromRgb(71, 85, 105), Color.FromRgb(241, 245, 249), 10, 17, ParagraphAlignment.Left, 8, 8.5, 2.1, 18, 20),
+        "modern" => new InvoicePdfAppearance("Modern", new Color(148, 163, 184), new Color(32, 78, 65), Colors.White, new Color(71, 85, 105), new Color(235, 231, 222), 11, 22, ParagraphAlignment.Left, 9, 9.5, 2.5, 22, 30),
+        "compact" => new InvoicePdfAppearance("Compact", new Color(100, 116, 139), new Color(15, 23, 42), Colors.White, new Color(71, 85, 105), new Color(241, 245, 249), 10, 17, ParagraphAlignment.Left, 8, 8.5, 2.1, 18, 20),
         _ => ClassicAppearance
     };
 
@@ -71,6 +72,8 @@ internal static class MigraDocInvoiceWriter
         // The appearance must be chosen before CreateDocument, which reads font sizes and margins
         // from it.
         _appearance = SelectAppearance(template);
+        // MigraDocCore reads the QR images through ImageSharp, which it is told once.
+        ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
         var directory = Path.GetDirectoryName(path);
         if (!string.IsNullOrWhiteSpace(directory)) Directory.CreateDirectory(directory);
         var temporaryImages = new List<string>();
@@ -89,7 +92,7 @@ internal static class MigraDocInvoiceWriter
             var correctionSummary = AddSummary(section, invoice, layout);
             AddPaymentAndQr(section, invoice, ksefVisualization, ksefInvoiceHash, ksefEnvironment, temporaryImages, layout, correctionSummary, showPaymentQrCode, offlineCertificateVerificationUrl);
 
-            var renderer = new PdfDocumentRenderer { Document = document };
+            var renderer = new PdfDocumentRenderer(true) { Document = document };
             renderer.RenderDocument();
             renderer.PdfDocument.Save(path);
             return path;
@@ -255,14 +258,14 @@ internal static class MigraDocInvoiceWriter
         {
             row.Shading.Color = Appearance.HeaderBackground;
             row.Cells[0].Borders.Left.Width = Unit.FromPoint(8);
-            row.Cells[0].Borders.Left.Color = Color.FromRgb(37, 99, 235);
+            row.Cells[0].Borders.Left.Color = new Color(37, 99, 235);
         }
 
         var titleCell = row.Cells[0];
         var heading = titleCell.AddParagraph(invoice.CzyKorekta ? "FAKTURA KORYGUJĄCA" : "FAKTURA VAT");
         heading.Format.Font.Bold = true;
         heading.Format.Font.Size = compact ? 9 : 9;
-        heading.Format.Font.Color = compact ? Colors.White : Color.FromRgb(32, 78, 65);
+        heading.Format.Font.Color = compact ? Colors.White : new Color(32, 78, 65);
         var number = titleCell.AddParagraph(invoice.Numer ?? string.Empty);
         number.Format.Font.Bold = true;
         number.Format.Font.Size = compact ? 20 : 27;
@@ -282,8 +285,8 @@ internal static class MigraDocInvoiceWriter
         {
             row.Cells[0].Borders.Bottom.Width = Unit.FromPoint(2.4);
             row.Cells[1].Borders.Bottom.Width = Unit.FromPoint(2.4);
-            row.Cells[0].Borders.Bottom.Color = Color.FromRgb(32, 78, 65);
-            row.Cells[1].Borders.Bottom.Color = Color.FromRgb(32, 78, 65);
+            row.Cells[0].Borders.Bottom.Color = new Color(32, 78, 65);
+            row.Cells[1].Borders.Bottom.Color = new Color(32, 78, 65);
         }
 
         if (ksefVisualization)
@@ -365,8 +368,8 @@ internal static class MigraDocInvoiceWriter
         left.VerticalAlignment = right.VerticalAlignment = VerticalAlignment.Top;
         if (compact)
         {
-            left.Shading.Color = Color.FromRgb(248, 250, 252);
-            right.Shading.Color = Color.FromRgb(248, 250, 252);
+            left.Shading.Color = new Color(248, 250, 252);
+            right.Shading.Color = new Color(248, 250, 252);
             left.Borders.Width = right.Borders.Width = Unit.FromPoint(.7);
             left.Borders.Color = right.Borders.Color = BorderColor;
             left.Format.LeftIndent = right.Format.LeftIndent = Unit.FromPoint(8);
@@ -377,7 +380,7 @@ internal static class MigraDocInvoiceWriter
         else
         {
             left.Borders.Left.Width = right.Borders.Left.Width = Unit.FromPoint(2.2);
-            left.Borders.Left.Color = right.Borders.Left.Color = Color.FromRgb(32, 78, 65);
+            left.Borders.Left.Color = right.Borders.Left.Color = new Color(32, 78, 65);
             left.Format.LeftIndent = right.Format.LeftIndent = Unit.FromPoint(11);
         }
         AddCellLines(left, ParagraphAlignment.Left, compact ? 9 : 10,
@@ -939,9 +942,9 @@ internal static class MigraDocInvoiceWriter
         cell.Borders.Width = Unit.FromPoint(Appearance.TemplateId == "Classic" ? 0.5 : 0.7);
         cell.Borders.Color = BorderColor;
         if (Appearance.TemplateId == "Modern")
-            cell.Shading.Color = paymentCard ? AccentBackground : Color.FromRgb(236, 245, 241);
+            cell.Shading.Color = paymentCard ? AccentBackground : new Color(236, 245, 241);
         else if (Appearance.TemplateId == "Compact")
-            cell.Shading.Color = Color.FromRgb(248, 250, 252);
+            cell.Shading.Color = new Color(248, 250, 252);
 
         var titleParagraph = cell.AddParagraph(title);
         titleParagraph.Format.Alignment = ParagraphAlignment.Center;
@@ -961,7 +964,7 @@ internal static class MigraDocInvoiceWriter
         File.WriteAllBytes(path, qr.GetGraphic(8));
         images.Add(path);
         var qrParagraph = cell.AddParagraph();
-        var image = qrParagraph.AddImage(path);
+        var image = qrParagraph.AddImage(ImageSource.FromFile(path));
         image.Width = Unit.FromCentimeter(sizeCm);
         image.LockAspectRatio = true;
         qrParagraph.Format.Alignment = ParagraphAlignment.Center;
@@ -981,7 +984,7 @@ internal static class MigraDocInvoiceWriter
         File.WriteAllBytes(path, qr.GetGraphic(8));
         images.Add(path);
         var qrParagraph = cell.AddParagraph();
-        var image = qrParagraph.AddImage(path);
+        var image = qrParagraph.AddImage(ImageSource.FromFile(path));
         image.Width = Unit.FromCentimeter(sizeCm);
         image.LockAspectRatio = true;
         qrParagraph.Format.Alignment = ParagraphAlignment.Left;

@@ -1,7 +1,8 @@
+using System.IO;
 using Fakturki.Models;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 
 namespace PrinoNex.Services;
 
@@ -63,7 +64,7 @@ public static class PackagingNotePdfWriter
 
         var header = table.AddRow();
         // MigraDoc Color, not WPF; the light grey marks the header row.
-        header.Shading.Color = Color.FromRgb(226, 232, 240);
+        header.Shading.Color = new Color(226, 232, 240);
         var headers = new[]
         {
             "Lp.", "Operacja", "Rodzaj opakowania", "Pojemność",
@@ -121,7 +122,7 @@ public static class PackagingNotePdfWriter
         signatureRow.Cells[2].AddParagraph("................................................\nprzyjmujący");
         signatureRow.Cells[2].Format.Alignment = ParagraphAlignment.Right;
 
-        var renderer = new PdfDocumentRenderer { Document = document };
+        var renderer = new PdfDocumentRenderer(true) { Document = document };
         renderer.RenderDocument();
         renderer.PdfDocument.Save(path);
         return path;
