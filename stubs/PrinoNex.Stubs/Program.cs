@@ -7,5 +7,12 @@ var app = builder.Build();
 string dataFolder = Path.Combine(AppContext.BaseDirectory, "data");
 
 app.MapGet("/health", () => "ok");
+CrashReportStub.Map(app, dataFolder);
+WhiteListStub.Map(app, dataFolder);
+GusStub.Map(app, dataFolder);
+KrsStub.Map(app, dataFolder);
+NbpStub.Map(app, dataFolder);
+LicenseStub.Map(app, dataFolder);
+UpdateStub.Map(app, dataFolder);
 
 app.Run();
