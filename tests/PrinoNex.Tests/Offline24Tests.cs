@@ -73,6 +73,43 @@ public class Offline24Tests : TestBase
         Assert.Throws<InvalidOperationException>(() => KsefCertificateService.ValidateOffline(expired));
     }
 
+    [Fact]
+    public async Task TheOfficialVisualizationHoldsTheInvoiceAndKsefNumbers()
+    {
+        string xmlPath = Path.Combine(Root, "faktura.xml");
+        Directory.CreateDirectory(Root);
+        new Fakturki.Services.KsefXmlGenerator().ZapiszXmlDoPliku(NewInvoice(), xmlPath);
+        var settings = AppSettings.Load();
+        settings.KsefVisualizationGeneratorPath = FindRepositoryFile("stubs/KsefPdfGenerator/bin/Debug/net10.0/KsefPdfGenerator");
+        settings.Save();
+
+        string pdfPath = Path.Combine(Root, "Previews", "wizualizacja.pdf");
+        await KsefOfficialPdfService.GenerateAsync(File.ReadAllText(xmlPath),
+            new KsefOfficialPdfData("5260250274-20261210-0123456789AB-CD", "https://qr-test.ksef.mf.gov.pl/invoice/5260250274/10-12-2026/abc"), pdfPath);
+
+        string text = PdfText.Read(pdfPath);
+        Assert.Contains("FV/1/12/2026", text);
+        Assert.Contains("5260250274-20261210-0123456789AB-CD", text);
+        Assert.Contains("NabywcaS.A.", text);
+
+        settings.KsefVisualizationGeneratorPath = Path.Combine(Root, "brak-generatora");
+        settings.Save();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => KsefOfficialPdfService.GenerateAsync("<Faktura/>", new KsefOfficialPdfData("", ""), pdfPath + "2"));
+    }
+
+    private static string FindRepositoryFile(string relativePath)
+    {
+        for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder != null; folder = folder.Parent)
+        {
+            if (File.Exists(Path.Combine(folder.FullName, "PrinoNex.slnx")))
+            {
+                return Path.Combine(folder.FullName, relativePath);
+            }
+        }
+
+        throw new FileNotFoundException(relativePath);
+    }
+
     internal static X509Certificate2 CreateCertificate(X509KeyUsageFlags usage, DateTimeOffset? notBefore = null)
     {
         using var rsa = RSA.Create(2048);
