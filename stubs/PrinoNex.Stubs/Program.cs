@@ -7,5 +7,6 @@ var app = builder.Build();
 string dataFolder = Path.Combine(AppContext.BaseDirectory, "data");
 
 app.MapGet("/health", () => "ok");
+GoogleStub.Map(app, dataFolder);
 
 app.Run();
