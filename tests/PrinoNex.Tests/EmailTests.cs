@@ -76,7 +76,7 @@ public class EmailTests : TestBase
         var message = FindMessage(GmailFolder, "Przypomnienie o płatności: faktura " + invoice.Numer);
         Assert.Equal(new[] { "jan@nabywca.pl", "anna@nabywca.pl" }, message.To.Mailboxes.Select(m => m.Address));
         Assert.Equal("biuro.sprzedawca@gmail.com", ((MailboxAddress)message.From.Single()).Address);
-        Assert.Contains($"przypominamy o płatności 1\u00a0234,50 PLN za fakturę {invoice.Numer} z dnia 10.12.2026, której termin minął 17.12.2026.", message.TextBody);
+        Assert.Contains($"przypominamy o płatności 1234,50 PLN za fakturę {invoice.Numer} z dnia 10.12.2026, której termin minął 17.12.2026.", message.TextBody);
         AssertPdfAttached(message, pdf);
     }
 

@@ -28,7 +28,7 @@ public sealed class EmailService
     /// <summary>What the account still lacks for sending; an empty list means it is complete.</summary>
     public static List<string> ValidateConfiguration(AppSettings settings)
     {
-        var account = settings.EmailAccount ?? new EmailAccountSettings();
+        var account = settings.EmailAccount;
         var errors = new List<string>();
         if (IsGoogleAccount(account))
         {
@@ -65,7 +65,7 @@ public sealed class EmailService
         return (template ?? string.Empty)
             .Replace("{NumerFaktury}", invoice.Numer ?? string.Empty)
             .Replace("{DataWystawienia}", invoice.DataWystawienia.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture))
-            .Replace("{Kwota}", value.ToString("N2", Pl))
+            .Replace("{Kwota}", value.ToString("F2", Pl))
             .Replace("{Waluta}", invoice.Waluta ?? string.Empty)
             .Replace("{TerminPlatnosci}", invoice.TerminPlatnosci.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture))
             .Replace("{Sprzedawca}", seller ?? string.Empty)
