@@ -155,14 +155,9 @@ public class EmailTests : TestBase
         }
     };
 
-    private static string WriteInvoicePdf(Faktura invoice, AppSettings settings)
-    {
-        string path = Path.Combine(CompanyManager.RootFolder, "faktura.pdf");
-        using var document = new PdfSharpCore.Pdf.PdfDocument();
-        document.AddPage();
-        document.Save(path);
-        return path;
-    }
+    // As MainWindow.GeneratePdfForEmail writes it for an invoice not yet accepted by KSeF.
+    private static string WriteInvoicePdf(Faktura invoice, AppSettings settings) =>
+        new PdfGenerator().GenerujPdf(invoice, null, false, null, settings.KsefEnvironment, null);
 
     private static MimeMessage FindMessage(string folder, string subject)
     {
