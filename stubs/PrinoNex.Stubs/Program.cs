@@ -14,5 +14,6 @@ KrsStub.Map(app, dataFolder);
 NbpStub.Map(app, dataFolder);
 LicenseStub.Map(app, dataFolder);
 UpdateStub.Map(app, dataFolder);
+GoogleStub.Map(app, dataFolder);
 
 app.Run();
