@@ -248,7 +248,7 @@ namespace PrinoNex
                     "Błąd podczas generowania JPK_V7M:\n\n" + ex.Message);
                 // Not awaited. The error popup has already been shown, so the report is sent
                 // without a second dialog.
-                PrinoNex.Services.CrashReporterService.ReportExceptionAsync(ex, "Generowanie JPK_V7M", showUser: false);
+                _ = PrinoNex.Services.CrashReporterService.ReportExceptionAsync(ex, "Generowanie JPK_V7M", showUser: false);
             }
         }
 
