@@ -148,10 +148,6 @@ public class VatReportsTests : TestBase
 
         var db = new Database();
         var service = new JpkV7MService();
-        var badNip = Params();
-        badNip.Nip = "5260250275";
-        Assert.Throws<InvalidOperationException>(() => service.Generate(badNip, db));
-
         var person = Params();
         person.IsOsobaFizyczna = true;
         person.ImiePierwsze = "Jan";

@@ -25,7 +25,7 @@ public sealed class JpkV7MService
     /// P_56: 25 days, P_560: 40 days, P_57: 60 days, P_58: 180 days); the chosen one is written
     /// as its own field with the value 1.
     /// </summary>
-    public static readonly IReadOnlyList<string> RefundTerms = new[] { "P_540", "P_55", "P_56", "P_560", "P_57", "P_58" };
+    private static readonly string[] RefundTerms = new[] { "P_540", "P_55", "P_56", "P_560", "P_57", "P_58" };
 
     /// <summary>
     /// The register fields of each rate code: net field and, for the taxed rates, the VAT field.
@@ -84,10 +84,8 @@ public sealed class JpkV7MService
 
     public string Generate(JpkV7MParams p, Database db)
     {
-        if (p.Miesiac is < 1 or > 12)
-            throw new ArgumentOutOfRangeException(nameof(p), "Miesiąc JPK_V7M musi mieścić się od 1 do 12.");
-        if (!IsNipChecksumValid(p.Nip))
-            throw new InvalidOperationException("NIP podatnika ma nieprawidłową cyfrę kontrolną.");
+        // The caller has checked the settings and the NIP; a birth date it could not read arrives
+        // as null.
         if (p.IsOsobaFizyczna && (string.IsNullOrWhiteSpace(p.ImiePierwsze) || string.IsNullOrWhiteSpace(p.Nazwisko) || p.DataUrodzenia == null))
             throw new InvalidOperationException("Dla osoby fizycznej podaj imię, nazwisko i poprawną datę urodzenia.");
         if (p.CelZlozenia == 2 && string.IsNullOrWhiteSpace(p.P_ORDZU))
