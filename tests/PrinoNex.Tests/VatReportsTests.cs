@@ -1,14 +1,8 @@
 using System.Globalization;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Fakturki.Data;
 using Fakturki.Models;
-using Microsoft.Data.Sqlite;
-using PdfSharpCore.Pdf;
-using PdfSharpCore.Pdf.Content;
-using PdfSharpCore.Pdf.Content.Objects;
-using PdfSharpCore.Pdf.IO;
 using PrinoNex.Models;
 using PrinoNex.Services;
 using Xunit;
@@ -42,8 +36,8 @@ public class VatReportsTests : TestBase
         service.ExportToCsv(summary, csv);
 
         string text = PdfText.Read(pdf);
-        Assert.Contains("Rejestr sprzedaży VAT — grudzień 2026", text);
-        Assert.Contains("EUR-Handel GmbH", text);
+        Assert.Contains("RejestrsprzedażyVAT—grudzień2026", text);
+        Assert.Contains("EUR-HandelGmbH", text);
         Assert.Contains("632,15", text);
         Assert.Contains("145,39", text);
         Assert.Contains("582,15", text);
@@ -75,7 +69,7 @@ public class VatReportsTests : TestBase
         service.ExportToCsv(summary, csv);
         string text = PdfText.Read(pdf);
         Assert.Contains("57,50", text);
-        Assert.Contains("Poza sumami", text);
+        Assert.Contains("Pozasumami", text);
         Assert.Contains("Razem (zatwierdzone w PLN);300,00;69,00;57,50;369,00", File.ReadAllText(csv));
     }
 
@@ -91,11 +85,11 @@ public class VatReportsTests : TestBase
         new VatSettlementReportService().GeneratePdf(sales, purchases, Settings(), pdf);
 
         string text = PdfText.Read(pdf);
-        Assert.Contains("VAT należny", text);
+        Assert.Contains("VATnależny", text);
         Assert.Contains("139,89", text);
         Assert.Contains("57,50", text);
         // 139.89 − 57.50
-        Assert.Contains("VAT do zapłaty (należny − naliczony)", text);
+        Assert.Contains("VATdozapłaty(należny−naliczony)", text);
         Assert.Contains("82,39", text);
     }
 
@@ -237,24 +231,16 @@ public class VatReportsTests : TestBase
         db.SaveManualPurchaseCost(
             new WarehouseReceiptSource { DocumentNumber = "R/1", DocumentDate = new DateTime(2026, 12, 7), SupplierName = "Hurtownia", SupplierNip = "5213017228" },
             new[] { new WarehouseImportLine { ProductName = "Papier", Quantity = 1, PurchasePriceNet = 80m, VatRate = 23 } });
-        Approve("Z/1", "Z/2", "Z/4", "Z/5");
+        Approve(db, "Z/1", "Z/2", "Z/4", "Z/5");
         return db;
     }
 
-    /// <summary>
-    /// The cost editor approves through Database.UpdateKoszt, which another part of the work
-    /// adds; until then the status is set directly.
-    /// </summary>
-    private static void Approve(params string[] numbers)
+    private static void Approve(Database db, params string[] numbers)
     {
-        using var connection = new SqliteConnection($"Data Source={CompanyManager.ActiveDatabasePath}");
-        connection.Open();
-        foreach (var number in numbers)
+        foreach (var cost in db.GetKoszty().Where(k => numbers.Contains(k.InvoiceNumber)))
         {
-            using var command = connection.CreateCommand();
-            command.CommandText = "UPDATE Koszty SET Status='Zatwierdzony' WHERE FakturaKsefId=(SELECT Id FROM FakturyKsef WHERE InvoiceNumber=@n);";
-            command.Parameters.AddWithValue("@n", number);
-            Assert.Equal(1, command.ExecuteNonQuery());
+            cost.Status = "Zatwierdzony";
+            db.UpdateKoszt(cost);
         }
     }
 
@@ -270,74 +256,4 @@ public class VatReportsTests : TestBase
 
     private static decimal Sum(XElement row, params string[] names) =>
         names.Sum(n => row.Element(Jpk + n) is { } e ? decimal.Parse(e.Value, CultureInfo.InvariantCulture) : 0m);
-}
-
-/// <summary>
-/// Reads a PDF's text with PdfSharpCore: the Unicode renderer writes glyph numbers, which each
-/// font's ToUnicode map turns back into characters. Words are joined with single spaces.
-/// </summary>
-internal static class PdfText
-{
-    public static string Read(string path)
-    {
-        var sb = new StringBuilder();
-        using var document = PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly);
-        foreach (var page in document.Pages)
-        {
-            var maps = new Dictionary<string, Dictionary<int, string>>();
-            var fonts = page.Resources.Elements.GetDictionary("/Font");
-            if (fonts != null)
-                foreach (var name in fonts.Elements.Keys)
-                    maps[name] = ToUnicode(fonts.Elements.GetDictionary(name)!);
-            Dictionary<int, string>? current = null;
-            Walk(ContentReader.ReadContent(page), op =>
-            {
-                if (op.OpCode.Name == "Tf" && op.Operands[0] is CName font) maps.TryGetValue(font.Name, out current);
-                // MigraDoc places each word with its own show-text operator and draws no spaces.
-                if (op.OpCode.Name is "Tj" or "TJ") Decode(op.Operands, current, sb.Append(' '));
-            });
-        }
-        // A word is also cut after each hyphen ("2026-", "12-", "10"); the pieces are joined back.
-        return Regex.Replace(sb.ToString().Replace('\u00A0', ' ').Replace('\u202F', ' '), " +", " ").Replace("- ", "-");
-    }
-
-    private static void Walk(CSequence sequence, Action<COperator> visit)
-    {
-        foreach (var item in sequence)
-        {
-            if (item is COperator op) visit(op);
-            else if (item is CSequence inner) Walk(inner, visit);
-        }
-    }
-
-    private static void Decode(CSequence operands, Dictionary<int, string>? map, StringBuilder sb)
-    {
-        foreach (var operand in operands)
-        {
-            if (operand is CArray array) Decode(array, map, sb);
-            else if (operand is CString s)
-            {
-                if (map == null) { sb.Append(s.Value); continue; }
-                for (int i = 0; i + 1 < s.Value.Length; i += 2)
-                    sb.Append(map.TryGetValue((s.Value[i] << 8) | s.Value[i + 1], out var text) ? text : "?");
-            }
-        }
-    }
-
-    private static Dictionary<int, string> ToUnicode(PdfDictionary font)
-    {
-        var map = new Dictionary<int, string>();
-        if (font.Elements.GetDictionary("/ToUnicode") is not { Stream: { } stream }) return map;
-        string cmap = Encoding.ASCII.GetString(stream.UnfilteredValue);
-        foreach (Match block in Regex.Matches(cmap, @"beginbfrange(.*?)endbfrange", RegexOptions.Singleline))
-            foreach (Match m in Regex.Matches(block.Groups[1].Value, @"<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]+)>"))
-            {
-                int from = Convert.ToInt32(m.Groups[1].Value, 16), to = Convert.ToInt32(m.Groups[2].Value, 16), start = Convert.ToInt32(m.Groups[3].Value, 16);
-                for (int g = from; g <= to; g++) map[g] = char.ConvertFromUtf32(start + g - from);
-            }
-        foreach (Match m in Regex.Matches(cmap, @"beginbfchar(.*?)endbfchar", RegexOptions.Singleline))
-            foreach (Match pair in Regex.Matches(m.Groups[1].Value, @"<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]+)>"))
-                map[Convert.ToInt32(pair.Groups[1].Value, 16)] = char.ConvertFromUtf32(Convert.ToInt32(pair.Groups[2].Value, 16));
-        return map;
-    }
 }
