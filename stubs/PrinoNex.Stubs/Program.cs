@@ -7,5 +7,6 @@ var app = builder.Build();
 string dataFolder = Path.Combine(AppContext.BaseDirectory, "data");
 
 app.MapGet("/health", () => "ok");
+KsefStub.Map(app, dataFolder);
 
 app.Run();
