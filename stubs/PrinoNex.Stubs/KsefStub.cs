@@ -130,7 +130,8 @@ public static class KsefStub
                 // serial number (TINPL-…); it must be the context's NIP and known here.
                 string subject = certificate.Subject;
                 bool nipMatches = subject.Contains("VATPL-" + nip) || subject.Contains("TINPL-" + nip);
-                if (signed.CheckSignature(certificate, true) && nipMatches && Subjects.Any(s => s.Nip == nip))
+                bool xades = signed.SignedInfo!.References.Cast<Reference>().Any(r => r.Type == "http://uri.etsi.org/01903#SignedProperties");
+                if (xades && signed.CheckSignature(certificate, true) && nipMatches && Subjects.Any(s => s.Nip == nip))
                 {
                     operation.Code = 200;
                     operation.Description = "Uwierzytelnianie zakończone sukcesem";

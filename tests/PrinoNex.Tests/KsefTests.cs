@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Fakturki.Data;
@@ -173,12 +174,31 @@ public class KsefTests : TestBase
     }
 
     [Fact]
-    public async Task TestConnectionPassesWithAGoodTokenAndExplainsABadOne()
+    public async Task TestConnectionPassesWithTheTokenOrCertificateAndExplainsABadToken()
     {
         await new KsefApiService(ConfigureKsef()).TestConnectionAsync();
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             new KsefApiService(ConfigureKsef(token: "zly-token")).TestConnectionAsync());
         Assert.Contains("Uwierzytelnienie w KSeF nie powiodło się", error.Message);
+
+        // Certificate sign-in: a company seal with the NIP as organizationIdentifier, in the user's store.
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=Sprzedawca, O=Sprzedawca Sp. z o.o., OID.2.5.4.97=VATPL-5260250274, C=PL", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+        try
+        {
+            var settings = ConfigureKsef(token: "zly-token");
+            settings.SetKsefAuthenticationMethod("Test", "Certificate");
+            settings.KsefCertificateThumbprints["Test"] = certificate.Thumbprint;
+            await new KsefApiService(settings).TestConnectionAsync();
+        }
+        finally
+        {
+            store.Remove(certificate);
+        }
     }
 }

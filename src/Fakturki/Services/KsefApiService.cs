@@ -369,8 +369,9 @@ namespace Fakturki.Services
         }
 
         /// <summary>
-        /// The AuthTokenRequest signed enveloped with the authentication certificate whose
-        /// thumbprint the settings hold (current user's store).
+        /// The AuthTokenRequest with an enveloped XAdES-BES signature (signing time and signing
+        /// certificate) made with the authentication certificate whose thumbprint the settings
+        /// hold (current user's store).
         /// </summary>
         private string PodpiszAuthTokenRequest(string challenge, string nip)
         {
@@ -385,17 +386,38 @@ namespace Fakturki.Services
             document.LoadXml("<AuthTokenRequest xmlns=\"http://ksef.mf.gov.pl/auth/token/2.0\">" +
                 $"<Challenge>{challenge}</Challenge><ContextIdentifier><Nip>{nip}</Nip></ContextIdentifier>" +
                 "<SubjectIdentifierType>certificateSubject</SubjectIdentifierType></AuthTokenRequest>");
-            var signed = new SignedXml(document) { SigningKey = certificate.GetRSAPrivateKey() };
-            var reference = new Reference(string.Empty);
+            var properties = new XmlDocument { PreserveWhitespace = true };
+            properties.LoadXml($"<xades:QualifyingProperties xmlns:xades=\"http://uri.etsi.org/01903/v1.3.2#\" xmlns:ds=\"{SignedXml.XmlDsigNamespaceUrl}\" Target=\"#Signature\">" +
+                "<xades:SignedProperties Id=\"SignedProperties\"><xades:SignedSignatureProperties>" +
+                $"<xades:SigningTime>{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}</xades:SigningTime><xades:SigningCertificate><xades:Cert><xades:CertDigest>" +
+                $"<ds:DigestMethod Algorithm=\"{SignedXml.XmlDsigSHA256Url}\"/><ds:DigestValue>{Convert.ToBase64String(SHA256.HashData(certificate.RawData))}</ds:DigestValue></xades:CertDigest>" +
+                $"<xades:IssuerSerial><ds:X509IssuerName>{System.Security.SecurityElement.Escape(certificate.Issuer)}</ds:X509IssuerName>" +
+                $"<ds:X509SerialNumber>{new System.Numerics.BigInteger(certificate.GetSerialNumber(), isUnsigned: true)}</ds:X509SerialNumber></xades:IssuerSerial>" +
+                "</xades:Cert></xades:SigningCertificate></xades:SignedSignatureProperties></xades:SignedProperties></xades:QualifyingProperties>");
+
+            var signed = new XadesSignedXml(document, properties) { SigningKey = certificate.GetRSAPrivateKey() };
+            signed.Signature.Id = "Signature";
+            signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
+            var reference = new Reference(string.Empty) { DigestMethod = SignedXml.XmlDsigSHA256Url };
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             reference.AddTransform(new XmlDsigExcC14NTransform());
-            reference.DigestMethod = SignedXml.XmlDsigSHA256Url;
             signed.AddReference(reference);
+            var propertiesReference = new Reference("#SignedProperties") { Type = "http://uri.etsi.org/01903#SignedProperties", DigestMethod = SignedXml.XmlDsigSHA256Url };
+            propertiesReference.AddTransform(new XmlDsigExcC14NTransform());
+            signed.AddReference(propertiesReference);
+            signed.AddObject(new DataObject { Data = properties.ChildNodes });
             signed.KeyInfo = new KeyInfo();
             signed.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
             signed.ComputeSignature();
             document.DocumentElement!.AppendChild(document.ImportNode(signed.GetXml(), true));
             return document.OuterXml;
+        }
+
+        /// <summary>SignedXml finds the SignedProperties inside the signature's own object, before it is in the document.</summary>
+        private sealed class XadesSignedXml(XmlDocument document, XmlDocument properties) : SignedXml(document)
+        {
+            public override XmlElement? GetIdElement(XmlDocument? document, string idValue) =>
+                base.GetIdElement(document, idValue) ?? properties.SelectSingleNode($"//*[@Id='{idValue}']") as XmlElement;
         }
 
         private async Task<RSA> PobierzKluczPublicznyAsync(string usage, CancellationToken ct)
