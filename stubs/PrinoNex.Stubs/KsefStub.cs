@@ -21,7 +21,7 @@ public static class KsefStub
     private static readonly RSA SymmetricKey = RSA.Create(2048);
     private static readonly ConcurrentDictionary<string, long> Challenges = new();
     private static readonly ConcurrentDictionary<string, AuthOperation> AuthOperations = new();
-    private static readonly ConcurrentDictionary<string, string> AccessTokens = new();
+    private static readonly ConcurrentDictionary<string, AuthOperation> AccessTokens = new();
     private static readonly ConcurrentDictionary<string, Session> Sessions = new();
     private static readonly List<StoredInvoice> Invoices = new();
     private static List<Subject> Subjects = new();
@@ -29,14 +29,14 @@ public static class KsefStub
     private sealed record Subject(string Nip, string Name, List<string> Tokens);
     private sealed class AuthOperation
     {
-        public string Nip = "", Token = "", Method = "";
+        public string Nip = "", Token = "", Method = "", DocumentHash = "";
         public int Code;
         public string Description = "";
         public bool Redeemed;
     }
     private sealed class Session
     {
-        public string Nip = "", Reference = "";
+        public string Nip = "", Reference = "", AuthenticationHash = "";
         public byte[] Key = [], Iv = [];
         public bool Open = true;
         public DateTime Created = DateTime.Now;
@@ -93,7 +93,7 @@ public static class KsefStub
             string nip = (string?)body["contextIdentifier"]?["value"] ?? "";
             if (!Challenges.TryRemove(challenge, out long timestampMs))
                 return Error(400, 21001, "Nieprawidłowe lub wygasłe wyzwanie (challenge).");
-            var operation = new AuthOperation { Nip = nip, Method = "Token", Code = 450, Description = "Uwierzytelnianie zakończone niepowodzeniem z powodu błędnego tokenu" };
+            var operation = new AuthOperation { Nip = nip, Method = "Token", DocumentHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(body.ToJsonString()))), Code = 450, Description = "Uwierzytelnianie zakończone niepowodzeniem z powodu błędnego tokenu" };
             try
             {
                 string plain = Encoding.UTF8.GetString(TokenKey.Decrypt(Convert.FromBase64String((string?)body["encryptedToken"] ?? ""), RSAEncryptionPadding.OaepSHA256));
@@ -112,13 +112,14 @@ public static class KsefStub
         ksef.MapPost("/auth/xades-signature", async (HttpRequest request) =>
         {
             var document = new XmlDocument { PreserveWhitespace = true };
-            try { document.LoadXml(await new StreamReader(request.Body).ReadToEndAsync()); }
+            string xml = await new StreamReader(request.Body).ReadToEndAsync();
+            try { document.LoadXml(xml); }
             catch (XmlException) { return Error(400, 21111, "Nieprawidłowy dokument AuthTokenRequest."); }
             string Value(string name) => document.GetElementsByTagName(name).Cast<XmlNode>().FirstOrDefault()?.InnerText.Trim() ?? "";
             string nip = Value("Nip");
             if (!Challenges.TryRemove(Value("Challenge"), out _))
                 return Error(400, 21001, "Nieprawidłowe lub wygasłe wyzwanie (challenge).");
-            var operation = new AuthOperation { Nip = nip, Method = "QualifiedSeal", Code = 470, Description = "Uwierzytelnianie zakończone niepowodzeniem z powodu nieprawidłowego podpisu" };
+            var operation = new AuthOperation { Nip = nip, Method = "QualifiedSeal", DocumentHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(xml))), Code = 470, Description = "Uwierzytelnianie zakończone niepowodzeniem z powodu nieprawidłowego podpisu" };
             var signatureNode = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).Cast<XmlElement>().FirstOrDefault();
             var certificateNode = document.GetElementsByTagName("X509Certificate", SignedXml.XmlDsigNamespaceUrl).Cast<XmlNode>().FirstOrDefault();
             if (signatureNode != null && certificateNode != null)
@@ -157,7 +158,7 @@ public static class KsefStub
                 return Error(400, 21301, "Token uwierzytelniania nie może zostać wymieniony na token dostępowy.");
             operation.Redeemed = true;
             string accessToken = NewToken();
-            AccessTokens[accessToken] = operation.Nip;
+            AccessTokens[accessToken] = operation;
             var validUntil = DateTimeOffset.Now.AddMinutes(15);
             return Results.Json(new
             {
@@ -168,11 +169,11 @@ public static class KsefStub
 
         ksef.MapPost("/sessions/online", (JsonObject body, HttpRequest request) =>
         {
-            if (Context(request) is not string nip)
+            if (!AccessTokens.TryGetValue(Bearer(request), out var operation))
                 return Error(401, 401, "Brak lub nieprawidłowy token dostępowy.");
             if ((string?)body["formCode"]?["systemCode"] != "FA (3)")
                 return Error(400, 21405, "Nieobsługiwany kod formularza.");
-            var session = new Session { Nip = nip, Reference = NewReference("SO") };
+            var session = new Session { Nip = operation.Nip, Reference = NewReference("SO"), AuthenticationHash = operation.DocumentHash };
             try
             {
                 session.Key = SymmetricKey.Decrypt(Convert.FromBase64String((string?)body["encryption"]?["encryptedSymmetricKey"] ?? ""), RSAEncryptionPadding.OaepSHA256);
@@ -398,23 +399,25 @@ public static class KsefStub
 
     private static string Upo(Session session, StoredInvoice invoice)
     {
-        XNamespace upo = "http://upo.schematy.mf.gov.pl/KSeF/v4-3";
+        XNamespace upo = "http://upo.schematy.mf.gov.pl/KSeF/v4-2";
         var document = new XDocument(new XDeclaration("1.0", "utf-8", null),
             new XElement(upo + "Potwierdzenie",
                 new XElement(upo + "NazwaPodmiotuPrzyjmujacego", "Ministerstwo Finansów"),
                 new XElement(upo + "NumerReferencyjnySesji", session.Reference),
                 new XElement(upo + "Uwierzytelnienie",
                     new XElement(upo + "IdKontekstu", new XElement(upo + "Nip", session.Nip)),
-                    new XElement(upo + "SkrotDokumentuUwierzytelniajacego", Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(session.Reference))))),
-                new XElement(upo + "NazwaStrukturyLogicznej", "1-0E"),
+                    new XElement(upo + "SkrotDokumentuUwierzytelniajacego", session.AuthenticationHash)),
+                new XElement(upo + "NazwaStrukturyLogicznej", "Schemat_FA(3)_v1-0E.xsd"),
                 new XElement(upo + "KodFormularza", "FA (3)"),
                 new XElement(upo + "Dokument",
                     new XElement(upo + "NipSprzedawcy", invoice.SellerNip),
                     new XElement(upo + "NumerKSeFDokumentu", invoice.KsefNumber),
                     new XElement(upo + "NumerFaktury", invoice.InvoiceNumber),
                     new XElement(upo + "DataWystawieniaFaktury", invoice.IssueDate.ToString("yyyy-MM-dd")),
+                    new XElement(upo + "DataPrzeslaniaDokumentu", new DateTimeOffset(invoice.InvoicingDate).ToString("yyyy-MM-ddTHH:mm:ss.fffzzz")),
                     new XElement(upo + "DataNadaniaNumeruKSeF", new DateTimeOffset(invoice.InvoicingDate).ToString("yyyy-MM-ddTHH:mm:ss.fffzzz")),
-                    new XElement(upo + "SkrotDokumentu", invoice.Hash))));
+                    new XElement(upo + "SkrotDokumentu", invoice.Hash),
+                    new XElement(upo + "TrybWysylki", invoice.OfflineMode ? "Offline" : "Online"))));
         return document.Declaration + "\n" + document.Root;
     }
 
@@ -452,7 +455,7 @@ public static class KsefStub
         return header.StartsWith("Bearer ") ? header[7..] : "";
     }
 
-    private static string? Context(HttpRequest request) => AccessTokens.TryGetValue(Bearer(request), out var nip) ? nip : null;
+    private static string? Context(HttpRequest request) => AccessTokens.TryGetValue(Bearer(request), out var operation) ? operation.Nip : null;
 
     private static IResult Error(int status, int code, string description) =>
         Results.Json(new { exception = new { exceptionDetailList = new[] { new { exceptionCode = code, exceptionDescription = description, details = Array.Empty<string>() } } } }, statusCode: status);

@@ -6,6 +6,7 @@ using Fakturki.Data;
 using Fakturki.Models;
 using Fakturki.Services;
 using PrinoNex.Models;
+using PrinoNex.Services;
 using Xunit;
 
 namespace PrinoNex.Tests;
@@ -31,7 +32,7 @@ public class KsefTests : TestBase
     {
         var invoice = NewInvoice(number ?? $"FV/{Guid.NewGuid().ToString("N")[..8]}/12/2026");
         new Database().SaveInvoice(invoice);
-        string xmlPath = Path.Combine(Root, invoice.Id + ".xml");
+        string xmlPath = DocumentStorageService.GetInvoiceXmlPath(AppSettings.Load(), invoice);
         new KsefXmlGenerator().ZapiszXmlDoPliku(invoice, xmlPath);
         return (invoice, xmlPath);
     }
@@ -146,7 +147,7 @@ public class KsefTests : TestBase
         Assert.Equal(invoice.Numer, sent.InvoiceNumber);
         Assert.Equal("7740001454", sent.BuyerNip);
         Assert.Equal(298.5m, sent.GrossAmount);
-        Assert.Equal(Convert.ToBase64String(SHA256.HashData(File.ReadAllBytes(Path.Combine(Root, invoice.Id + ".xml")))), sent.InvoiceHash);
+        Assert.Equal(Convert.ToBase64String(SHA256.HashData(File.ReadAllBytes(DocumentStorageService.GetInvoiceXmlPath(AppSettings.Load(), invoice)))), sent.InvoiceHash);
 
         // Purchases: invoices from other sellers whose buyer is this NIP, in the range only.
         var purchases = await service.PobierzFakturyZakupAsync(new DateTime(2026, 12, 4), new DateTime(2026, 12, 31), CancellationToken.None);
