@@ -14,5 +14,7 @@ KrsStub.Map(app, dataFolder);
 NbpStub.Map(app, dataFolder);
 LicenseStub.Map(app, dataFolder);
 UpdateStub.Map(app, dataFolder);
+GoogleStub.Map(app, dataFolder);
+KsefStub.Map(app, dataFolder);
 
 app.Run();
