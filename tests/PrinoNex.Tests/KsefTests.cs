@@ -17,7 +17,7 @@ public class KsefTests : TestBase
     // The token of NIP 5260250274 in stubs/data/ksef-subjects.json.
     private const string Token = "20261201-EC-2A6F1C3B9D-4E5F6A7B8C-01|nip-5260250274|c0ffee5a1e5b0a7d9e3f41c2b6d8e0f1a2b3c4d5e6f708192a3b4c5d6e7f8091";
 
-    private static AppSettings ConfigureKsef(string token = Token, string? apiUrl = null)
+    internal static AppSettings ConfigureKsef(string token = Token, string? apiUrl = null)
     {
         var settings = AppSettings.Load();
         settings.CompanyNip = "5260250274";
@@ -28,7 +28,7 @@ public class KsefTests : TestBase
     }
 
     /// <summary>An invoice saved in the database and written as FA(3) XML, as the program does before sending.</summary>
-    private (Faktura invoice, string xmlPath) SavedInvoice(string? number = null)
+    internal static (Faktura invoice, string xmlPath) SavedInvoice(string? number = null)
     {
         var invoice = NewInvoice(number ?? $"FV/{Guid.NewGuid().ToString("N")[..8]}/12/2026");
         new Database().SaveInvoice(invoice);

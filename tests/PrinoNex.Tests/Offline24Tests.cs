@@ -23,6 +23,38 @@ public class Offline24Tests : TestBase
     }
 
     [Fact]
+    public async Task AQueuedOfflineInvoiceIsPickedWhenDueAndAcceptedInOfflineMode()
+    {
+        KsefTests.ConfigureKsef();
+        var (invoice, xmlPath) = KsefTests.SavedInvoice();
+        var db = new Fakturki.Data.Database();
+        var now = DateTime.Now;
+        // As TryUseAutomaticOffline24 saves it (MainWindow.Ksef.cs).
+        db.SaveKsefSubmission(new KsefSubmission
+        {
+            InvoiceId = invoice.Id,
+            Status = KsefSubmissionStates.OfflineQueued,
+            XmlPath = xmlPath,
+            InvoiceHash = Convert.ToBase64String(SHA256.HashData(File.ReadAllBytes(xmlPath))),
+            SubmittedAt = now,
+            OfflineMode = true,
+            OfflineDeadline = now.Date.AddDays(2),
+            NextRetryAt = now.AddMinutes(2)
+        });
+
+        Assert.Empty(db.GetOfflineKsefQueueReady(now));
+        var queued = Assert.Single(db.GetOfflineKsefQueueReady(now.AddMinutes(3)));
+
+        string message = await new Fakturki.Services.KsefApiService().WyslijFaktureKompletnaAsync(
+            queued.InvoiceId, invoice.Numer, queued.XmlPath, CancellationToken.None, allowAutomaticOffline24OnFailure: true);
+
+        Assert.Contains("zaakceptowana", message);
+        Assert.Empty(db.GetOfflineKsefQueueReady(now.AddMinutes(3)));
+        var upo = System.Xml.Linq.XDocument.Load(db.GetFaktury().Single(f => f.Id == invoice.Id).UpoPath);
+        Assert.Equal("Offline", upo.Descendants().Single(e => e.Name.LocalName == "TrybWysylki").Value);
+    }
+
+    [Fact]
     public void TheStoredOfflineCertificateIsFoundAcceptedAndSignsKodII()
     {
         using var stored = StoreCertificate(X509KeyUsageFlags.NonRepudiation);
