@@ -8,5 +8,13 @@ string dataFolder = Path.Combine(AppContext.BaseDirectory, "data");
 
 app.MapGet("/health", () => "ok");
 CrashReportStub.Map(app, dataFolder);
+WhiteListStub.Map(app, dataFolder);
+GusStub.Map(app, dataFolder);
+KrsStub.Map(app, dataFolder);
+NbpStub.Map(app, dataFolder);
+LicenseStub.Map(app, dataFolder);
+UpdateStub.Map(app, dataFolder);
+GoogleStub.Map(app, dataFolder);
+KsefStub.Map(app, dataFolder);
 
 app.Run();
