@@ -498,6 +498,49 @@ namespace PrinoNex
             LoadCosts();
         }
 
+        /// <summary>
+        /// A PZ from a KSeF purchase: the lines of its XML still to be received go to the receipt
+        /// window, which saves the PZ under the invoice's KSeF number.
+        /// </summary>
+        private async void btnAddCostToWarehouse_Click(object sender, RoutedEventArgs e)
+        {
+            if (_licenseReadOnly)
+            {
+                ShowReadOnlyNotice();
+                return;
+            }
+            if (!_warehouseEnabled || dgvCosts.SelectedItem is not KosztListaItem { IsManualPurchase: false } cost)
+                return;
+            try
+            {
+                var xml = db.GetKsefInvoiceXml(cost.KsefNumber);
+                if (string.IsNullOrWhiteSpace(xml))
+                {
+                    xml = (await new KsefApiService(null).PobierzXmlFakturyAsync(cost.KsefNumber)).ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+                    db.SaveKsefInvoiceXml(cost.KsefNumber, xml);
+                }
+                var faktura = new KsefXmlParser().Parse(System.Xml.Linq.XDocument.Parse(xml));
+                var (source, lines) = WarehouseReceiptFromCost.Build(cost, faktura, Warehouse.GetImportedQuantities(cost.KsefNumber));
+                if (lines.Count == 0)
+                {
+                    PokazInfoPopup(PopupType.Info, "Dodaj do magazynu", "Wszystkie pozycje tej faktury zostały już przyjęte do magazynu.");
+                    return;
+                }
+                var window = new WarehouseImportWindow(Warehouse) { Owner = this };
+                window.LoadSource(source, lines);
+                if (window.ShowDialog() != true)
+                    return;
+            }
+            catch (Exception ex)
+            {
+                PokazInfoPopup(PopupType.Error, "Dodaj do magazynu", "Nie udało się przygotować przyjęcia do magazynu:\n\n" + ex.Message);
+                return;
+            }
+            RefreshWarehouse();
+            ZaladujKartoteki();
+            PokazInfoPopup(PopupType.Success, "Zakup przyjęty", $"Utworzono dokument PZ z faktury {cost.InvoiceNumber}.");
+        }
+
         private async void btnSyncCostsKsef_Click(object sender, RoutedEventArgs e)
         {
             await PobierzZakupyDoKosztowAsync(dtpCostsFrom.SelectedDate ?? DateTime.Today.AddDays(-30), dtpCostsTo.SelectedDate ?? DateTime.Today);
