@@ -15,5 +15,6 @@ NbpStub.Map(app, dataFolder);
 LicenseStub.Map(app, dataFolder);
 UpdateStub.Map(app, dataFolder);
 GoogleStub.Map(app, dataFolder);
+KsefStub.Map(app, dataFolder);
 
 app.Run();
