@@ -11,13 +11,16 @@ namespace PrinoNex.Services;
 /// </summary>
 public static class DocumentStorageService
 {
-    public static string GetEnvironmentRoot(AppSettings settings)
+    public static string GetEnvironmentRoot(AppSettings settings) =>
+        Ensure(Path.Combine(GetCompanyRoot(settings.SavePath), AppSettings.NormalizeEnvironment(settings.KsefEnvironment)));
+
+    /// <summary>The active company's documents of every environment under a save path (not created here).</summary>
+    public static string GetCompanyRoot(string? savePath)
     {
         var company = CompanyManager.ActiveCompany;
-        string root = string.IsNullOrWhiteSpace(settings.SavePath)
+        return string.IsNullOrWhiteSpace(savePath)
             ? Path.Combine(CompanyManager.ActiveCompanyFolder, "Dokumenty")
-            : Path.Combine(settings.SavePath, SafeName(string.IsNullOrWhiteSpace(company.Nip) ? company.Id : company.Nip));
-        return Ensure(Path.Combine(root, AppSettings.NormalizeEnvironment(settings.KsefEnvironment)));
+            : Path.Combine(savePath, SafeName(string.IsNullOrWhiteSpace(company.Nip) ? company.Id : company.Nip));
     }
 
     public static string GetFolder(AppSettings settings, DocumentKind kind, DateTime date)

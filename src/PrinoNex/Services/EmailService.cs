@@ -124,7 +124,32 @@ public sealed class EmailService
             await SendThroughSmtpAsync(account, message);
     }
 
-    private static async Task SendThroughSmtpAsync(EmailAccountSettings account, MimeMessage message)
+    /// <summary>
+    /// The Settings window's connection test, sending nothing: an SMTP account connects and signs
+    /// in, a Google account obtains an access token. Throws the same readable messages as a send.
+    /// </summary>
+    public async Task TestConnectionAsync(AppSettings settings)
+    {
+        var errors = ValidateConfiguration(settings);
+        if (errors.Count > 0)
+            throw new InvalidOperationException("Konto e-mail nie jest skonfigurowane: " + string.Join(" ", errors));
+        if (!IsGoogleAccount(settings.EmailAccount))
+        {
+            await SendThroughSmtpAsync(settings.EmailAccount, null);
+            return;
+        }
+
+        try
+        {
+            await GetGoogleAccessTokenAsync(settings);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            throw new InvalidOperationException("Nie udało się połączyć z Google: " + ex.Message, ex);
+        }
+    }
+
+    private static async Task SendThroughSmtpAsync(EmailAccountSettings account, MimeMessage? message)
     {
         using var client = new SmtpClient();
         try
@@ -132,7 +157,8 @@ public sealed class EmailService
             await client.ConnectAsync(account.SmtpHost.Trim(), account.SmtpPort, Enum.Parse<SecureSocketOptions>(account.Security, true));
             if (!string.IsNullOrWhiteSpace(account.Login))
                 await client.AuthenticateAsync(account.Login.Trim(), GetPassword(account));
-            await client.SendAsync(message);
+            if (message != null)
+                await client.SendAsync(message);
             await client.DisconnectAsync(true);
         }
         catch (AuthenticationException ex)

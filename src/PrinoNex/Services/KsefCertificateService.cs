@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -22,6 +24,44 @@ public static class KsefCertificateService
         store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
         var found = store.Certificates.Find(X509FindType.FindByThumbprint, normalized, false);
         return found.Count > 0 ? found[0] : null;
+    }
+
+    /// <summary>The certificates with a private key in the current user's store: thumbprint → description.</summary>
+    public static List<KeyValuePair<string, string>> ListWithPrivateKey()
+    {
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadOnly);
+        return store.Certificates.Where(c => c.HasPrivateKey)
+            .OrderBy(c => c.GetNameInfo(X509NameType.SimpleName, false))
+            .Select(c => new KeyValuePair<string, string>(c.Thumbprint,
+                $"{c.GetNameInfo(X509NameType.SimpleName, false)} — ważny do {c.NotAfter:dd.MM.yyyy} — {c.Thumbprint}"))
+            .ToList();
+    }
+
+    /// <summary>
+    /// Puts a certificate with its private key into the current user's store and gives its
+    /// thumbprint: a PFX/P12 file, or a certificate (.crt, .pem, .cer) with its PEM key file. The
+    /// password opens the PFX or the encrypted key; it is not kept.
+    /// </summary>
+    public static string Import(string certificatePath, string? keyPath, string password)
+    {
+        using var loaded = keyPath == null
+            ? X509CertificateLoader.LoadPkcs12FromFile(certificatePath, password, X509KeyStorageFlags.Exportable)
+            : string.IsNullOrEmpty(password)
+                ? X509Certificate2.CreateFromPemFile(certificatePath, keyPath)
+                : X509Certificate2.CreateFromEncryptedPemFile(certificatePath, password, keyPath);
+        if (!loaded.HasPrivateKey)
+        {
+            throw new InvalidOperationException("Plik nie zawiera klucza prywatnego certyfikatu.");
+        }
+
+        // A key read from PEM lives only in memory; going through PKCS#12 keeps it in the store.
+        using var persisted = X509CertificateLoader.LoadPkcs12(loaded.Export(X509ContentType.Pkcs12), null,
+            X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.UserKeySet);
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(persisted);
+        return persisted.Thumbprint;
     }
 
     /// <summary>
