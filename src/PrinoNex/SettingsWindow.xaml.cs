@@ -64,6 +64,7 @@ public partial class SettingsWindow : Window
         txtTestCompanyName.Text = s.TestCompanyName;
         txtTestCompanyNip.Text = s.TestCompanyNip;
         chkAutoOffline24.IsChecked = s.AutomaticallyUseOffline24OnConnectionFailure;
+        txtVisualizationGenerator.Text = s.KsefVisualizationGeneratorPath;
         // The environment shown is already _authEnvironment, so selecting it loads nothing itself.
         SelectByTag(cmbAuthEnvironment, _authEnvironment);
         LoadAuthFields(_authEnvironment);
@@ -309,6 +310,13 @@ public partial class SettingsWindow : Window
             txtSavePath.Text = dialog.FolderName;
     }
 
+    private void BrowseVisualizationGenerator_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog { Title = "Generator wizualizacji KSeF", Filter = "Program (*.exe)|*.exe|Wszystkie pliki|*.*" };
+        if (dialog.ShowDialog(this) == true)
+            txtVisualizationGenerator.Text = dialog.FileName;
+    }
+
     // ── Data ───────────────────────────────────────────────────────────────
 
     private void ClearData_Click(object sender, RoutedEventArgs e)
@@ -425,6 +433,7 @@ public partial class SettingsWindow : Window
         s.TestCompanyName = txtTestCompanyName.Text.Trim();
         s.TestCompanyNip = txtTestCompanyNip.Text.Trim();
         s.AutomaticallyUseOffline24OnConnectionFailure = chkAutoOffline24.IsChecked == true;
+        s.KsefVisualizationGeneratorPath = txtVisualizationGenerator.Text.Trim();
 
         s.UseAutomaticInvoiceNumbering = chkAutoNumbering.IsChecked == true;
         s.InvoiceNumberPattern = txtNumberPattern.Text.Trim();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
@@ -107,8 +108,16 @@ public partial class WarehouseImportWindow : Window
         }
 
         // Queued so that it runs after the edit has been committed to the line.
-        Dispatcher.BeginInvoke(DispatcherPriority.Background, () => { gridLines.Items.Refresh(); RefreshSummary(); });
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, RefreshSummary);
     }
+
+    /// <summary>The line's values are shown again once its row is committed; a row still being edited cannot be refreshed.</summary>
+    private void GridLines_RowEditEnding(object sender, DataGridRowEditEndingEventArgs e) =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
+        {
+            var view = (IEditableCollectionView)gridLines.Items;
+            if (!view.IsEditingItem && !view.IsAddingNew) gridLines.Items.Refresh();
+        });
 
     private void RefreshSummary()
     {
