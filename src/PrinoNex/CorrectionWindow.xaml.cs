@@ -318,7 +318,7 @@ public partial class CorrectionWindow : Window
         if (buyerCorrection && !string.Equals(NormalizeNip(txtBuyerNipBefore.Text), NormalizeNip(txtBuyerNipAfter.Text), StringComparison.Ordinal))
         { ShowValidationOverlay("Nie można zmienić NIP nabywcy fakturą korygującą. Wyzeruj błędną fakturę i wystaw nową z prawidłowym NIP.", txtBuyerNipAfter); return; }
         // A line counts as changed when its quantity, price or VAT code differs from the value
-        // before. A change to the VAT rate column alone does not count.
+        // before. The VAT rate column edits that code (CorrectionLine), so a rate change counts.
         bool yLineChanged = _lines.Any(x => x.QuantityBefore != x.QuantityAfter || x.PriceBefore != x.PriceAfter || x.VatCodeBefore != x.VatCode);
         // The form values are put into a temporary invoice so the same comparison can be used here
         // and when a saved correction is reopened.
