@@ -26,6 +26,7 @@ public partial class WarehouseImportWindow : Window
     private readonly bool _createWarehouseDocuments;
     private readonly ObservableCollection<WarehouseImportLine> _lines = new();
     private readonly List<WarehouseProductSummary> _products;
+    private string? _ksefSourceKey;
 
     public WarehouseImportWindow(WarehouseRepository repository, bool costOnly = false, bool createWarehouseDocuments = true)
     {
@@ -48,6 +49,26 @@ public partial class WarehouseImportWindow : Window
             .ToList();
         gridLines.ItemsSource = _lines;
         AddLine_Click(this, new RoutedEventArgs());
+    }
+
+    /// <summary>
+    /// A PZ from a purchase downloaded from KSeF (MainWindow's "Dodaj do magazynu"): the purchase
+    /// is in the costs already, and each line keeps its source line and its quantity on the
+    /// invoice, so only what is left of it can be received.
+    /// </summary>
+    public void LoadSource(WarehouseReceiptSource source, IEnumerable<WarehouseImportLine> lines)
+    {
+        _ksefSourceKey = source.SourceKey;
+        txtSupplierName.Text = source.SupplierName;
+        txtSupplierNip.Text = source.SupplierNip;
+        txtSupplierAddress.Text = source.SupplierAddress;
+        txtDocumentNumber.Text = source.DocumentNumber;
+        dpDocumentDate.SelectedDate = source.DocumentDate;
+        chkAddToCosts.IsChecked = false;
+        chkAddToCosts.Visibility = Visibility.Collapsed;
+        _lines.Clear();
+        foreach (var line in lines) _lines.Add(line);
+        RefreshSummary();
     }
 
     private bool GrossPrices => rbGross?.IsChecked == true;
@@ -144,15 +165,19 @@ public partial class WarehouseImportWindow : Window
         foreach (var line in _lines)
         {
             line.Include = true;
-            line.SourceName = line.ProductName;
-            line.OriginalQuantity = line.Quantity;
+            if (line.SourceLineKey.Length == 0)
+            {
+                line.SourceName = line.ProductName;
+                line.OriginalQuantity = line.Quantity;
+            }
             if (!_createWarehouseDocuments) line.AddToWarehouse = false;
             else if (!_costOnly) line.AddToWarehouse = true;
         }
 
         var source = new WarehouseReceiptSource
         {
-            SourceType = "Ręczny",
+            SourceType = _ksefSourceKey == null ? "Ręczny" : "KSeF",
+            SourceKey = _ksefSourceKey ?? string.Empty,
             DocumentNumber = txtDocumentNumber.Text.Trim(),
             DocumentDate = dpDocumentDate.SelectedDate ?? DateTime.Today,
             SupplierName = txtSupplierName.Text.Trim(),
