@@ -40,6 +40,10 @@ public class MainWindowTests : TestBase
         _db.SaveInvoice(invoice);
         var stored = _db.GetFakturaById(invoice.Id);
         Assert.Equal(totals.RazemDoZaplaty, stored.RazemDoZaplaty);
+        // Opened again for editing, the deposit lines come back from the JSON with the same totals.
+        var readBack = PackagingNoteBuilder.ParseDepositLines(stored.OpisOpakowan);
+        Assert.Equal(["Wydane", "Zwrócone"], readBack.Select(x => x.RodzajOperacji));
+        Assert.Equal(totals, InvoiceFormTotals.Compute(stored.Pozycje, readBack, stored.DodatkoweRozliczenia));
     }
 
     [Fact]
