@@ -18,11 +18,11 @@ public partial class MainWindow
         // Deposits are split by the return flag: issued packaging and returned packaging are
         // summed separately and stored as two totals rather than netted.
         decimal wartoscOpakowanWydanych = pozycjeKaucji
-            .Where(p => string.Equals(p.RodzajOperacji?.Trim(), "Wydane", StringComparison.OrdinalIgnoreCase))
+            .Where(p => !p.CzyZwrotKaucji)
             .Sum(p => p.Wartosc);
 
         decimal wartoscOpakowanZwroconych = pozycjeKaucji
-            .Where(p => !string.Equals(p.RodzajOperacji?.Trim(), "Wydane", StringComparison.OrdinalIgnoreCase))
+            .Where(p => p.CzyZwrotKaucji)
             .Sum(p => p.Wartosc);
 
         // New invoices take the PDF template and QR setting from the current application settings.

@@ -15,6 +15,8 @@ namespace Fakturki.Models
         /// banker's 0.38/0.37 split.
         /// </summary>
         public decimal Wartosc => Math.Round(Ilosc * KaucjaJednostkowa, 2, MidpointRounding.AwayFromZero);
+        /// <summary>Only "Wydane" (trimmed, any case) is issued packaging; any other operation is a return.</summary>
+        public bool CzyZwrotKaucji => !string.Equals(RodzajOperacji?.Trim(), "Wydane", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

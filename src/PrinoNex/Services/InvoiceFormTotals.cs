@@ -22,19 +22,15 @@ public sealed record InvoiceFormTotals(
         IEnumerable<PozycjaDodatkowegoRozliczenia> dodatkoweRozliczenia)
     {
         var kaucje = pozycjeKaucji.ToList();
-        // Deposits split as the saved invoice splits them (MainWindow.xaml.App.cs): "Wydane" is
-        // issued packaging, any other operation a return.
+        // Deposits split as the saved invoice splits them (MainWindow.xaml.App.cs).
         var faktura = new Faktura
         {
             Pozycje = pozycje.ToList(),
-            WartoscOpakowanWydanych = kaucje.Where(CzyWydane).Sum(p => p.Wartosc),
-            WartoscOpakowanZwroconych = kaucje.Where(p => !CzyWydane(p)).Sum(p => p.Wartosc),
+            WartoscOpakowanWydanych = kaucje.Where(p => !p.CzyZwrotKaucji).Sum(p => p.Wartosc),
+            WartoscOpakowanZwroconych = kaucje.Where(p => p.CzyZwrotKaucji).Sum(p => p.Wartosc),
             DodatkoweRozliczenia = dodatkoweRozliczenia.ToList()
         };
         return new InvoiceFormTotals(faktura.SumaNetto, faktura.SumaVat, faktura.SumaBrutto,
             faktura.WartoscOpakowanWydanych, faktura.WartoscOpakowanZwroconych, faktura.RazemDoZaplaty);
     }
-
-    private static bool CzyWydane(PozycjaKaucji p) =>
-        string.Equals(p.RodzajOperacji?.Trim(), "Wydane", System.StringComparison.OrdinalIgnoreCase);
 }
