@@ -21,8 +21,9 @@ public partial class CompanySelectionWindow : Window
     private void LoadLists()
     {
         string activeId = CompanyManager.ActiveCompany.Id;
-        lstCompanies.ItemsSource = CompanyManager.Companies;
-        lstCompanies.SelectedItem = CompanyManager.Companies.FirstOrDefault(c => c.Id == activeId);
+        var companies = CompanyManager.Companies;
+        lstCompanies.ItemsSource = companies;
+        lstCompanies.SelectedItem = companies.FirstOrDefault(c => c.Id == activeId);
         lstArchived.ItemsSource = CompanyManager.GetArchivedCompanies();
     }
 

@@ -468,6 +468,7 @@ public partial class SettingsWindow : Window
         s.CrashReportingEnabled = chkCrashReporting.IsChecked == true;
 
         s.Save();
+        CompanyManager.RenameActiveCompany(s.CompanyName, s.CompanyNip);
         EnvironmentChanged = s.KsefEnvironment != _originalEnvironment;
         DialogResult = true;
     }

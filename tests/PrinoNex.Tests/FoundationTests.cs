@@ -101,6 +101,11 @@ public class FoundationTests : TestBase
         Assert.Equal(firstPath, CompanyManager.ActiveDatabasePath);
         Assert.Single(new Database().GetFaktury());
 
+        // The name and NIP saved in Ustawienia → Firma name the active company in the list and header.
+        CompanyManager.RenameActiveCompany("Pierwsza firma", "526-025-02-74");
+        Assert.Equal(["Pierwsza firma (NIP: 5260250274)", "Druga firma (NIP: 7740001454)"],
+            CompanyManager.Companies.Select(c => c.ToString()));
+
         // Another KSeF environment keeps its own database.
         var settings = AppSettings.Load();
         settings.KsefEnvironment = "Production";

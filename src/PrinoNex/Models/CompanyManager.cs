@@ -92,6 +92,17 @@ public static class CompanyManager
         SaveRegistry(registry);
     }
 
+    /// <summary>Gives the active company the name and NIP saved in its settings.</summary>
+    public static void RenameActiveCompany(string name, string nip)
+    {
+        string activeId = ActiveCompany.Id;
+        var registry = LoadRegistry();
+        var company = registry.Companies.First(c => c.Id == activeId);
+        company.Name = name.Trim();
+        company.Nip = new string((nip ?? string.Empty).Where(char.IsDigit).ToArray());
+        SaveRegistry(registry);
+    }
+
     /// <summary>Moves a company's folder to the archive; it leaves the list until it is restored.</summary>
     public static void ArchiveCompany(string companyId)
     {

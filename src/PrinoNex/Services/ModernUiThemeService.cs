@@ -45,10 +45,7 @@ internal static class ModernUiThemeService
             return;
         }
 
-        // The teal layer applies only when the normalized layout setting equals "Modern"; any
-        // other value removes it.
-        var modern = AppSettings.NormalizeInvoiceFormLayout(
-            AppSettings.Load().InvoiceFormLayout) == "Modern";
+        var modern = IsModernLayout();
         // ToArray snapshots the collection so opening or closing windows during the loop does not
         // change what is enumerated.
         foreach (var window in Application.Current.Windows.Cast<Window>().ToArray())
@@ -56,6 +53,13 @@ internal static class ModernUiThemeService
             Apply(window, modern);
         }
     }
+
+    /// <summary>
+    /// The teal layer applies only when the normalized layout setting equals "Modern"; any other
+    /// value removes it.
+    /// </summary>
+    public static bool IsModernLayout() =>
+        AppSettings.NormalizeInvoiceFormLayout(AppSettings.Load().InvoiceFormLayout) == "Modern";
 
     /// <summary>Applies or removes the optional layer without changing bindings or business logic.</summary>
     public static void Apply(Window window, bool modern)
