@@ -59,6 +59,7 @@ public partial class SettingsWindow : Window
         txtOwnerLastName.Text = s.OwnerLastName;
         dpOwnerBirthDate.SelectedDate = DateTime.TryParse(s.OwnerBirthDate, out var birthDate) ? birthDate : null;
         txtSavePath.Text = s.SavePath;
+        txtGusBirApiKey.Text = s.GusBirApiKey;
 
         SelectByTag(cmbKsefEnvironment, _originalEnvironment);
         txtTestCompanyName.Text = s.TestCompanyName;
@@ -98,6 +99,8 @@ public partial class SettingsWindow : Window
         SelectByTag(cmbSmtpSecurity, account.Security);
         txtSmtpLogin.Text = account.Login;
         txtPasswordState.Text = string.IsNullOrEmpty(account.EncryptedPassword) ? "brak hasła" : "hasło zapisane";
+        txtGoogleClientId.Text = s.GoogleClientId;
+        txtGoogleClientSecret.Text = s.GoogleClientSecret;
         txtEmailSubject.Text = s.EmailSubjectTemplate;
         txtEmailBody.Text = s.EmailBodyTemplate;
         txtReminderSubject.Text = s.PaymentReminderSubjectTemplate;
@@ -245,6 +248,8 @@ public partial class SettingsWindow : Window
         account.Login = txtSmtpLogin.Text.Trim();
         if (pwdSmtpPassword.Password.Length > 0)
             account.Password = pwdSmtpPassword.Password;
+        _settings.GoogleClientId = txtGoogleClientId.Text.Trim();
+        _settings.GoogleClientSecret = txtGoogleClientSecret.Text.Trim();
         return true;
     }
 
@@ -270,6 +275,7 @@ public partial class SettingsWindow : Window
 
     private async void GoogleConnect_Click(object sender, RoutedEventArgs e)
     {
+        if (!StoreEmailFields()) return;
         btnGoogleConnect.IsEnabled = false;
         txtGoogleAccount.Text = "Zaloguj się w przeglądarce…";
         try
@@ -428,6 +434,7 @@ public partial class SettingsWindow : Window
         s.OwnerLastName = txtOwnerLastName.Text.Trim();
         s.OwnerBirthDate = dpOwnerBirthDate.SelectedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? string.Empty;
         s.SavePath = savePath;
+        s.GusBirApiKey = txtGusBirApiKey.Text.Trim();
 
         s.KsefEnvironment = AppSettings.NormalizeEnvironment(SelectedTag(cmbKsefEnvironment));
         s.TestCompanyName = txtTestCompanyName.Text.Trim();

@@ -111,6 +111,8 @@ public class ContractorChecksTests : TestBase
     {
         var service = new WhiteListService();
         var first = await service.FindByNipAsync("9452007896", "Demo", useCache: true);
+        // An answer whose GUS part failed is not kept, so the retry the popup offers asks again.
+        Assert.True((await service.FindByNipAsync("8512006547", "Demo", useCache: true)).GusLookupFailed);
 
         var settings = AppSettings.Load();
         settings.WhiteListApiUrl = "http://127.0.0.1:9/";
@@ -118,6 +120,7 @@ public class ContractorChecksTests : TestBase
 
         Assert.Same(first, await service.FindByNipAsync("945-200-78-96", "Demo", useCache: true));
         var offline = await Assert.ThrowsAsync<InvalidOperationException>(() => service.FindByNipAsync("9452007896", "Demo", useCache: false));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.FindByNipAsync("8512006547", "Demo", useCache: true));
         Assert.StartsWith("Biała Lista MF nie odpowiada", offline.Message);
     }
 

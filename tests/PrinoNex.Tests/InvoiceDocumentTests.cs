@@ -66,6 +66,7 @@ public class InvoiceDocumentTests : TestBase
         invoice.NumerFakturyKorygowanej = "FV/1/12/2026";
         invoice.DataWystawieniaFakturyKorygowanej = new DateTime(2026, 12, 1);
         invoice.PowodKorekty = "Zwrot towaru";
+        invoice.ProceduraMarzy = "used";
         invoice.DodatkoweRozliczenia.Clear();
         invoice.Pozycje.RemoveAt(1);
         var item = invoice.Pozycje[0];
@@ -77,6 +78,7 @@ public class InvoiceDocumentTests : TestBase
 
         var fa = XDocument.Load(path).Root!.Element(Tns + "Fa")!;
         Assert.Equal("KOR", fa.Element(Tns + "RodzajFaktury")!.Value);
+        Assert.NotNull(fa.Descendants(Tns + "P_PMarzy_3_1").SingleOrDefault());
         Assert.Equal("-100.00", fa.Element(Tns + "P_13_1")!.Value);
         Assert.Equal("-123.00", fa.Element(Tns + "P_15")!.Value);
         var rows = fa.Elements(Tns + "FaWiersz").ToList();
@@ -88,6 +90,7 @@ public class InvoiceDocumentTests : TestBase
         var read = new KsefXmlParser().Parse(XDocument.Load(path));
         Assert.True(read.CzyKorekta);
         Assert.Equal("FV/1/12/2026", read.NumerFakturyKorygowanej);
+        Assert.Equal("used", read.ProceduraMarzy);
         var readItem = Assert.Single(read.Pozycje);
         Assert.Equal((2m, 1m), (readItem.IloscPrzedKorekta, readItem.IloscPoKorekcie));
     }

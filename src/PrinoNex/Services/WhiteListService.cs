@@ -91,7 +91,9 @@ public sealed class WhiteListService
             throw new InvalidOperationException($"Nie znaleziono firmy o NIP {digits} w wykazie podatników VAT.");
 
         await RateKrsAsync(company, settings);
-        Cache[cacheKey] = (DateTime.Today, company);
+        // An answer whose GUS or KRS part failed is not kept, so a retry asks again.
+        if (!company.GusLookupFailed && company.KrsRiskCheckedAt != null)
+            Cache[cacheKey] = (DateTime.Today, company);
         return company;
     }
 
