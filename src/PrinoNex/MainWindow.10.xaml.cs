@@ -650,7 +650,13 @@ namespace PrinoNex
             cmbSalesRegisterYear.SelectedItem = DateTime.Today.Year;
         }
 
-        private void SalesRegisterPeriod_Changed(object sender, SelectionChangedEventArgs e)
+        private void SalesRegisterPeriod_Changed(object sender, SelectionChangedEventArgs e) => LoadSalesRegister();
+
+        /// <summary>
+        /// Loads the register for the chosen period; the exports call it too, so documents saved
+        /// since the period was chosen are in them.
+        /// </summary>
+        private void LoadSalesRegister()
         {
             if (cmbSalesRegisterYear?.SelectedItem is not int year ||
                 cmbSalesRegisterMonth?.SelectedItem is not int month || cmbRegisterKind == null)

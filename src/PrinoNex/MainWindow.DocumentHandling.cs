@@ -23,6 +23,7 @@ namespace PrinoNex
         {
            // The same button serves both registers; in purchase mode the purchase export runs
            // instead and the sales summary is ignored.
+           LoadSalesRegister();
            if (_purchaseRegisterMode) { DownloadPurchaseRegisterPdf(); return; }
             if (_currentSalesRegisterSummary == null)
             {
@@ -63,6 +64,7 @@ namespace PrinoNex
         {
           // Same mode switch as for the PDF export: in purchase mode the CSV goes to the purchase
           // register.
+          LoadSalesRegister();
           if (_purchaseRegisterMode) { DownloadPurchaseRegisterCsv(); return; }
             if (_currentSalesRegisterSummary == null)
             {

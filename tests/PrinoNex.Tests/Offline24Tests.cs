@@ -66,16 +66,20 @@ public class Offline24Tests : TestBase
 
             var settings = AppSettings.Load();
             settings.CompanyNip = "5260250274";
+            // With a test identity, KOD II names the test NIP that signs in and sells, not the real company.
+            settings.TestCompanyNip = "1111111111";
             settings.KsefOfflineCertificateThumbprints["Test"] = stored.Thumbprint;
             string xmlPath = Path.Combine(Root, "faktura.xml");
             Directory.CreateDirectory(Root);
             File.WriteAllText(xmlPath, "<Faktura>offline</Faktura>");
 
-            var (hash, url, thumbprint) = KsefOfflineQrService.Create(NewInvoice(), xmlPath, settings);
+            var invoice = NewInvoice();
+            invoice.Sprzedawca.NIP = settings.EffectiveCompanyNip;
+            var (hash, url, thumbprint) = KsefOfflineQrService.Create(invoice, xmlPath, settings);
 
             Assert.Equal(Convert.ToBase64String(SHA256.HashData(File.ReadAllBytes(xmlPath))), hash);
             Assert.Equal(stored.Thumbprint, thumbprint);
-            string prefix = $"https://qr-test.ksef.mf.gov.pl/certificate/Nip/5260250274/5260250274/{stored.SerialNumber}/";
+            string prefix = $"https://qr-test.ksef.mf.gov.pl/certificate/Nip/1111111111/1111111111/{stored.SerialNumber}/";
             Assert.StartsWith(prefix, url);
             int lastSlash = url.LastIndexOf('/');
             byte[] signature = FromBase64Url(url[(lastSlash + 1)..]);

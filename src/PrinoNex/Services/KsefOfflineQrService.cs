@@ -24,7 +24,7 @@ public static class KsefOfflineQrService
         KsefCertificateService.ValidateOffline(certificate);
 
         string sellerNip = new string((invoice.Sprzedawca?.NIP ?? string.Empty).Where(char.IsDigit).ToArray());
-        string contextNip = new string((settings.CompanyNip ?? string.Empty).Where(char.IsDigit).ToArray());
+        string contextNip = new string((settings.EffectiveCompanyNip ?? string.Empty).Where(char.IsDigit).ToArray());
         if (contextNip.Length == 0)
         {
             contextNip = sellerNip;
