@@ -1,5 +1,6 @@
 using Fakturki.Data;
 using Fakturki.Models;
+using Microsoft.Data.Sqlite;
 using PrinoNex.Models;
 using Xunit;
 
@@ -10,6 +11,15 @@ public class FoundationTests : TestBase
     [Fact]
     public void SavedInvoiceReadsBackWhole()
     {
+        // An older file whose FakturyKsef has no Kierunek column yet is upgraded as it opens.
+        Directory.CreateDirectory(Path.GetDirectoryName(CompanyManager.ActiveDatabasePath)!);
+        using (var older = new SqliteConnection($"Data Source={CompanyManager.ActiveDatabasePath}"))
+        {
+            older.Open();
+            using var create = older.CreateCommand();
+            create.CommandText = "CREATE TABLE FakturyKsef (Id INTEGER PRIMARY KEY AUTOINCREMENT, KsefNumber TEXT NOT NULL UNIQUE);";
+            create.ExecuteNonQuery();
+        }
         var db = new Database();
         var invoice = NewInvoice();
         db.SaveInvoice(invoice);

@@ -56,6 +56,15 @@ public class InvoiceDocumentTests : TestBase
         Assert.Equal("EUR", fa.Element(Tns + "KodWaluty")!.Value);
         Assert.Equal("195.56", fa.Element(Tns + "P_14_1W")!.Value); // 46.00 EUR VAT at 4.2512
         Assert.Equal("80.00", fa.Element(Tns + "P_13_7")!.Value);
+
+        // The cash method reads back from a file in an earlier schema's namespace as well.
+        invoice.MetodaKasowa = true;
+        new KsefXmlGenerator().ZapiszXmlDoPliku(invoice, path);
+        var earlier = XDocument.Load(path);
+        XNamespace fa2 = "http://crd.gov.pl/wzor/2023/06/29/12648/";
+        foreach (var element in earlier.Root!.DescendantsAndSelf().Where(x => x.Name.Namespace == Tns))
+            element.Name = fa2 + element.Name.LocalName;
+        Assert.True(new KsefXmlParser().Parse(earlier).MetodaKasowa);
     }
 
     [Fact]

@@ -156,11 +156,20 @@ public class WindowServicesTests : TestBase
     [Fact]
     public void ClearingOneScopeLeavesTheOthersAndResetEmptiesTheDatabase()
     {
-        _db.SaveInvoice(NewInvoice());
+        var invoice = NewInvoice();
+        _db.SaveInvoice(invoice);
         _db.SaveKontrahent(new KartotekaKontrahenta { Nazwa = "Nabywca S.A.", NIP = "7740001454" });
+        // A purchase matched to the invoice and a packaging note issued with it.
+        long purchaseId = _db.SaveManualPurchaseCost(
+            new WarehouseReceiptSource { DocumentNumber = "FZ/1", DocumentDate = new DateTime(2026, 12, 1), SupplierName = "Hurtownia", SupplierNip = "5260250274" },
+            [new WarehouseImportLine { ProductName = "Papier", Quantity = 2, PurchasePriceNet = 50m, VatRate = 23 }]);
+        _db.AddInvoiceSalesMatch((int)purchaseId, invoice.Id, 100m, 123m);
+        _db.SavePackagingNote(new NotaOpakowaniowa { Numer = "NO/1/12/2026", DataWystawienia = invoice.DataWystawienia, FakturaId = invoice.Id, NumerFaktury = invoice.Numer, Wystawca = invoice.Sprzedawca, Odbiorca = invoice.Nabywca });
 
         _db.Clear(DataScope.Invoices);
         Assert.Empty(_db.GetFaktury());
+        Assert.Empty(_db.GetInvoiceSalesMatches());
+        Assert.Equal("FV/1/12/2026", Assert.Single(_db.GetPackagingNotes()).NumerFaktury);
         Assert.Single(_db.GetKontrahenci());
 
         _db.SaveInvoice(NewInvoice());

@@ -128,9 +128,14 @@ namespace Fakturki.Data
             cmd.Transaction = transaction;
             cmd.CommandText = scope switch
             {
+                // Purchase-sale links and settlement rows go with the invoices; packaging notes stay
+                // as documents of their own, keeping the invoice number as text.
                 DataScope.Invoices => @"
                     DELETE FROM HistoriaEmail;
                     DELETE FROM WysylkiKsef;
+                    DELETE FROM PowiazaniaZakupSprzedaz;
+                    DELETE FROM DodatkoweRozliczeniaFaktur;
+                    UPDATE NotyOpakowaniowe SET FakturaId=NULL;
                     DELETE FROM Pozycje;
                     DELETE FROM Faktury;
                     DELETE FROM sqlite_sequence WHERE name IN ('HistoriaEmail','Pozycje','Faktury');",
@@ -330,9 +335,6 @@ namespace Fakturki.Data
                 Sku TEXT NOT NULL DEFAULT '',
                 FOREIGN KEY(FakturaKsefId) REFERENCES FakturyKsef(Id)
             );
-            UPDATE Koszty SET Status='Do klasyfikacji'
-            WHERE Status='Do sprawdzenia' AND FakturaKsefId IN
-                (SELECT Id FROM FakturyKsef WHERE Kierunek='KosztManualny');
             CREATE TABLE IF NOT EXISTS RegulyKosztow (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 SprzedawcaNip TEXT NOT NULL UNIQUE,
@@ -410,9 +412,7 @@ namespace Fakturki.Data
             CREATE INDEX IF NOT EXISTS IX_WysylkiKsef_Status ON WysylkiKsef(Status);
             ";
 
-            // The whole script is one command, run as a batch. The UPDATE on Koszty sits between
-            // the CREATE statements, so it also runs on every start. It moves manual-cost rows
-            // still left at the old default status over to 'Do klasyfikacji'.
+            // The whole script is one command, run as a batch.
             cmd.ExecuteNonQuery();
 
             // EnsureColumn and EnsurePozycjaColumn are called without a table name, unlike
@@ -498,6 +498,15 @@ namespace Fakturki.Data
             EnsureTableColumn(conn, "WysylkiKsef", "TerminWysylkiOffline", "TEXT");
             EnsureTableColumn(conn, "WysylkiKsef", "LiczbaProb", "INTEGER NOT NULL DEFAULT 0");
             EnsureTableColumn(conn, "WysylkiKsef", "NastepnaProba", "TEXT");
+
+            // Runs on every start, after the calls above have given an older FakturyKsef its
+            // Kierunek column. It moves manual-cost rows still left at the old default status over
+            // to 'Do klasyfikacji'.
+            cmd.CommandText = @"
+            UPDATE Koszty SET Status='Do klasyfikacji'
+            WHERE Status='Do sprawdzenia' AND FakturaKsefId IN
+                (SELECT Id FROM FakturyKsef WHERE Kierunek='KosztManualny');";
+            cmd.ExecuteNonQuery();
         }
 
         /// <summary>

@@ -14,8 +14,6 @@ namespace PrinoNex.Services
     /// </summary>
     public class KsefXmlParser
     {
-        private readonly XNamespace ns = "http://crd.gov.pl/wzor/2025/06/25/13775/";
-
         public Faktura Parse(XDocument xml)
         {
             if (xml == null)
@@ -27,9 +25,7 @@ namespace PrinoNex.Services
 
             var f = new Faktura();
             var invoice = Element(root, "Fa");
-            // Unlike the other lookups, this one requires the elements to be in the ns namespace.
-            // If the document uses a different namespace, the result is false.
-            f.MetodaKasowa = invoice?.Element(ns + "Adnotacje")?.Element(ns + "P_16")?.Value == "1";
+            f.MetodaKasowa = WartoscElementu(Element(invoice, "Adnotacje"), "P_16") == "1";
             var annotations = invoice?.Elements().FirstOrDefault(x => x.Name.LocalName == "Adnotacje");
             f.Samofakturowanie = WartoscElementu(annotations, "P_17") == "1";
             f.OdwrotneObciazenie = WartoscElementu(annotations, "P_18") == "1";
