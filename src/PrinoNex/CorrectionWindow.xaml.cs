@@ -417,8 +417,8 @@ public partial class CorrectionWindow : Window
         || left.OdwrotneObciazenie != right.OdwrotneObciazenie
         || left.MechanizmPodzielonejPlatnosci != right.MechanizmPodzielonejPlatnosci
         || left.ProceduraTrojstronnaUproszczona != right.ProceduraTrojstronnaUproszczona
-        || !string.Equals(left.PodstawaZwolnieniaVat, right.PodstawaZwolnieniaVat, StringComparison.Ordinal)
-        || !string.Equals(left.ProceduraMarzy, right.ProceduraMarzy, StringComparison.Ordinal);
+        || !string.Equals(left.PodstawaZwolnieniaVat?.Trim() ?? string.Empty, right.PodstawaZwolnieniaVat?.Trim() ?? string.Empty, StringComparison.Ordinal)
+        || !string.Equals(left.ProceduraMarzy ?? string.Empty, right.ProceduraMarzy ?? string.Empty, StringComparison.Ordinal);
 
     private void RefreshSummary()
     {

@@ -82,6 +82,7 @@ namespace PrinoNex
                     // call starts.
                     await Dispatcher.Yield(DispatcherPriority.Background);
 
+                    int counted = 0;
                     try
                     {
                         // Raw NIPs are sent, but results are looked up by the normalized NIP. This
@@ -112,15 +113,16 @@ namespace PrinoNex
                             {
                                 errors++;
                             }
+                            counted++;
                         }
                     }
                     catch
                     {
-                        // Any failure of the batch request marks the whole batch as failed, and
+                        // A failure of the batch request marks the whole batch as failed, and
                         // processing continues with the next batch. A failure part-way through the
-                        // foreach also lands here, so contractors already counted as updated in
-                        // that batch are counted again as errors.
-                        errors += batch.Length;
+                        // foreach also lands here; contractors already counted in that batch keep
+                        // their count and only the rest are counted as errors.
+                        errors += batch.Length - counted;
                     }
 
                     // checkedCount advances even when the batch failed, so the progress range

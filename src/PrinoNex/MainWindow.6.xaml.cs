@@ -29,7 +29,8 @@ namespace PrinoNex
                 txtNumerFaktury, txtMiejsceWystawienia,
                 txtSprzedawcaNip, txtSprzedawcaNazwa, txtSprzedawcaAdres, txtKonto,
                 txtNabywcaNip, txtNabywcaNazwa, txtNabywcaAdres,
-                dtpDataWystawienia, dtpDataWykonaniaUslugi, dtpTerminPlatnosci
+                dtpDataWystawienia, dtpDataWykonaniaUslugi, dtpTerminPlatnosci,
+                txtPodstawaZwolnieniaVat, txtInvoiceExchangeRate
             })
             {
                 pole.ClearValue(Control.BorderBrushProperty);

@@ -230,7 +230,9 @@ namespace PrinoNex
         private static bool TryParsePercent(string text, out decimal value)
         {
             // Akceptujemy przecinek z polskiej klawiatury i kropkę z zagranicznej; znak jest tylko legalnym separatorem dziesiętnym.
-            if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
+            // Thousands separators are not allowed, so an English-style culture does not read
+            // "1,5" as 15.
+            if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
                 return true;
             // Fallback for a dot typed under a culture that rejects it. With a Polish culture
             // "12.5" fails the first parse and yields 12.5 here.
@@ -526,10 +528,18 @@ namespace PrinoNex
             // The user may cancel at the stock-shortage prompt, which stops the save.
             if (!await ConfirmWarehouseShortageAsync(korekta)) return;
             // The invoice is saved before its warehouse effect and PDF are produced.
-            db.SaveInvoice(korekta, null);
-            ApplyWarehouseSaleEffect(korekta);
-            var pdf = new PdfGenerator();
-            pdf.GenerujPdf(korekta, null, false);
+            try
+            {
+                db.SaveInvoice(korekta, null);
+                ApplyWarehouseSaleEffect(korekta);
+                var pdf = new PdfGenerator();
+                pdf.GenerujPdf(korekta, null, false);
+            }
+            catch (Exception ex)
+            {
+                PokazInfoPopup(PopupType.Error, "Błąd korekty", "Nie udało się zapisać korekty lub jej PDF:\n\n" + ex.Message);
+                return;
+            }
             ZaladujListeFaktur();
             // The reload replaces the list items, so the new correction is found again by Id.
             dgvFaktury.SelectedItem = dgvFaktury.Items.Cast<FakturaListaItem>().FirstOrDefault(x => x.Id == korekta.Id);

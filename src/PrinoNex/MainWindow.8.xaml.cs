@@ -203,9 +203,14 @@ namespace PrinoNex
             }
         }
 
+        /// <summary>
+        /// The selection is copied to a local first, so the XML is saved under the invoice it was
+        /// downloaded for even when the selection changes during the await.
+        /// </summary>
         private async void btnPobierzXml_Click(object sender, RoutedEventArgs e)
         {
-            if (WybranaFakturaKsef == null)
+            var selectedInvoice = WybranaFakturaKsef;
+            if (selectedInvoice == null)
             {
                 PokazInfoPopup(PopupType.Info, "Brak wyboru", "Wybierz fakturę KSeF.");
                 return;
@@ -214,12 +219,12 @@ namespace PrinoNex
             try
             {
                 var service = new KsefApiService();
-                var xml = await service.PobierzXmlFakturyAsync(WybranaFakturaKsef.KsefNumber);
+                var xml = await service.PobierzXmlFakturyAsync(selectedInvoice.KsefNumber);
                 var sciezka = DocumentStorageService.GetDownloadedXmlPath(
                     AppSettings.Load(),
-                    WybranaFakturaKsef.IssueDate,
-                    WybranaFakturaKsef.InvoiceNumber,
-                    WybranaFakturaKsef.KsefNumber);
+                    selectedInvoice.IssueDate,
+                    selectedInvoice.InvoiceNumber,
+                    selectedInvoice.KsefNumber);
                 xml.Save(sciezka);
                 PokazInfoPopup(PopupType.Success, "KSeF", $"XML zapisany:\n\n{sciezka}");
             }

@@ -58,8 +58,9 @@ private Task<bool> PokazConfirmPopupAsync(string naglowek, string tekst, string 
     btnConfirmYes.Background = new SolidColorBrush(accentColor);
 
     // Only one confirmation can be pending, because a new call replaces _confirmTcs without
-    // completing the previous task.
-    _confirmTcs = new TaskCompletionSource<bool>();
+    // completing the previous task. The awaiting caller resumes only after the button handler
+    // has cleared the field, so it may open the next confirmation at once.
+    _confirmTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
     ConfirmOverlay.Visibility = Visibility.Visible;
     btnConfirmYes.Focus();
     return _confirmTcs.Task;
@@ -425,9 +426,11 @@ private async Task SprawdzAktualizacjeAsync()
             btnWarehouseMovement.IsEnabled = canWrite && dgvWarehouse.SelectedItem is WarehouseProductSummary;
             btnInvoiceWarehouseEffect.IsEnabled = canWrite && dgvFaktury.SelectedItem is FakturaListaItem;
 
-            // Title is changed only when entering read-only mode and is never reset here.
+            // Leaving read-only mode gives back the title with the company and KSeF environment.
             if (_licenseReadOnly)
                 Title = "Dukaton — tylko do odczytu";
+            else
+                UpdateCompanyAndEnvironmentIndicator(AppSettings.Load());
         }
 
         private void ShowReadOnlyNotice()

@@ -505,23 +505,29 @@ namespace PrinoNex
                 return;
             }
 
-            string xmlHash = accepted ? Convert.ToBase64String(SHA256.HashData(File.ReadAllBytes(xmlPath))) : null;
+            string xmlHash;
+            try { xmlHash = accepted ? Convert.ToBase64String(SHA256.HashData(File.ReadAllBytes(xmlPath))) : null; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                PokazInfoPopup(PopupType.Error, "Błąd odczytu XML", ex.Message);
+                return;
+            }
             // The offline certificate QR is used only while no KSeF number exists; once a number
             // is assigned, the PDF carries the number instead.
             string offlineQr = hasKsefNumber ? null : submission?.OfflineCertificateQrUrl;
             string outputPath;
-            // Stays null unless the first PDF attempt is denied access; only a non-null path is
-            // deleted after the preview closes, so the regular document-folder PDF is never
-            // removed here.
+            // Stays null unless the first PDF attempt is denied access or fails on I/O; only a
+            // non-null path is deleted after the preview closes, so the regular document-folder
+            // PDF is never removed here.
             string temporaryPreviewPath = null;
 
             try
             {
                 outputPath = generator.GenerujPdf(faktura, null, accepted, xmlHash, settings.KsefEnvironment, offlineQr);
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
             {
-                /* Bez dostępu do folderu dokumentów podgląd powstaje w pliku tymczasowym. */
+                /* Bez dostępu do folderu dokumentów albo gdy PDF jest otwarty w innym programie, podgląd powstaje w pliku tymczasowym. */
                 string previewDirectory = Path.Combine(Path.GetTempPath(), "FakturkiPdfRecovery");
                 Directory.CreateDirectory(previewDirectory);
 

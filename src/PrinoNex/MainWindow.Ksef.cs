@@ -631,10 +631,10 @@ namespace PrinoNex
                 _emailAttachmentPath = GeneratePdfForEmail(_emailInvoice, settings);
 
                 // NIPs are compared by digits only, so separators such as dashes or spaces do not
-                // prevent a match. An empty buyer NIP matches the first contractor whose NIP has
-                // no digits.
+                // prevent a match. A buyer without NIP matches no contractor, and the address is
+                // typed by hand.
                 var normalizedBuyerNip = new string((_emailInvoice.Nabywca?.NIP ?? string.Empty).Where(char.IsDigit).ToArray());
-                var contractor = db.GetKontrahenci()
+                var contractor = normalizedBuyerNip.Length == 0 ? null : db.GetKontrahenci()
                     .FirstOrDefault(x => new string((x.NIP ?? string.Empty).Where(char.IsDigit).ToArray()) == normalizedBuyerNip);
                 txtEmailRecipient.Text = contractor?.Email ?? string.Empty;
 

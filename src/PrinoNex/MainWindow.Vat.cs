@@ -77,10 +77,19 @@ namespace PrinoNex
             if (!TryGetVatReportData(out var summary, out var purchaseSummary, out var settings))
                 return;
 
-            var folder = DocumentStorageService.GetReportsFolder(settings, summary.Year);
+            string folder;
             // The folder is created first so the dialog can open in it even for a year with no
-            // reports yet.
-            System.IO.Directory.CreateDirectory(folder);
+            // reports yet. An unavailable storage path is reported like a failed save.
+            try
+            {
+                folder = DocumentStorageService.GetReportsFolder(settings, summary.Year);
+                System.IO.Directory.CreateDirectory(folder);
+            }
+            catch (Exception ex)
+            {
+                PokazInfoPopup(PopupType.Error, "Raport VAT", "Nie udało się zapisać PDF.\n\n" + ex.Message);
+                return;
+            }
 
             var dialog = new SaveFileDialog
             {
@@ -252,13 +261,14 @@ namespace PrinoNex
 
         /// <summary>
         /// Blank or unparseable input becomes 0 rather than an error. A comma is turned into a dot
-        /// and parsing is culture-invariant, so "12,50" gives 12.50. "1.234,56" becomes "1.234.56",
+        /// and parsing is culture-invariant, so "12,50" gives 12.50. Spaces used as thousands
+        /// separators are dropped, so "1 234,56" gives 1234.56. "1.234,56" becomes "1.234.56",
         /// fails to parse and yields 0.
         /// </summary>
         private static decimal ParseDecimalSafe(string text)
         {
             if (string.IsNullOrWhiteSpace(text)) return 0m;
-            text = text.Replace(",", ".").Trim();
+            text = string.Concat(text.Where(c => !char.IsWhiteSpace(c))).Replace(",", ".");
             return decimal.TryParse(text, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out var result) ? result : 0m;
         }

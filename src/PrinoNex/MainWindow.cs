@@ -180,6 +180,10 @@ namespace PrinoNex
                         currency,
                         referenceDate);
 
+                // A rate that arrives after the user has picked another currency is dropped.
+                if (GetSelectedInvoiceCurrency() != currency)
+                    return;
+
                 SetInvoiceCurrency(
                     rate.Currency,
                     rate.Rate,
@@ -797,28 +801,36 @@ namespace PrinoNex
                 return;
             }
 
-            if (current)
+            try
             {
-                Warehouse.RemoveSale(item.Id);
+                if (current)
+                {
+                    Warehouse.RemoveSale(item.Id);
+                }
+                else
+                {
+                    // The invoice is reloaded from the database so the WZ is built from its saved
+                    // positions rather than the list row. A missing buyer gives empty name and NIP.
+                    var invoice = db.GetFakturaById(item.Id);
+
+                    Warehouse.SyncSale(
+                        invoice.Id,
+                        invoice.Numer ?? string.Empty,
+                        invoice.DataSprzedazy,
+                        invoice.Pozycje,
+                        invoice.Nabywca?.Nazwa ?? string.Empty,
+                        invoice.Nabywca?.NIP ?? string.Empty);
+                }
+
+                // The flag is set only after the stock operation. If RemoveSale or SyncSale throws,
+                // the flag stays unchanged and the warning below is shown.
+                Warehouse.SetSaleEffect(item.Id, !current);
             }
-            else
+            catch (Exception ex)
             {
-                // The invoice is reloaded from the database so the WZ is built from its saved
-                // positions rather than the list row. A missing buyer gives empty name and NIP.
-                var invoice = db.GetFakturaById(item.Id);
-
-                Warehouse.SyncSale(
-                    invoice.Id,
-                    invoice.Numer ?? string.Empty,
-                    invoice.DataSprzedazy,
-                    invoice.Pozycje,
-                    invoice.Nabywca?.Nazwa ?? string.Empty,
-                    invoice.Nabywca?.NIP ?? string.Empty);
+                PokazInfoPopup(PopupType.Warning, "Magazyn", "Nie udało się zmienić skutku magazynowego:\n\n" + ex.Message);
+                return;
             }
-
-            // The flag is set only after the stock operation. If RemoveSale or SyncSale throws,
-            // the flag stays unchanged and the exception is not caught here.
-            Warehouse.SetSaleEffect(item.Id, !current);
             RefreshWarehouse();
             // The button label shows the next available action, which is the opposite of the one
             // just performed.

@@ -114,7 +114,7 @@ namespace Fakturki.Services
                 new XElement(tns + "P_17", faktura.Samofakturowanie ? "1" : "2"),
                 new XElement(tns + "P_18", faktura.OdwrotneObciazenie ? "1" : "2"),
                 new XElement(tns + "P_18A", faktura.MechanizmPodzielonejPlatnosci ? "1" : "2"),
-                string.IsNullOrWhiteSpace(faktura.PodstawaZwolnieniaVat)
+                string.IsNullOrWhiteSpace(faktura.PodstawaZwolnieniaVat) || !faktura.Pozycje.Any(p => p.EfektywnyKodStawkiVat == "zw")
                     ? new XElement(tns + "Zwolnienie", new XElement(tns + "P_19N", "1"))
                     : new XElement(tns + "Zwolnienie",
                         new XElement(tns + "P_19", "1"),

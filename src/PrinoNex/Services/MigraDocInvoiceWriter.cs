@@ -789,8 +789,9 @@ internal static class MigraDocInvoiceWriter
             }
         }
         // For a non-PLN invoice, the VAT converted to PLN and the exchange-rate details are
-        // printed under the totals. The date and table number appear only when present.
-        if (!string.Equals(invoice.Waluta, "PLN", StringComparison.OrdinalIgnoreCase))
+        // printed under the totals. The date and table number appear only when present. An empty
+        // currency is PLN, as everywhere else in this writer.
+        if (!string.IsNullOrWhiteSpace(invoice.Waluta) && !string.Equals(invoice.Waluta.Trim(), "PLN", StringComparison.OrdinalIgnoreCase))
         {
             var exchange = section.AddParagraph($"VAT po przeliczeniu: {Money(invoice.SumaVatPln, "PLN")} · kurs {invoice.EfektywnyKursWaluty:0.0000} PLN{(invoice.DataKursuWaluty.HasValue ? $" · {invoice.DataKursuWaluty:dd.MM.yyyy}" : string.Empty)}{(!string.IsNullOrWhiteSpace(invoice.NumerTabeliKursowej) ? " · tabela " + invoice.NumerTabeliKursowej : string.Empty)}");
             exchange.Format.Alignment = ParagraphAlignment.Right;
@@ -808,7 +809,7 @@ internal static class MigraDocInvoiceWriter
         if (invoice.Samofakturowanie) annotations.Add("samofakturowanie (P_17)");
         if (invoice.OdwrotneObciazenie) annotations.Add("odwrotne obciążenie (P_18)");
         if (invoice.MechanizmPodzielonejPlatnosci) annotations.Add("mechanizm podzielonej płatności (P_18A)");
-        if (!string.IsNullOrWhiteSpace(invoice.PodstawaZwolnieniaVat)) annotations.Add("zwolnienie VAT: " + invoice.PodstawaZwolnieniaVat!.Trim());
+        if (!string.IsNullOrWhiteSpace(invoice.PodstawaZwolnieniaVat) && invoice.Pozycje.Any(p => p.EfektywnyKodStawkiVat == "zw")) annotations.Add("zwolnienie VAT: " + invoice.PodstawaZwolnieniaVat!.Trim());
         if (invoice.ProceduraTrojstronnaUproszczona) annotations.Add("procedura trójstronna (P_23)");
         if (!string.IsNullOrWhiteSpace(invoice.ProceduraMarzy)) annotations.Add("procedura marży");
         return string.Join("; ", annotations);

@@ -184,7 +184,14 @@ internal static class ModernUiThemeService
         }
 
         // The local value is read before SetValue; after SetValue it would return the replacement.
-        changes.Add(new OriginalValue(element, property, element.ReadLocalValue(property)));
+        // A bound or resource-referenced colour is left to its source, which would be cut off.
+        var local = element.ReadLocalValue(property);
+        if (local is Expression)
+        {
+            return;
+        }
+
+        changes.Add(new OriginalValue(element, property, local));
         element.SetValue(property, new SolidColorBrush(replacement));
     }
 
