@@ -1,270 +1,621 @@
-namespace Fakturki.Data;
-
-using Fakturki.Models;
-using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
 using System.Globalization;
+using Microsoft.Data.Sqlite;
+using Fakturki.Models;
 
-public partial class Database
+namespace Fakturki.Data
 {
-    public void SaveKsefSubmission(KsefSubmission submission)
+    public partial class Database
     {
-        using SqliteConnection connection=new(ConnectionString);connection.Open();
-        using SqliteCommand command=connection.CreateCommand();
-        // Upsert keyed on FakturaId: each invoice keeps at most one submission row, and a later
-        // save overwrites every column, including the retry count and offline fields, with the
-        // values passed in.
-        command.CommandText=@"
-                INSERT INTO WysylkiKsef
-                    (FakturaId, Status, NumerSesji, NumerReferencyjnyFaktury, HashFaktury,
-                     SciezkaXml, OstatniBlad, DataWyslania, DataOstatniegoSprawdzenia,
-                     TrybOffline, KodIICertyfikatu, OdciskCertyfikatuOffline, TerminWysylkiOffline, LiczbaProb, NastepnaProba)
-                VALUES
-                    (@invoiceId, @status, @sessionReference, @invoiceReference, @invoiceHash,
-                     @xmlPath, @lastError, @submittedAt, @lastCheckedAt,
-                     @offlineMode, @offlineQr, @offlineThumbprint, @offlineDeadline, @retryCount, @nextRetryAt)
-                ON CONFLICT(FakturaId) DO UPDATE SET
-                    Status=excluded.Status,
-                    NumerSesji=excluded.NumerSesji,
-                    NumerReferencyjnyFaktury=excluded.NumerReferencyjnyFaktury,
-                    HashFaktury=excluded.HashFaktury,
-                    SciezkaXml=excluded.SciezkaXml,
-                    OstatniBlad=excluded.OstatniBlad,
-                    DataWyslania=excluded.DataWyslania,
-                    DataOstatniegoSprawdzenia=excluded.DataOstatniegoSprawdzenia,
-                    TrybOffline=excluded.TrybOffline,
-                    KodIICertyfikatu=excluded.KodIICertyfikatu,
-                    OdciskCertyfikatuOffline=excluded.OdciskCertyfikatuOffline,
-                    TerminWysylkiOffline=excluded.TerminWysylkiOffline,
-                    LiczbaProb=excluded.LiczbaProb,
-                    NastepnaProba=excluded.NastepnaProba;";
-        command.Parameters.AddWithValue("@invoiceId", submission.InvoiceId);
-        // A missing status is stored as "Wysyłanie", one of the states GetPendingKsefSubmissions
-        // selects, so the row gets picked up again.
-        command.Parameters.AddWithValue("@status", submission.Status ?? "Wysyłanie");
-        // Missing text values are stored as empty strings rather than NULL, and ReadKsefSubmission
-        // turns NULL back into empty, so callers only ever see empty strings for these fields.
-        command.Parameters.AddWithValue("@sessionReference", submission.SessionReference ?? string.Empty);
-        command.Parameters.AddWithValue("@invoiceReference", submission.InvoiceReference ?? string.Empty);
-        command.Parameters.AddWithValue("@invoiceHash", submission.InvoiceHash ?? string.Empty);
-        command.Parameters.AddWithValue("@xmlPath", submission.XmlPath ?? string.Empty);
-        command.Parameters.AddWithValue("@lastError", submission.LastError ?? string.Empty);
-        // Dates are written in the round-trip "O" format, for example
-        // 2024-03-05T14:07:00.0000000Z. The reader parses them with RoundtripKind, which keeps the
-        // DateTime kind, and the text comparisons in the queries depend on this one format.
-        command.Parameters.AddWithValue("@submittedAt", submission.SubmittedAt.ToString("O", CultureInfo.InvariantCulture));
-        command.Parameters.AddWithValue("@lastCheckedAt", submission.LastCheckedAt.HasValue ? submission.LastCheckedAt.Value.ToString("O", CultureInfo.InvariantCulture) : (object)DBNull.Value);
-        // Only an explicit true is stored as 1. A null or false OfflineMode is stored as 0.
-        command.Parameters.AddWithValue("@offlineMode", submission.OfflineMode == true ? 1 : 0);
-        command.Parameters.AddWithValue("@offlineQr", submission.OfflineCertificateQrUrl ?? string.Empty);
-        command.Parameters.AddWithValue("@offlineThumbprint", submission.OfflineCertificateThumbprint ?? string.Empty);
-        command.Parameters.AddWithValue("@offlineDeadline", submission.OfflineDeadline.HasValue ? submission.OfflineDeadline.Value.ToString("O", CultureInfo.InvariantCulture) : (object)DBNull.Value);
-        command.Parameters.AddWithValue("@retryCount", submission.RetryCount);
-        command.Parameters.AddWithValue("@nextRetryAt", submission.NextRetryAt.HasValue ? submission.NextRetryAt.Value.ToString("O", CultureInfo.InvariantCulture) : (object)DBNull.Value);
-        command.ExecuteNonQuery();
-    }
+        private readonly string ConnectionString;
 
-    public KsefSubmission GetKsefSubmission(long invoiceId)
-    {
-        using SqliteConnection connection=new(ConnectionString);connection.Open();
-        using SqliteCommand command=connection.CreateCommand();
-        command.CommandText=@"
-                SELECT FakturaId, Status, NumerSesji, NumerReferencyjnyFaktury, HashFaktury,
-                       SciezkaXml, OstatniBlad, DataWyslania, DataOstatniegoSprawdzenia,
-                       TrybOffline, KodIICertyfikatu, OdciskCertyfikatuOffline, TerminWysylkiOffline, LiczbaProb, NastepnaProba
-                FROM WysylkiKsef WHERE FakturaId=@invoiceId;";
-        command.Parameters.AddWithValue("@invoiceId", invoiceId);
-        using SqliteDataReader reader=command.ExecuteReader();
-        // Returns null when the invoice has no submission row.
-        return reader.Read() ? ReadKsefSubmission(reader) : null;
-    }
-
-    public List<KsefSubmission> GetPendingKsefSubmissions()
-    {
-        var result=new List<KsefSubmission>();
-        using SqliteConnection connection=new(ConnectionString);connection.Open();
-        using SqliteCommand command=connection.CreateCommand();
-        command.CommandText=@"
-                SELECT FakturaId, Status, NumerSesji, NumerReferencyjnyFaktury, HashFaktury,
-                       SciezkaXml, OstatniBlad, DataWyslania, DataOstatniegoSprawdzenia,
-                       TrybOffline, KodIICertyfikatu, OdciskCertyfikatuOffline, TerminWysylkiOffline, LiczbaProb, NastepnaProba
-                FROM WysylkiKsef
-                WHERE Status IN ('Wysyłanie','Oczekuje','Do sprawdzenia','Offline – oczekuje na wysłanie')
-                ORDER BY DataWyslania;";
-        using SqliteDataReader reader=command.ExecuteReader();
-        while(reader.Read()) result.Add(ReadKsefSubmission(reader));
-        return result;
-    }
-
-    /// <summary>
-    /// The column order must match the SELECT lists in the three query methods, because fields are
-    /// read by position.
-    /// </summary>
-    private static KsefSubmission ReadKsefSubmission(SqliteDataReader reader)
-    {
-        return new KsefSubmission
+        public Database(string databasePath = null)
         {
-            InvoiceId=reader.GetInt64(0),
-            Status=reader.GetString(1),
-            SessionReference=reader.IsDBNull(2)?string.Empty:reader.GetString(2),
-            InvoiceReference=reader.IsDBNull(3)?string.Empty:reader.GetString(3),
-            InvoiceHash=reader.IsDBNull(4)?string.Empty:reader.GetString(4),
-            XmlPath=reader.IsDBNull(5)?string.Empty:reader.GetString(5),
-            LastError=reader.IsDBNull(6)?string.Empty:reader.GetString(6),
-            SubmittedAt=DateTime.Parse(reader.GetString(7),CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind),
-            LastCheckedAt=reader.IsDBNull(8)?null:DateTime.Parse(reader.GetString(8),CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind),
-            OfflineMode=!reader.IsDBNull(9)&&reader.GetInt32(9)==1,
-            OfflineCertificateQrUrl=reader.IsDBNull(10)?string.Empty:reader.GetString(10),
-            OfflineCertificateThumbprint=reader.IsDBNull(11)?string.Empty:reader.GetString(11),
-            OfflineDeadline=reader.IsDBNull(12)?null:DateTime.Parse(reader.GetString(12),CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind),
-            RetryCount=reader.IsDBNull(13)?0:reader.GetInt32(13),
-            NextRetryAt=reader.IsDBNull(14)?null:DateTime.Parse(reader.GetString(14),CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind)
-        };
-    }
+            // This flag is taken before the path is filled in below, so it means the caller passed
+            // no path. Only then is the pre-costs backup made. An explicit path, even one equal to
+            // the active company's path, skips it.
+            bool usingActiveCompany = string.IsNullOrWhiteSpace(databasePath);
+            databasePath ??= PrinoNex.Models.CompanyManager.ActiveDatabasePath;
 
-    public List<KsefSubmission> GetOfflineKsefQueueReady(DateTime now)
-    {
-        var result=new List<KsefSubmission>();
-        using SqliteConnection connection=new(ConnectionString);connection.Open();
-        using SqliteCommand command=connection.CreateCommand();
-        // Offline rows become due when NastepnaProba is NULL, empty or not later than @now. The
-        // comparison is on text, so it is only chronological while every stored value and @now use
-        // the same "O" format and the same DateTime kind; a UTC value against a local one compares
-        // wrongly.
-        command.CommandText=@"
-                SELECT FakturaId, Status, NumerSesji, NumerReferencyjnyFaktury, HashFaktury,
-                       SciezkaXml, OstatniBlad, DataWyslania, DataOstatniegoSprawdzenia,
-                       TrybOffline, KodIICertyfikatu, OdciskCertyfikatuOffline, TerminWysylkiOffline, LiczbaProb, NastepnaProba
-                FROM WysylkiKsef
-                WHERE Status='Offline – oczekuje na wysłanie'
-                  AND (NastepnaProba IS NULL OR NastepnaProba='' OR NastepnaProba<=@now)
-                ORDER BY DataWyslania;";
-        command.Parameters.AddWithValue("@now", now.ToString("O", CultureInfo.InvariantCulture));
-        using SqliteDataReader reader=command.ExecuteReader();
-        while(reader.Read()) result.Add(ReadKsefSubmission(reader));
-        return result;
-    }
+            ConnectionString =
+                $"Data Source={databasePath}";
 
-    private static void EnsureTableColumn(SqliteConnection connection, string tableName, string columnName, string definition)
-    {
-        using SqliteCommand checkCommand=connection.CreateCommand();checkCommand.CommandText=$"PRAGMA table_info({tableName});";
-        // The reader is closed before ALTER TABLE runs on the same connection.
-        using(SqliteDataReader reader=checkCommand.ExecuteReader())
-        {while(reader.Read()){if(string.Equals(reader.GetString(1),columnName,StringComparison.OrdinalIgnoreCase))return;}}
-        using SqliteCommand addCommand=connection.CreateCommand();addCommand.CommandText=$"ALTER TABLE {tableName} ADD COLUMN {columnName} {definition};";
-        addCommand.ExecuteNonQuery();
-    }
+            // The folder comes back from the connection string by removing the "Data Source="
+            // prefix. This works only because the string holds nothing but that single key.
+            string folder =
+                System.IO.Path.GetDirectoryName(
+                    ConnectionString.Replace("Data Source=", ""));
 
-    /// <summary>
-    /// Same check as EnsureTableColumn, but always on Faktury.
-    /// </summary>
-    private static void EnsureColumn(SqliteConnection connection, string columnName, string definition)
-    {
-        using SqliteCommand checkCommand=connection.CreateCommand();
-        checkCommand.CommandText="PRAGMA table_info(Faktury);";
-        using SqliteDataReader reader=checkCommand.ExecuteReader();
-        while(reader.Read())
-        {
-            if(string.Equals(reader.GetString(1),columnName,StringComparison.OrdinalIgnoreCase))
-                return;
-        }
-        using SqliteCommand addCommand=connection.CreateCommand();
-        addCommand.CommandText=$"ALTER TABLE Faktury ADD COLUMN {columnName} {definition};";
-        addCommand.ExecuteNonQuery();
-    }
+            // GetDirectoryName gives an empty string or null for a bare file name. In that case
+            // the file sits in the working directory and no folder is created.
+            if (!string.IsNullOrEmpty(folder) &&
+                !System.IO.Directory.Exists(folder))
+                System.IO.Directory.CreateDirectory(folder);
 
-    /// <summary>
-    /// Same check as EnsureTableColumn, but always on Pozycje.
-    /// </summary>
-    private static void EnsurePozycjaColumn(SqliteConnection connection, string columnName, string definition)
-    {
-        using SqliteCommand checkCommand=connection.CreateCommand();
-        checkCommand.CommandText="PRAGMA table_info(Pozycje);";
-        using SqliteDataReader reader=checkCommand.ExecuteReader();
-        while(reader.Read())
-        {
-            if(string.Equals(reader.GetString(1),columnName,StringComparison.OrdinalIgnoreCase))
-                return;
-        }
-        using SqliteCommand addCommand=connection.CreateCommand();
-        addCommand.CommandText=$"ALTER TABLE Pozycje ADD COLUMN {columnName} {definition};";
-        addCommand.ExecuteNonQuery();
-    }
-
-    public bool InvoiceNumberExists(string invoiceNumber)
-    {
-        using SqliteConnection connection=new(ConnectionString);connection.Open();
-        using SqliteCommand command=connection.CreateCommand();
-        // Numbers are matched after trimming and without regard to case for ASCII letters only, so
-        // " fv/1 " matches "FV/1". A null number is searched as an empty string.
-        command.CommandText="SELECT EXISTS(SELECT 1 FROM Faktury WHERE TRIM(Numer) = TRIM(@numer) COLLATE NOCASE);";
-        command.Parameters.AddWithValue("@numer", invoiceNumber ?? string.Empty);
-        return Convert.ToInt64(command.ExecuteScalar())==1;
-    }
-
-    public bool InvoiceNumberExistsForOtherInvoice(string invoiceNumber, long invoiceId)
-    {
-        using SqliteConnection connection=new(ConnectionString);connection.Open();
-        using SqliteCommand command=connection.CreateCommand();
-        // Same duplicate test as InvoiceNumberExists, but it leaves out the invoice's own row, so
-        // saving an invoice under its current number does not count as a duplicate.
-        command.CommandText="SELECT EXISTS(SELECT 1 FROM Faktury WHERE TRIM(Numer) = TRIM(@numer) COLLATE NOCASE AND Id <> @id);";
-        command.Parameters.AddWithValue("@numer", invoiceNumber ?? string.Empty);
-        command.Parameters.AddWithValue("@id", invoiceId);
-        return Convert.ToInt64(command.ExecuteScalar())==1;
-    }
-
-    private static void AddAnnotationParameters(SqliteCommand command, Faktura faktura)
-    {
-        // Only an explicit true is stored as 1, so a null flag is saved as 0.
-        command.Parameters.AddWithValue("@samofakturowanie", faktura.Samofakturowanie == true ? 1 : 0);
-        command.Parameters.AddWithValue("@odwrotneObciazenie", faktura.OdwrotneObciazenie == true ? 1 : 0);
-        command.Parameters.AddWithValue("@mpp", faktura.MechanizmPodzielonejPlatnosci == true ? 1 : 0);
-        command.Parameters.AddWithValue("@trojstronna", faktura.ProceduraTrojstronnaUproszczona == true ? 1 : 0);
-        command.Parameters.AddWithValue("@podstawaZwolnienia", faktura.PodstawaZwolnieniaVat ?? string.Empty);
-        command.Parameters.AddWithValue("@proceduraMarzy", faktura.ProceduraMarzy ?? string.Empty);
-    }
-
-    /// <summary>
-    /// Replaces all extra charges and deductions for the invoice: delete, then insert both sets. It
-    /// must run inside the caller's transaction so that a failure does not leave the invoice with
-    /// no rows.
-    /// </summary>
-    private static void ReplaceAdditionalSettlements(SqliteConnection connection,
-        SqliteTransaction transaction, long invoiceId, Faktura invoice)
-    {
-        void InsertItems(SqliteConnection conn,SqliteTransaction tx,long id,IEnumerable<PozycjaDodatkowegoRozliczenia> items,string state)
-        {
-            foreach(var item in items)
+            // The backup must run before Initialize. Initialize creates Koszty, and after that the
+            // check inside the backup would always find the table and skip the copy.
+            if (usingActiveCompany)
             {
-                using var command=conn.CreateCommand();
-                // Microsoft.Data.Sqlite requires the transaction to be set on every command while
-                // a transaction is open on the connection.
-                command.Transaction=tx;
-                command.CommandText=@"INSERT INTO DodatkoweRozliczeniaFaktur(FakturaId,Stan,Rodzaj,Powod,Kwota)
-                            VALUES(@invoiceId,@state,@type,@reason,@amount);";
-                command.Parameters.AddWithValue("@invoiceId",id);
-                command.Parameters.AddWithValue("@state",state);
-                // The type is stored as text: "Obciążenie" when CzyObciazenie is true, otherwise
-                // "Odliczenie".
-                command.Parameters.AddWithValue("@type",item.CzyObciazenie?"Obciążenie":"Odliczenie");
-                command.Parameters.AddWithValue("@reason",item.Powod?.Trim()??string.Empty);
-                command.Parameters.AddWithValue("@amount",item.Kwota);
-                command.ExecuteNonQuery();
+                CreateBackupBeforeCostsMigration(databasePath);
             }
+
+            Initialize();
         }
 
-        using var delete=connection.CreateCommand();
-        delete.Transaction=transaction;
-        delete.CommandText="DELETE FROM DodatkoweRozliczeniaFaktur WHERE FakturaId=@id;";
-        delete.Parameters.AddWithValue("@id",invoiceId);
-        delete.ExecuteNonQuery();
+        /// <summary>
+        /// Copies the active company's database once, before the first upgrade that adds the Koszty
+        /// table. If the file doesn't exist yet, there is nothing to keep. If Koszty is already
+        /// there, the upgrade has happened, so later starts make no further copies.
+        /// </summary>
+        private static void CreateBackupBeforeCostsMigration(string databasePath)
+        {
+            if (!System.IO.File.Exists(databasePath))
+            {
+                return;
+            }
 
-        // "Po" rows come from DodatkoweRozliczenia and "Przed" rows from
-        // DodatkoweRozliczeniaPrzedKorekta. A null list inserts nothing, so the invoice ends up
-        // with no rows of that state.
-        InsertItems(connection,transaction,invoiceId,invoice.DodatkoweRozliczenia??new List<PozycjaDodatkowegoRozliczenia>(),"Po");
-        InsertItems(connection,transaction,invoiceId,invoice.DodatkoweRozliczeniaPrzedKorekta??new List<PozycjaDodatkowegoRozliczenia>(),"Przed");
+            // Opened read-only so the check cannot create or change the file. The connection is
+            // closed before the backup opens its own source connection.
+            using (var checkConnection = new SqliteConnection($"Data Source={databasePath};Mode=ReadOnly"))
+            {
+                checkConnection.Open();
+                using var command = checkConnection.CreateCommand();
+                command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='Koszty';";
+                if (Convert.ToInt64(command.ExecuteScalar()) > 0)
+                {
+                    return;
+                }
+            }
+
+            System.IO.Directory.CreateDirectory(PrinoNex.Models.CompanyManager.ActiveBackupFolder);
+            // The timestamp goes down to milliseconds, so two backups taken in the same second
+            // still get different file names.
+            string backupPath = System.IO.Path.Combine(
+                PrinoNex.Models.CompanyManager.ActiveBackupFolder,
+                $"faktury_przed_modulem_kosztow_{DateTime.Now:yyyyMMdd_HHmmss_fff}.db");
+
+            using var source = new SqliteConnection($"Data Source={databasePath};Mode=ReadOnly");
+            using var target = new SqliteConnection($"Data Source={backupPath}");
+            source.Open();
+            target.Open();
+            // Uses SQLite's online backup API instead of a file copy. That way the copy is
+            // consistent even if the source has WAL content that has not been merged into the main
+            // file yet.
+            source.BackupDatabase(target);
+        }
+
+        /// <summary>
+        /// Deletes the database file together with its WAL and shared-memory side files, then
+        /// rebuilds an empty schema. Pooled connections are cleared first, because an open pooled
+        /// handle can keep the file locked or in use.
+        /// </summary>
+        public void Reset()
+        {
+            string path =
+                ConnectionString.Replace("Data Source=", "");
+
+            SqliteConnection.ClearAllPools();
+
+            if (System.IO.File.Exists(path))
+                System.IO.File.Delete(path);
+
+            // In WAL mode, committed data can still live in the -wal file. If that file were left
+            // behind while the main file was deleted, a new database at the same path could pick
+            // up stale pages.
+            if (System.IO.File.Exists(path + "-wal"))
+                System.IO.File.Delete(path + "-wal");
+
+            if (System.IO.File.Exists(path + "-shm"))
+                System.IO.File.Delete(path + "-shm");
+
+            Initialize();
+        }
+
+        /// <summary>
+        /// Deletes one group of data in a single transaction, so a failure part way through leaves
+        /// nothing half-cleared. Unknown scope values throw before any SQL runs.
+        /// </summary>
+        public void Clear(DataScope scope)
+        {
+            using var conn = new SqliteConnection(ConnectionString);
+            conn.Open();
+
+            using var transaction = conn.BeginTransaction();
+            using var cmd = conn.CreateCommand();
+            cmd.Transaction = transaction;
+            cmd.CommandText = scope switch
+            {
+                // Purchase-sale links and settlement rows go with the invoices; packaging notes stay
+                // as documents of their own, keeping the invoice number as text.
+                DataScope.Invoices => @"
+                    DELETE FROM HistoriaEmail;
+                    DELETE FROM WysylkiKsef;
+                    DELETE FROM PowiazaniaZakupSprzedaz;
+                    DELETE FROM DodatkoweRozliczeniaFaktur;
+                    UPDATE NotyOpakowaniowe SET FakturaId=NULL;
+                    DELETE FROM Pozycje;
+                    DELETE FROM Faktury;
+                    DELETE FROM sqlite_sequence WHERE name IN ('HistoriaEmail','Pozycje','Faktury');",
+                DataScope.Contractors => @"
+                    DELETE FROM Kontrahenci;
+                    DELETE FROM sqlite_sequence WHERE name='Kontrahenci';",
+                DataScope.Catalog => @"
+                    DELETE FROM KatalogPozycji;
+                    DELETE FROM sqlite_sequence WHERE name='KatalogPozycji';",
+                _ => throw new ArgumentOutOfRangeException(nameof(scope))
+            };
+            cmd.ExecuteNonQuery();
+            transaction.Commit();
+        }
+
+        /// <summary>
+        /// Creates any missing tables and then adds columns that older files lack. Every statement
+        /// is idempotent, so this runs safely on every open, whether the file is new or already
+        /// upgraded.
+        /// </summary>
+        private void Initialize()
+        {
+            using var conn =
+                new SqliteConnection(ConnectionString);
+
+            conn.Open();
+
+            using (var pragma = conn.CreateCommand())
+            {
+                // WAL mode is stored in the database file and persists. busy_timeout and
+                // synchronous apply only to this connection, so other connections opened elsewhere
+                // in this class do not inherit them.
+                pragma.CommandText =
+                    "PRAGMA journal_mode = WAL; PRAGMA busy_timeout = 5000; PRAGMA synchronous = NORMAL;";
+                pragma.ExecuteNonQuery();
+            }
+
+            var cmd = conn.CreateCommand();
+
+            // CREATE TABLE IF NOT EXISTS never changes a table that already exists. Columns added
+            // to a table here must therefore also get a matching Ensure* call below, or older
+            // databases will lack them.
+            cmd.CommandText = @"
+            CREATE TABLE IF NOT EXISTS Faktury (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                Numer TEXT NOT NULL,
+                DataWystawienia TEXT NOT NULL,
+                MiejsceWystawienia TEXT,
+                DataSprzedazy TEXT,
+                TerminPlatnosci TEXT,
+                RodzajPlatnosci TEXT,
+                MetodaKasowa INTEGER NOT NULL DEFAULT 0,
+                Samofakturowanie INTEGER NOT NULL DEFAULT 0,
+                OdwrotneObciazenie INTEGER NOT NULL DEFAULT 0,
+                MechanizmPodzielonejPlatnosci INTEGER NOT NULL DEFAULT 0,
+                ProceduraTrojstronnaUproszczona INTEGER NOT NULL DEFAULT 0,
+                PodstawaZwolnieniaVat TEXT,
+                ProceduraMarzy TEXT,
+
+                SprzedawcaNazwa TEXT,
+                SprzedawcaNIP TEXT,
+                SprzedawcaAdres TEXT,
+                SprzedawcaBank TEXT,
+                SprzedawcaKonto TEXT,
+
+                NabywcaNazwa TEXT,
+                NabywcaNIP TEXT,
+                NabywcaAdres TEXT,
+
+                SumaNetto REAL,
+                SumaVat REAL,
+                SumaBrutto REAL,
+                WartoscOpakowanWydanych REAL,
+                WartoscOpakowanZwroconych REAL,
+                OpisOpakowan TEXT,
+                RazemDoZaplaty REAL,
+                NumerKSeF TEXT,
+                UpoPath TEXT,
+                DataAkceptacjiKSeF TEXT,
+                CzyKorekta INTEGER DEFAULT 0,
+                NumerFakturyKorygowanej TEXT,
+                PowodKorekty TEXT,
+                OpisZmianFormalnych TEXT,
+                FakturaKorygowanaId INTEGER,
+                DataWystawieniaFakturyKorygowanej TEXT,
+                NumerKsefFakturyKorygowanej TEXT,
+                CzyKorektaDanychNabywcy INTEGER DEFAULT 0,
+                NabywcaNazwaPrzedKorekta TEXT,
+                NabywcaNipPrzedKorekta TEXT,
+                NabywcaAdresPrzedKorekta TEXT,
+                WartoscOpakowanWydanychPrzedKorekta REAL,
+                WartoscOpakowanZwroconychPrzedKorekta REAL,
+                PdfTemplate TEXT NOT NULL DEFAULT 'Classic',
+                ShowPaymentQrCode INTEGER NOT NULL DEFAULT 1,
+                Waluta TEXT NOT NULL DEFAULT 'PLN',
+                KursWaluty REAL NOT NULL DEFAULT 1,
+                DataKursuWaluty TEXT,
+                NumerTabeliKursowej TEXT
+            );
+
+            CREATE TABLE IF NOT EXISTS Pozycje (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                FakturaId INTEGER,
+                Nazwa TEXT,
+                Ilosc REAL,
+                CenaNetto REAL,
+                StawkaVat REAL,
+                KodStawkiVat TEXT,
+                KodStawkiVatPrzedKorekta TEXT,
+                KodStawkiVatPoKorekcie TEXT,
+                JednostkaMiary TEXT DEFAULT 'szt',
+                IloscPrzedKorekta REAL,
+                CenaNettoPrzedKorekta REAL,
+                IloscPoKorekcie REAL,
+                CenaNettoPoKorekcie REAL,
+                FOREIGN KEY(FakturaId) REFERENCES Faktury(Id)
+            );
+            CREATE TABLE IF NOT EXISTS FakturyKsef (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+
+                KsefNumber TEXT NOT NULL UNIQUE,
+                InvoiceNumber TEXT,
+
+                IssueDate TEXT,
+                InvoicingDate TEXT,
+
+                SellerNip TEXT,
+                SellerName TEXT,
+
+                BuyerNip TEXT,
+                BuyerName TEXT,
+
+                NetAmount REAL,
+                VatAmount REAL,
+                GrossAmount REAL,
+
+                Currency TEXT,
+                InvoiceType TEXT,
+
+                InvoiceHash TEXT,
+                Kierunek TEXT,
+                DownloadDate TEXT,
+                XmlContent TEXT
+            );
+            CREATE TABLE IF NOT EXISTS DodatkoweRozliczeniaFaktur (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                FakturaId INTEGER NOT NULL,
+                Stan TEXT NOT NULL DEFAULT 'Po',
+                Rodzaj TEXT NOT NULL,
+                Powod TEXT NOT NULL,
+                Kwota REAL NOT NULL,
+                FOREIGN KEY(FakturaId) REFERENCES Faktury(Id) ON DELETE CASCADE
+            );
+            CREATE TABLE IF NOT EXISTS NotyOpakowaniowe (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                Numer TEXT NOT NULL UNIQUE,
+                DataWystawienia TEXT NOT NULL,
+                FakturaId INTEGER,
+                NumerFaktury TEXT,
+                WystawcaNazwa TEXT, WystawcaNip TEXT, WystawcaAdres TEXT,
+                OdbiorcaNazwa TEXT, OdbiorcaNip TEXT, OdbiorcaAdres TEXT,
+                Uwagi TEXT,
+                FOREIGN KEY(FakturaId) REFERENCES Faktury(Id)
+            );
+            CREATE TABLE IF NOT EXISTS PozycjeNotOpakowaniowych (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                NotaId INTEGER NOT NULL,
+                RodzajOperacji TEXT NOT NULL,
+                RodzajOpakowania TEXT NOT NULL,
+                Pojemnosc TEXT,
+                Ilosc REAL NOT NULL,
+                KaucjaJednostkowa REAL NOT NULL,
+                FOREIGN KEY(NotaId) REFERENCES NotyOpakowaniowe(Id) ON DELETE CASCADE
+            );
+            CREATE TABLE IF NOT EXISTS Koszty (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                FakturaKsefId INTEGER NOT NULL UNIQUE,
+                Kategoria TEXT NOT NULL DEFAULT 'Nieprzypisany',
+                Status TEXT NOT NULL DEFAULT 'Do sprawdzenia',
+                ProcentKosztu REAL NOT NULL DEFAULT 100,
+                ProcentOdliczeniaVat REAL NOT NULL DEFAULT 100,
+                CzyOplacony INTEGER NOT NULL DEFAULT 0,
+                DataPlatnosci TEXT,
+                Notatka TEXT,
+                CzyNowa INTEGER NOT NULL DEFAULT 0,
+                DataModyfikacji TEXT NOT NULL,
+                FOREIGN KEY(FakturaKsefId) REFERENCES FakturyKsef(Id)
+            );
+            CREATE TABLE IF NOT EXISTS KosztPozycjeManualne (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                FakturaKsefId INTEGER NOT NULL,
+                Nazwa TEXT NOT NULL,
+                Ilosc REAL NOT NULL,
+                Jednostka TEXT NOT NULL DEFAULT 'szt',
+                CenaNetto REAL NOT NULL,
+                StawkaVat REAL NOT NULL,
+                Sku TEXT NOT NULL DEFAULT '',
+                FOREIGN KEY(FakturaKsefId) REFERENCES FakturyKsef(Id)
+            );
+            CREATE TABLE IF NOT EXISTS RegulyKosztow (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                SprzedawcaNip TEXT NOT NULL UNIQUE,
+                SprzedawcaNazwa TEXT NOT NULL DEFAULT '',
+                Kategoria TEXT NOT NULL,
+                ProcentKosztu REAL NOT NULL DEFAULT 0,
+                ProcentOdliczeniaVat REAL NOT NULL DEFAULT 0,
+                DataModyfikacji TEXT NOT NULL
+            );
+            CREATE TABLE IF NOT EXISTS PowiazaniaZakupSprzedaz (
+                FakturaZakupowaId INTEGER NOT NULL,
+                FakturaSprzedazowaId INTEGER NOT NULL,
+                Utworzono TEXT NOT NULL,
+                KwotaNetto REAL NOT NULL DEFAULT 0,
+                KwotaBrutto REAL NOT NULL DEFAULT 0,
+                PRIMARY KEY(FakturaZakupowaId, FakturaSprzedazowaId),
+                FOREIGN KEY(FakturaZakupowaId) REFERENCES FakturyKsef(Id),
+                FOREIGN KEY(FakturaSprzedazowaId) REFERENCES Faktury(Id)
+            );
+
+            CREATE TABLE IF NOT EXISTS Kontrahenci (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                Nazwa TEXT NOT NULL,
+                NIP TEXT,
+                Adres TEXT,
+                Telefon TEXT,
+                Email TEXT,
+                OsobaKontaktowa TEXT,
+                Notatka TEXT,
+                DataModyfikacji TEXT NOT NULL
+            );
+            CREATE TABLE IF NOT EXISTS KatalogPozycji (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                Nazwa TEXT NOT NULL,
+                JednostkaMiary TEXT,
+                CenaNetto REAL NOT NULL DEFAULT 0,
+                StawkaVat REAL NOT NULL DEFAULT 23,
+                DataModyfikacji TEXT NOT NULL,
+                CzyMagazynowy INTEGER NOT NULL DEFAULT 0,
+                MagazynProduktId INTEGER,
+                Sku TEXT NOT NULL DEFAULT ''
+            );
+            CREATE TABLE IF NOT EXISTS HistoriaEmail (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                FakturaId INTEGER NOT NULL,
+                NumerFaktury TEXT NOT NULL,
+                Odbiorca TEXT NOT NULL,
+                Temat TEXT NOT NULL,
+                SciezkaZalacznika TEXT,
+                TypWiadomosci TEXT NOT NULL DEFAULT 'Faktura',
+                Status TEXT NOT NULL,
+                Blad TEXT,
+                DataWyslania TEXT NOT NULL
+            );
+            CREATE INDEX IF NOT EXISTS IX_HistoriaEmail_FakturaId_DataWyslania
+                ON HistoriaEmail(FakturaId, DataWyslania DESC);
+            CREATE TABLE IF NOT EXISTS WysylkiKsef (
+                FakturaId INTEGER PRIMARY KEY,
+                Status TEXT NOT NULL,
+                NumerSesji TEXT,
+                NumerReferencyjnyFaktury TEXT,
+                HashFaktury TEXT,
+                SciezkaXml TEXT,
+                OstatniBlad TEXT,
+                DataWyslania TEXT NOT NULL,
+                DataOstatniegoSprawdzenia TEXT,
+                TrybOffline INTEGER NOT NULL DEFAULT 0,
+                KodIICertyfikatu TEXT,
+                OdciskCertyfikatuOffline TEXT,
+                TerminWysylkiOffline TEXT,
+                LiczbaProb INTEGER NOT NULL DEFAULT 0,
+                NastepnaProba TEXT,
+                FOREIGN KEY(FakturaId) REFERENCES Faktury(Id)
+            );
+            CREATE INDEX IF NOT EXISTS IX_WysylkiKsef_Status ON WysylkiKsef(Status);
+            ";
+
+            // The whole script is one command, run as a batch.
+            cmd.ExecuteNonQuery();
+
+            // EnsureColumn and EnsurePozycjaColumn are called without a table name, unlike
+            // EnsureTableColumn. From the column names they match Faktury and Pozycje
+            // respectively. Each one adds the column only when it is missing.
+            EnsureColumn(conn, "SprzedawcaBank", "TEXT");
+            EnsureColumn(conn, "SprzedawcaKonto", "TEXT");
+            EnsureColumn(conn, "DataSprzedazy", "TEXT");
+            EnsureColumn(conn, "TerminPlatnosci", "TEXT");
+            EnsureColumn(conn, "RodzajPlatnosci", "TEXT");
+            EnsureColumn(conn, "MetodaKasowa", "INTEGER NOT NULL DEFAULT 0");
+            EnsureColumn(conn, "Samofakturowanie", "INTEGER NOT NULL DEFAULT 0");
+            EnsureColumn(conn, "OdwrotneObciazenie", "INTEGER NOT NULL DEFAULT 0");
+            EnsureColumn(conn, "MechanizmPodzielonejPlatnosci", "INTEGER NOT NULL DEFAULT 0");
+            EnsureColumn(conn, "ProceduraTrojstronnaUproszczona", "INTEGER NOT NULL DEFAULT 0");
+            EnsureColumn(conn, "PodstawaZwolnieniaVat", "TEXT");
+            EnsureColumn(conn, "ProceduraMarzy", "TEXT");
+            EnsureColumn(conn, "UpoPath", "TEXT");
+            EnsureColumn(conn, "DataAkceptacjiKSeF", "TEXT");
+            EnsureColumn(conn, "CzyKorekta", "INTEGER DEFAULT 0");
+            EnsureColumn(conn, "NumerFakturyKorygowanej", "TEXT");
+            EnsureColumn(conn, "PowodKorekty", "TEXT");
+            EnsureColumn(conn, "OpisZmianFormalnych", "TEXT");
+            EnsureColumn(conn, "FakturaKorygowanaId", "INTEGER");
+            EnsureColumn(conn, "DataWystawieniaFakturyKorygowanej", "TEXT");
+            EnsureColumn(conn, "NumerKsefFakturyKorygowanej", "TEXT");
+            EnsureColumn(conn, "CzyKorektaDanychNabywcy", "INTEGER DEFAULT 0");
+            EnsureColumn(conn, "NabywcaNazwaPrzedKorekta", "TEXT");
+            EnsureColumn(conn, "NabywcaNipPrzedKorekta", "TEXT");
+            EnsureColumn(conn, "NabywcaAdresPrzedKorekta", "TEXT");
+            EnsureColumn(conn, "WartoscOpakowanWydanychPrzedKorekta", "REAL");
+            EnsureColumn(conn, "WartoscOpakowanZwroconychPrzedKorekta", "REAL");
+            // KwotaZaplacona, Uwagi and DataOstatniejWplaty are not in the CREATE TABLE for
+            // Faktury. They reach new and old databases alike only through these calls.
+            EnsureColumn(conn, "KwotaZaplacona", "REAL NOT NULL DEFAULT 0");
+            EnsureColumn(conn, "Uwagi", "TEXT");
+            EnsureColumn(conn, "DataOstatniejWplaty", "TEXT");
+            EnsureColumn(conn, "PdfTemplate", "TEXT NOT NULL DEFAULT 'Classic'");
+            EnsureColumn(conn, "ShowPaymentQrCode", "INTEGER NOT NULL DEFAULT 1");
+            EnsureColumn(conn, "Waluta", "TEXT NOT NULL DEFAULT 'PLN'");
+            EnsureColumn(conn, "KursWaluty", "REAL NOT NULL DEFAULT 1");
+            EnsureColumn(conn, "DataKursuWaluty", "TEXT");
+            EnsureColumn(conn, "NumerTabeliKursowej", "TEXT");
+            EnsurePozycjaColumn(conn, "IloscPrzedKorekta", "REAL");
+            EnsurePozycjaColumn(conn, "CenaNettoPrzedKorekta", "REAL");
+            EnsurePozycjaColumn(conn, "IloscPoKorekcie", "REAL");
+            EnsurePozycjaColumn(conn, "CenaNettoPoKorekcie", "REAL");
+            EnsurePozycjaColumn(conn, "JednostkaMiary", "TEXT DEFAULT 'szt'");
+            // CenaBrutto, TrybCeny and the gross before/after-correction prices exist on Pozycje
+            // only through these calls. A new database gets them right after the table is created.
+            EnsurePozycjaColumn(conn, "CenaBrutto", "REAL NOT NULL DEFAULT 0");
+            EnsurePozycjaColumn(conn, "TrybCeny", "TEXT NOT NULL DEFAULT 'Netto'");
+            EnsurePozycjaColumn(conn, "CenaBruttoPrzedKorekta", "REAL NOT NULL DEFAULT 0");
+            EnsurePozycjaColumn(conn, "CenaBruttoPoKorekcie", "REAL NOT NULL DEFAULT 0");
+            EnsurePozycjaColumn(conn, "KodStawkiVat", "TEXT");
+            EnsurePozycjaColumn(conn, "KodStawkiVatPrzedKorekta", "TEXT");
+            EnsurePozycjaColumn(conn, "KodStawkiVatPoKorekcie", "TEXT");
+            EnsureTableColumn(conn, "PowiazaniaZakupSprzedaz", "KwotaNetto", "REAL NOT NULL DEFAULT 0");
+            EnsureTableColumn(conn, "PowiazaniaZakupSprzedaz", "KwotaBrutto", "REAL NOT NULL DEFAULT 0");
+            EnsureTableColumn(conn, "Kontrahenci", "Telefon", "TEXT");
+            EnsureTableColumn(conn, "Kontrahenci", "Email", "TEXT");
+            EnsureTableColumn(conn, "Kontrahenci", "OsobaKontaktowa", "TEXT");
+            EnsureTableColumn(conn, "Kontrahenci", "Notatka", "TEXT");
+            EnsureTableColumn(conn, "Kontrahenci", "VatStatus", "TEXT");
+            EnsureTableColumn(conn, "Kontrahenci", "VatStatusCheckedAt", "TEXT");
+            EnsureTableColumn(conn, "Kontrahenci", "KrsNumber", "TEXT");
+            EnsureTableColumn(conn, "Kontrahenci", "KrsRiskLevel", "TEXT NOT NULL DEFAULT 'NotChecked'");
+            EnsureTableColumn(conn, "Kontrahenci", "KrsRiskDetails", "TEXT");
+            EnsureTableColumn(conn, "Kontrahenci", "KrsRiskCheckedAt", "TEXT");
+            EnsureTableColumn(conn, "FakturyKsef", "Kierunek", "TEXT");
+            EnsureTableColumn(conn, "FakturyKsef", "XmlContent", "TEXT");
+            EnsureTableColumn(conn, "Koszty", "CzyNowa", "INTEGER NOT NULL DEFAULT 0");
+            EnsureTableColumn(conn, "HistoriaEmail", "TypWiadomosci", "TEXT NOT NULL DEFAULT 'Faktura'");
+            EnsureTableColumn(conn, "KatalogPozycji", "CzyMagazynowy", "INTEGER NOT NULL DEFAULT 0");
+            EnsureTableColumn(conn, "KatalogPozycji", "MagazynProduktId", "INTEGER");
+            EnsureTableColumn(conn, "KatalogPozycji", "Sku", "TEXT NOT NULL DEFAULT ''");
+            // MagazynProduktId on Pozycje is likewise added only here and is absent from the
+            // CREATE TABLE.
+            EnsurePozycjaColumn(conn, "MagazynProduktId", "INTEGER");
+            EnsureTableColumn(conn, "WysylkiKsef", "TrybOffline", "INTEGER NOT NULL DEFAULT 0");
+            EnsureTableColumn(conn, "WysylkiKsef", "KodIICertyfikatu", "TEXT");
+            EnsureTableColumn(conn, "WysylkiKsef", "OdciskCertyfikatuOffline", "TEXT");
+            EnsureTableColumn(conn, "WysylkiKsef", "TerminWysylkiOffline", "TEXT");
+            EnsureTableColumn(conn, "WysylkiKsef", "LiczbaProb", "INTEGER NOT NULL DEFAULT 0");
+            EnsureTableColumn(conn, "WysylkiKsef", "NastepnaProba", "TEXT");
+
+            // Runs on every start, after the calls above have given an older FakturyKsef its
+            // Kierunek column. It moves manual-cost rows still left at the old default status over
+            // to 'Do klasyfikacji'.
+            cmd.CommandText = @"
+            UPDATE Koszty SET Status='Do klasyfikacji'
+            WHERE Status='Do sprawdzenia' AND FakturaKsefId IN
+                (SELECT Id FROM FakturyKsef WHERE Kierunek='KosztManualny');";
+            cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// Stores one send attempt and writes the new row id back into the passed object. Null
+        /// strings are saved as empty strings, and a null message type is saved as "Faktura". Both
+        /// columns are NOT NULL, so this keeps the insert from failing.
+        /// </summary>
+        public void AddEmailHistory(EmailSendHistory history)
+        {
+            using var conn = new SqliteConnection(ConnectionString);
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = @"
+                INSERT INTO HistoriaEmail
+                    (FakturaId, NumerFaktury, Odbiorca, Temat, SciezkaZalacznika, TypWiadomosci, Status, Blad, DataWyslania)
+                VALUES
+                    (@invoiceId, @number, @recipient, @subject, @attachment, @messageType, @status, @error, @sentAt);
+                SELECT last_insert_rowid();";
+            cmd.Parameters.AddWithValue("@invoiceId", history.InvoiceId);
+            cmd.Parameters.AddWithValue("@number", history.InvoiceNumber ?? string.Empty);
+            cmd.Parameters.AddWithValue("@recipient", history.Recipient ?? string.Empty);
+            cmd.Parameters.AddWithValue("@subject", history.Subject ?? string.Empty);
+            cmd.Parameters.AddWithValue("@attachment", history.AttachmentPath ?? string.Empty);
+            cmd.Parameters.AddWithValue("@messageType", history.MessageType ?? "Faktura");
+            cmd.Parameters.AddWithValue("@status", history.Status ?? string.Empty);
+            cmd.Parameters.AddWithValue("@error", history.ErrorMessage ?? string.Empty);
+            // The round-trip "O" format keeps the DateTimeKind and offset. Since every value has
+            // the same fixed-width shape, ordering DataWyslania as text matches time order for
+            // values with the same kind.
+            cmd.Parameters.AddWithValue("@sentAt", history.SentAt.ToString("O", CultureInfo.InvariantCulture));
+            // last_insert_rowid() is read on the same connection in the same batch, so it returns
+            // the id of this insert.
+            history.Id = Convert.ToInt64(cmd.ExecuteScalar());
+        }
+
+        /// <summary>
+        /// Returns the newest entry for the invoice, or null when there is none. Id breaks ties
+        /// between entries with the same timestamp, so the later insert wins.
+        /// </summary>
+        public EmailSendHistory GetLatestEmailHistory(long invoiceId)
+        {
+            using var conn = new SqliteConnection(ConnectionString);
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = @"
+                SELECT Id, FakturaId, NumerFaktury, Odbiorca, Temat, SciezkaZalacznika, TypWiadomosci, Status, Blad, DataWyslania
+                FROM HistoriaEmail
+                WHERE FakturaId=@invoiceId
+                ORDER BY DataWyslania DESC, Id DESC
+                LIMIT 1;";
+            cmd.Parameters.AddWithValue("@invoiceId", invoiceId);
+            using var reader = cmd.ExecuteReader();
+            // No row means the invoice was never sent by e-mail. Callers get null, not an empty
+            // object.
+            if (!reader.Read())
+            {
+                return null;
+            }
+
+            return new EmailSendHistory
+            {
+                Id = reader.GetInt64(0),
+                InvoiceId = reader.GetInt64(1),
+                InvoiceNumber = reader.GetString(2),
+                Recipient = reader.GetString(3),
+                Subject = reader.GetString(4),
+                AttachmentPath = reader.IsDBNull(5) ? string.Empty : reader.GetString(5),
+                MessageType = reader.IsDBNull(6) ? "Faktura" : reader.GetString(6),
+                Status = reader.GetString(7),
+                ErrorMessage = reader.IsDBNull(8) ? string.Empty : reader.GetString(8),
+                SentAt = DateTime.Parse(reader.GetString(9), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+            };
+        }
+
+        /// <summary>
+        /// Returns all entries for the invoice, newest first, in the same order as
+        /// GetLatestEmailHistory. The list is empty when there are no entries.
+        /// </summary>
+        public List<EmailSendHistory> GetEmailHistory(long invoiceId)
+        {
+            var result = new List<EmailSendHistory>();
+            using var conn = new SqliteConnection(ConnectionString);
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = @"
+                SELECT Id, FakturaId, NumerFaktury, Odbiorca, Temat, SciezkaZalacznika, TypWiadomosci, Status, Blad, DataWyslania
+                FROM HistoriaEmail
+                WHERE FakturaId=@invoiceId
+                ORDER BY DataWyslania DESC, Id DESC;";
+            cmd.Parameters.AddWithValue("@invoiceId", invoiceId);
+            using var reader = cmd.ExecuteReader();
+            while (reader.Read())
+            {
+                result.Add(new EmailSendHistory
+                {
+                    Id = reader.GetInt64(0),
+                    InvoiceId = reader.GetInt64(1),
+                    InvoiceNumber = reader.GetString(2),
+                    Recipient = reader.GetString(3),
+                    Subject = reader.GetString(4),
+                    AttachmentPath = reader.IsDBNull(5) ? string.Empty : reader.GetString(5),
+                    MessageType = reader.IsDBNull(6) ? "Faktura" : reader.GetString(6),
+                    Status = reader.GetString(7),
+                    ErrorMessage = reader.IsDBNull(8) ? string.Empty : reader.GetString(8),
+                    SentAt = DateTime.Parse(reader.GetString(9), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+                });
+            }
+
+            return result;
+        }
     }
 }
