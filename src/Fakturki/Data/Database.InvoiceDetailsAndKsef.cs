@@ -203,16 +203,16 @@ namespace Fakturki.Data
             
 
             // 3. POZYCJE
-            using var itemCmd2 = conn.CreateCommand();
-            itemCmd2.CommandText = @"
+            using var itemCmd = conn.CreateCommand();
+            itemCmd.CommandText = @"
                     SELECT Nazwa, Ilosc, CenaNetto, StawkaVat,
                         IloscPrzedKorekta, CenaNettoPrzedKorekta, IloscPoKorekcie, CenaNettoPoKorekcie
                         ,JednostkaMiary, CenaBrutto, TrybCeny, CenaBruttoPrzedKorekta, CenaBruttoPoKorekcie, MagazynProduktId, KodStawkiVat, KodStawkiVatPrzedKorekta, KodStawkiVatPoKorekcie
                     FROM Pozycje
                     WHERE FakturaId = @id;
                 ";
-            itemCmd2.Parameters.AddWithValue("@id", id);
-            using var itemsReader = itemCmd2.ExecuteReader();
+            itemCmd.Parameters.AddWithValue("@id", id);
+            using var itemsReader = itemCmd.ExecuteReader();
             // Items are read in whatever order SQLite returns them. Nullable columns fall back to
             // 0, "szt", "Netto" or an empty rate code.
             while (itemsReader.Read())

@@ -205,14 +205,14 @@ public partial class Database
             if (reader.GetInt64(1) == 1)
                 throw new InvalidOperationException("Nie można usunąć faktury, do której istnieje korekta.");
         }
-        var cmdPendingWybuch = conn.CreateCommand();
-        cmdPendingWybuch.Transaction = tx;
-        cmdPendingWybuch.CommandText = "SELECT Status FROM WysylkiKsef WHERE FakturaId=@id;";
-        cmdPendingWybuch.Parameters.AddWithValue("@id", invoiceId);
+        var cmdPending = conn.CreateCommand();
+        cmdPending.Transaction = tx;
+        cmdPending.CommandText = "SELECT Status FROM WysylkiKsef WHERE FakturaId=@id;";
+        cmdPending.Parameters.AddWithValue("@id", invoiceId);
         // ExecuteScalar reads only the first status row, and "as string" turns a missing row or
         // NULL into null. What IsPending does with null decides whether an invoice that was never
         // submitted passes this check.
-        if (KsefSubmissionStates.IsPending(cmdPendingWybuch.ExecuteScalar() as string))
+        if (KsefSubmissionStates.IsPending(cmdPending.ExecuteScalar() as string))
             throw new InvalidOperationException("Nie można usunąć faktury, której status w KSeF nadal wymaga sprawdzenia.");
 
         // Child rows go before the Faktury row, so no item, settlement or submission row is left

@@ -317,8 +317,8 @@ namespace Fakturki.Services
             // from it first.
             if (!string.IsNullOrWhiteSpace(faktura.Sprzedawca?.Konto) && formaPlatnosci == "6") // 6 = przelew
             {
-                string cbo = faktura.Sprzedawca.Konto.Replace(" ", "").Replace("-", "");
-                platnosc.Add(new XElement(tns + "RachunekBankowy", new XElement(tns + "NrRB", cbo)));
+                string numerRachunku = faktura.Sprzedawca.Konto.Replace(" ", "").Replace("-", "");
+                platnosc.Add(new XElement(tns + "RachunekBankowy", new XElement(tns + "NrRB", numerRachunku)));
             }
             fa.Add(platnosc);
 
