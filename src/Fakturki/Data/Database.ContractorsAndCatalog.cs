@@ -112,7 +112,7 @@ namespace Fakturki.Data
         /// is skipped by Id, so editing a contractor does not flag itself. The scan follows
         /// GetKontrahenci's name order, so with several matches the alphabetically first one wins.
         /// </summary>
-        public Models.KartotekaKontrahenta? FindDuplicateKontrahent(Models.KartotekaKontrahenta candidate)
+        public KartotekaKontrahenta? FindDuplicateKontrahent(KartotekaKontrahenta candidate)
         {
             var candidateNip = NormalizeContractorNip(candidate.NIP);
             var candidateName = NormalizeContractorText(candidate.Nazwa);

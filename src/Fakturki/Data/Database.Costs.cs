@@ -41,7 +41,7 @@ public partial class Database
             ProcentOdliczeniaVat = r.GetDecimal(5),
             DataModyfikacji = r.IsDBNull(6)
                 ? DateTime.MinValue
-                : DateTime.Parse(r.GetString(6), System.Globalization.CultureInfo.InvariantCulture)
+                : DateTime.Parse(r.GetString(6), CultureInfo.InvariantCulture)
         };
     }
 
@@ -202,7 +202,7 @@ public partial class Database
                 FakturaKsefId = r.GetInt32(0),
                 KsefNumber = r.IsDBNull(1) ? "" : r.GetString(1),
                 InvoiceNumber = r.IsDBNull(2) ? "" : r.GetString(2),
-                IssueDate = r.IsDBNull(3) ? DateTime.MinValue : DateTime.Parse(r.GetString(3), System.Globalization.CultureInfo.InvariantCulture),
+                IssueDate = r.IsDBNull(3) ? DateTime.MinValue : DateTime.Parse(r.GetString(3), CultureInfo.InvariantCulture),
                 SellerNip = r.IsDBNull(4) ? "" : r.GetString(4),
                 SellerName = r.IsDBNull(5) ? "" : r.GetString(5),
                 NetAmount = r.IsDBNull(6) ? 0 : r.GetDecimal(6),
@@ -214,10 +214,10 @@ public partial class Database
                 CostPercent = r.IsDBNull(12) ? 0 : r.GetDecimal(12),
                 VatDeductionPercent = r.IsDBNull(13) ? 0 : r.GetDecimal(13),
                 IsPaid = !r.IsDBNull(14) && r.GetInt32(14) == 1,
-                PaymentDate = r.IsDBNull(15) ? null : DateTime.Parse(r.GetString(15), System.Globalization.CultureInfo.InvariantCulture),
+                PaymentDate = r.IsDBNull(15) ? null : DateTime.Parse(r.GetString(15), CultureInfo.InvariantCulture),
                 Note = r.IsDBNull(16) ? "" : r.GetString(16),
-                InvoicingDate = r.IsDBNull(17) ? DateTime.MinValue : DateTime.Parse(r.GetString(17), System.Globalization.CultureInfo.InvariantCulture),
-                DownloadDate = r.IsDBNull(18) ? DateTime.MinValue : DateTime.Parse(r.GetString(18), System.Globalization.CultureInfo.InvariantCulture),
+                InvoicingDate = r.IsDBNull(17) ? DateTime.MinValue : DateTime.Parse(r.GetString(17), CultureInfo.InvariantCulture),
+                DownloadDate = r.IsDBNull(18) ? DateTime.MinValue : DateTime.Parse(r.GetString(18), CultureInfo.InvariantCulture),
                 IsNew = !r.IsDBNull(19) && r.GetInt32(19) == 1
             });
         return list;

@@ -263,7 +263,7 @@ namespace Fakturki.Data
             cmd.CommandText = "SELECT Id,Numer,DataWystawienia,NabywcaNazwa,SumaNetto,SumaBrutto FROM Faktury ORDER BY date(DataWystawienia) DESC, Id DESC";
             // NULL columns are read as empty strings, DateTime.MinValue or 0, so every row becomes
             // an entry.
-            using var r = cmd.ExecuteReader(); while(r.Read()) result.Add(new PrinoNex.Models.InvoiceMatchingSale{Id=r.GetInt64(0),Number=r.IsDBNull(1)?"":r.GetString(1),IssueDate=r.IsDBNull(2)?DateTime.MinValue:DateTime.Parse(r.GetString(2),System.Globalization.CultureInfo.InvariantCulture),Customer=r.IsDBNull(3)?"":r.GetString(3),Net=r.IsDBNull(4)?0:r.GetDecimal(4),Gross=r.IsDBNull(5)?0:r.GetDecimal(5)});
+            using var r = cmd.ExecuteReader(); while(r.Read()) result.Add(new PrinoNex.Models.InvoiceMatchingSale{Id=r.GetInt64(0),Number=r.IsDBNull(1)?"":r.GetString(1),IssueDate=r.IsDBNull(2)?DateTime.MinValue:DateTime.Parse(r.GetString(2),CultureInfo.InvariantCulture),Customer=r.IsDBNull(3)?"":r.GetString(3),Net=r.IsDBNull(4)?0:r.GetDecimal(4),Gross=r.IsDBNull(5)?0:r.GetDecimal(5)});
             return result;
         }
         public List<PrinoNex.Models.InvoiceSalesMatch> GetInvoiceSalesMatches()
@@ -275,7 +275,7 @@ namespace Fakturki.Data
             // columns are COALESCEd, so the reader below can call GetDecimal without null checks.
             cmd.CommandText=@"SELECT p.FakturaZakupowaId,p.FakturaSprzedazowaId,COALESCE(k.InvoiceNumber,''),f.Numer,f.DataWystawienia,COALESCE(f.NabywcaNazwa,''),COALESCE(f.SumaNetto,0),COALESCE(f.SumaBrutto,0),COALESCE(p.KwotaNetto,0),COALESCE(p.KwotaBrutto,0) FROM PowiazaniaZakupSprzedaz p JOIN FakturyKsef k ON k.Id=p.FakturaZakupowaId JOIN Faktury f ON f.Id=p.FakturaSprzedazowaId ORDER BY date(f.DataWystawienia) DESC";
             using var r=cmd.ExecuteReader();
-            while(r.Read()) result.Add(new PrinoNex.Models.InvoiceSalesMatch{PurchaseInvoiceId=r.GetInt32(0),SalesInvoiceId=r.GetInt64(1),PurchaseNumber=r.GetString(2),SalesNumber=r.GetString(3),SalesIssueDate=r.IsDBNull(4)?DateTime.MinValue:DateTime.Parse(r.GetString(4),System.Globalization.CultureInfo.InvariantCulture),Customer=r.GetString(5),SalesNet=r.GetDecimal(6),SalesGross=r.GetDecimal(7),AllocatedNet=r.GetDecimal(8),AllocatedGross=r.GetDecimal(9)});
+            while(r.Read()) result.Add(new PrinoNex.Models.InvoiceSalesMatch{PurchaseInvoiceId=r.GetInt32(0),SalesInvoiceId=r.GetInt64(1),PurchaseNumber=r.GetString(2),SalesNumber=r.GetString(3),SalesIssueDate=r.IsDBNull(4)?DateTime.MinValue:DateTime.Parse(r.GetString(4),CultureInfo.InvariantCulture),Customer=r.GetString(5),SalesNet=r.GetDecimal(6),SalesGross=r.GetDecimal(7),AllocatedNet=r.GetDecimal(8),AllocatedGross=r.GetDecimal(9)});
             return result;
         }
         public void AddInvoiceSalesMatch(int purchaseInvoiceId,long salesInvoiceId,decimal allocatedNet,decimal allocatedGross)
@@ -288,7 +288,7 @@ namespace Fakturki.Data
                 using var cmd=connection.CreateCommand();cmd.Transaction=transaction;cmd.CommandText=sql;cmd.Parameters.AddWithValue("@purchaseId",purchaseId);cmd.Parameters.AddWithValue("@saleId",saleId);
                 var value=cmd.ExecuteScalar();
                 if(value==null||value==DBNull.Value)throw new InvalidOperationException("Nie znaleziono dokumentu wybranego do powiązania.");
-                return Convert.ToDecimal(value,System.Globalization.CultureInfo.InvariantCulture);
+                return Convert.ToDecimal(value,CultureInfo.InvariantCulture);
             }
             // Both amounts must be zero or more, and at least one must be above zero. For example,
             // net 0 with gross 0 is rejected, while net 0 with gross 123 is accepted.
@@ -321,7 +321,7 @@ namespace Fakturki.Data
                 ON CONFLICT(FakturaZakupowaId,FakturaSprzedazowaId) DO UPDATE SET
                     Utworzono=excluded.Utworzono,
                     KwotaNetto=excluded.KwotaNetto,
-                    KwotaBrutto=excluded.KwotaBrutto";cmd.Parameters.AddWithValue("@p",purchaseInvoiceId);cmd.Parameters.AddWithValue("@s",salesInvoiceId);cmd.Parameters.AddWithValue("@d",DateTime.UtcNow.ToString("O",System.Globalization.CultureInfo.InvariantCulture));
+                    KwotaBrutto=excluded.KwotaBrutto";cmd.Parameters.AddWithValue("@p",purchaseInvoiceId);cmd.Parameters.AddWithValue("@s",salesInvoiceId);cmd.Parameters.AddWithValue("@d",DateTime.UtcNow.ToString("O",CultureInfo.InvariantCulture));
             cmd.Parameters.AddWithValue("@net",allocatedNet);cmd.Parameters.AddWithValue("@gross",allocatedGross);cmd.ExecuteNonQuery();tr.Commit();
         }
         /// <summary>

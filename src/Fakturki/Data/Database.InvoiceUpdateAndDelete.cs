@@ -162,7 +162,7 @@ public partial class Database
             cmdPoz.Parameters.AddWithValue("@ia", p.IloscPoKorekcie);
             cmdPoz.Parameters.AddWithValue("@ca", p.CenaNettoPoKorekcie);
             cmdPoz.Parameters.AddWithValue("@cba", p.CenaBruttoPoKorekcie);
-            cmdPoz.Parameters.AddWithValue("@mp", p.WarehouseProductId ?? (object)System.DBNull.Value);
+            cmdPoz.Parameters.AddWithValue("@mp", p.WarehouseProductId ?? (object)DBNull.Value);
 
             cmdPoz.ExecuteNonQuery();
         }

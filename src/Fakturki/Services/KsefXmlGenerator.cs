@@ -82,7 +82,7 @@ namespace Fakturki.Services
 
             XElement fa = new XElement(
                 tns + "Fa",
-                new XElement(tns + "KodWaluty", PrinoNex.Services.NbpExchangeRateService.NormalizeCurrency(faktura.Waluta)),
+                new XElement(tns + "KodWaluty", NbpExchangeRateService.NormalizeCurrency(faktura.Waluta)),
                 new XElement(tns + "P_1", faktura.DataWystawienia.ToString("yyyy-MM-dd")),
                 new XElement(tns + "P_1M", faktura.MiejsceWystawienia),
                 new XElement(tns + "P_2", faktura.Numer),
@@ -615,7 +615,7 @@ namespace Fakturki.Services
                 throw new FileNotFoundException("Nie znaleziono schematu FA(3) potrzebnego do walidacji XML.", sciezkaSchematu);
             }
 
-            var schematy = new System.Xml.Schema.XmlSchemaSet();
+            var schematy = new XmlSchemaSet();
             schematy.Add("http://crd.gov.pl/wzor/2025/06/25/13775/", sciezkaSchematu);
 
             var errors = new List<string>();
