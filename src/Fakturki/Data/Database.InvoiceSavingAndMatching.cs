@@ -179,7 +179,7 @@ namespace Fakturki.Data
             cmd.Parameters.AddWithValue("@fakturaKorygowanaId", (object?)faktura.FakturaKorygowanaId ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@dataWystawieniaKorygowanej", faktura.DataWystawieniaFakturyKorygowanej?.ToString("yyyy-MM-dd") ?? (object)DBNull.Value);
             // A corrected invoice KSeF number that is empty or only whitespace is stored as NULL.
-            cmd.Parameters.AddWithValue("@numerKsefKorygowanej", (object?)(!string.IsNullOrWhiteSpace(faktura.NumerKsefFakturyKorygowanej) ? faktura.NumerKsefFakturyKorygowanej : (object)DBNull.Value));
+            cmd.Parameters.AddWithValue("@numerKsefKorygowanej", !string.IsNullOrWhiteSpace(faktura.NumerKsefFakturyKorygowanej) ? faktura.NumerKsefFakturyKorygowanej : (object)DBNull.Value);
             cmd.Parameters.AddWithValue("@czyKorektaDanychNabywcy", faktura.CzyKorektaDanychNabywcy != false ? 1 : 0);
             cmd.Parameters.AddWithValue("@nabywcaNazwaPrzed", faktura.NabywcaNazwaPrzedKorekta ?? "");
             cmd.Parameters.AddWithValue("@nabywcaNipPrzed", faktura.NabywcaNipPrzedKorekta ?? "");
@@ -205,7 +205,7 @@ namespace Fakturki.Data
             // last_insert_rowid() is scoped to this connection and returns the id of the most
             // recent insert. It must run right after the Faktury insert and before any Pozycje
             // insert, or it would return a line item's id.
-            using var idCmd = (System.Data.Common.DbCommand)db.CreateCommand();
+            using var idCmd = db.CreateCommand();
             idCmd.CommandText = "SELECT last_insert_rowid();";
             long fakturaId = Convert.ToInt64(idCmd.ExecuteScalar());
             // Callers can read the new id from the object after this method returns.
