@@ -93,8 +93,8 @@ public partial class Database
         cmdInv.Parameters.AddWithValue("@numerKorygowanej", faktura.NumerFakturyKorygowanej ?? "");
         cmdInv.Parameters.AddWithValue("@powodKorekty", faktura.PowodKorekty ?? "");
         cmdInv.Parameters.AddWithValue("@opisZmianFormalnych", faktura.OpisZmianFormalnych ?? "");
-        // A missing corrected-invoice id is stored as NULL rather than 0, and line 94 does the
-        // same for its date. Most other text fields store "" instead of NULL.
+        // A missing corrected-invoice id is stored as NULL rather than 0, and the next line does
+        // the same for its date. Most other text fields store "" instead of NULL.
         cmdInv.Parameters.AddWithValue("@fakturaKorygowanaId", (object?)faktura.FakturaKorygowanaId ?? DBNull.Value);
         cmdInv.Parameters.AddWithValue("@dataKorygowanej", faktura.DataWystawieniaFakturyKorygowanej?.ToString("yyyy-MM-dd") ?? (object)DBNull.Value);
         cmdInv.Parameters.AddWithValue("@numerKsefKorygowanej", faktura.NumerKsefFakturyKorygowanej ?? "");
