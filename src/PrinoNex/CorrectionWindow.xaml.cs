@@ -319,7 +319,7 @@ public partial class CorrectionWindow : Window
         { ShowValidationOverlay("Nie można zmienić NIP nabywcy fakturą korygującą. Wyzeruj błędną fakturę i wystaw nową z prawidłowym NIP.", txtBuyerNipAfter); return; }
         // A line counts as changed when its quantity, price or VAT code differs from the value
         // before. The VAT rate column edits that code (CorrectionLine), so a rate change counts.
-        bool yLineChanged = _lines.Any(x => x.QuantityBefore != x.QuantityAfter || x.PriceBefore != x.PriceAfter || x.VatCodeBefore != x.VatCode);
+        bool lineChanged = _lines.Any(x => x.QuantityBefore != x.QuantityAfter || x.PriceBefore != x.PriceAfter || x.VatCodeBefore != x.VatCode);
         // The form values are put into a temporary invoice so the same comparison can be used here
         // and when a saved correction is reopened.
         bool annotationChanged = AnnotationChanged(_original, new Faktura
@@ -334,7 +334,7 @@ public partial class CorrectionWindow : Window
         });
         // Each correction type must differ from the invoice it corrects in its own fields; changes
         // made in the hidden panels of the other types do not count.
-        if ((!buyerCorrection && !annotationCorrection && !yLineChanged) || (buyerCorrection && !buyerChanged) || (annotationCorrection && !annotationChanged))
+        if ((!buyerCorrection && !annotationCorrection && !lineChanged) || (buyerCorrection && !buyerChanged) || (annotationCorrection && !annotationChanged))
         { ShowValidationOverlay("Nie wykryto żadnej zmiany. Korekta musi wskazywać konkretną wartość przed i po korekcie.", buyerCorrection ? txtBuyerNameAfter : annotationCorrection ? chkCorrectionMetodaKasowa : gridLines); return; }
         // Fields that this dialog cannot edit are copied from the baseline invoice, while the
         // reference to the corrected document points to the correctedDocument passed in, which may
@@ -425,7 +425,7 @@ public partial class CorrectionWindow : Window
         // Buyer and annotation corrections do not change amounts, so no net difference is shown
         // for them.
         if (cmbCorrectionType?.SelectedIndex == 1) { txtSummary.Text = "Korekta danych nabywcy - bez zmiany wartości faktury"; return; }
-        if (cmbCorrectionType?.SelectedIndex == 2) { bool v = chkCorrectionMetodaKasowa?.IsChecked == true; txtSummary.Text = "Korekta formalna adnotacji KSeF — P_16 = " + (v ? "1" : "2") + ", bez zmiany kwot"; return; }
+        if (cmbCorrectionType?.SelectedIndex == 2) { bool cashMethod = chkCorrectionMetodaKasowa?.IsChecked == true; txtSummary.Text = "Korekta formalna adnotacji KSeF — P_16 = " + (cashMethod ? "1" : "2") + ", bez zmiany kwot"; return; }
         decimal oldNet = _lines.Sum(x => Amount(x, true));
         decimal newNet = _lines.Sum(x => Amount(x, false));
         txtSummary.Text = $"Różnica netto: {newNet - oldNet:N2} PLN";
