@@ -16,7 +16,7 @@ public partial class CorrectionWindow : Window
     private const string CashMethodCorrectionReason = "Uzupełnienie adnotacji KSeF";
 
     private readonly ObservableCollection<CorrectionLine> _lines = new();
-    private readonly Faktura _original;
+    private readonly Faktura _baseline;
     private readonly Faktura _correctedDocument;
     private long? _editingCorrectionId;
     private Control? _validationFocusControl;
@@ -36,7 +36,7 @@ public partial class CorrectionWindow : Window
     public CorrectionWindow(Faktura baseline, Faktura correctedDocument, string suggestedNumber)
     {
         InitializeComponent();
-        _original = baseline;
+        _baseline = baseline;
         _correctedDocument = correctedDocument;
         txtOriginalInvoice.Text = correctedDocument.Numer ?? "";
         txtCorrectionNumber.Text = suggestedNumber;
@@ -190,7 +190,7 @@ public partial class CorrectionWindow : Window
     private void UpdateCashMethodBeforeText()
     {
         if (txtCashMethodBefore is not null)
-            txtCashMethodBefore.Text = "Przed korektą: P_16 = " + (_original.MetodaKasowa ? "1 (tak)" : "2 (nie)");
+            txtCashMethodBefore.Text = "Przed korektą: P_16 = " + (_baseline.MetodaKasowa ? "1 (tak)" : "2 (nie)");
     }
 
     private void RemoveLine_Click(object sender, RoutedEventArgs e)
@@ -296,7 +296,7 @@ public partial class CorrectionWindow : Window
         if (!buyerCorrection && !annotationCorrection && !_lines.Any(x => !string.IsNullOrWhiteSpace(x.Name))) { ShowValidationOverlay("Korekta musi zawierać co najmniej jedną pozycję z nazwą.", gridLines); return; }
         // For an annotation correction the exemption basis typed in this dialog is checked; for
         // other types the basis of the invoice being corrected applies.
-        string effectiveExemptionBasis = annotationCorrection ? txtCorrectionExemptionBasis.Text : (_original.PodstawaZwolnieniaVat ?? string.Empty);
+        string effectiveExemptionBasis = annotationCorrection ? txtCorrectionExemptionBasis.Text : (_baseline.PodstawaZwolnieniaVat ?? string.Empty);
         if (_lines.Any(x => x.VatCode == "zw") && string.IsNullOrWhiteSpace(effectiveExemptionBasis))
         { ShowValidationOverlay("Dla stawki „zw” podaj podstawę prawną zwolnienia z VAT.", txtCorrectionExemptionBasis); return; }
         // Only the name and address count as a buyer change. The NIP is checked separately and
@@ -322,7 +322,7 @@ public partial class CorrectionWindow : Window
         bool lineChanged = _lines.Any(x => x.QuantityBefore != x.QuantityAfter || x.PriceBefore != x.PriceAfter || x.VatCodeBefore != x.VatCode);
         // The form values are put into a temporary invoice so the same comparison can be used here
         // and when a saved correction is reopened.
-        bool annotationChanged = AnnotationChanged(_original, new Faktura
+        bool annotationChanged = AnnotationChanged(_baseline, new Faktura
         {
             MetodaKasowa = chkCorrectionMetodaKasowa.IsChecked == true,
             Samofakturowanie = chkCorrectionSelfBilling.IsChecked == true,
@@ -344,45 +344,45 @@ public partial class CorrectionWindow : Window
             Id = _editingCorrectionId ?? 0,
             Numer = txtCorrectionNumber.Text.Trim(),
             DataWystawienia = issueDate,
-            MiejsceWystawienia = _original.MiejsceWystawienia,
-            DataSprzedazy = _original.DataSprzedazy,
-            TerminPlatnosci = _original.TerminPlatnosci,
-            RodzajPlatnosci = _original.RodzajPlatnosci,
-            Waluta = _original.Waluta,
-            KursWaluty = _original.KursWaluty,
-            DataKursuWaluty = _original.DataKursuWaluty,
-            NumerTabeliKursowej = _original.NumerTabeliKursowej,
-            Sprzedawca = _original.Sprzedawca,
+            MiejsceWystawienia = _baseline.MiejsceWystawienia,
+            DataSprzedazy = _baseline.DataSprzedazy,
+            TerminPlatnosci = _baseline.TerminPlatnosci,
+            RodzajPlatnosci = _baseline.RodzajPlatnosci,
+            Waluta = _baseline.Waluta,
+            KursWaluty = _baseline.KursWaluty,
+            DataKursuWaluty = _baseline.DataKursuWaluty,
+            NumerTabeliKursowej = _baseline.NumerTabeliKursowej,
+            Sprzedawca = _baseline.Sprzedawca,
             Nabywca = buyerCorrection ? new Kontrahent
             {
                 Nazwa = txtBuyerNameAfter.Text.Trim(),
                 NIP = txtBuyerNipAfter.Text.Trim(),
                 Adres = txtBuyerAddressAfter.Text.Trim()
-            } : _original.Nabywca,
+            } : _baseline.Nabywca,
             CzyKorekta = true,
             FakturaKorygowanaId = _correctedDocument.Id,
             NumerFakturyKorygowanej = _correctedDocument.Numer,
             DataWystawieniaFakturyKorygowanej = _correctedDocument.DataWystawienia,
             NumerKsefFakturyKorygowanej = _correctedDocument.NumerKSeF,
             PowodKorekty = txtReason.Text.Trim(),
-            Uwagi = _correctedDocument.Uwagi ?? _original.Uwagi,
-            MetodaKasowa = annotationCorrection ? chkCorrectionMetodaKasowa.IsChecked == true : _original.MetodaKasowa,
-            Samofakturowanie = annotationCorrection ? chkCorrectionSelfBilling.IsChecked == true : _original.Samofakturowanie,
-            OdwrotneObciazenie = annotationCorrection ? chkCorrectionReverseCharge.IsChecked == true : _original.OdwrotneObciazenie,
-            MechanizmPodzielonejPlatnosci = annotationCorrection ? chkCorrectionSplitPayment.IsChecked == true : _original.MechanizmPodzielonejPlatnosci,
-            ProceduraTrojstronnaUproszczona = annotationCorrection ? chkCorrectionTriangular.IsChecked == true : _original.ProceduraTrojstronnaUproszczona,
-            PodstawaZwolnieniaVat = annotationCorrection ? txtCorrectionExemptionBasis.Text.Trim() : _original.PodstawaZwolnieniaVat,
-            ProceduraMarzy = annotationCorrection ? (cmbCorrectionMargin.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? string.Empty : _original.ProceduraMarzy,
+            Uwagi = _correctedDocument.Uwagi ?? _baseline.Uwagi,
+            MetodaKasowa = annotationCorrection ? chkCorrectionMetodaKasowa.IsChecked == true : _baseline.MetodaKasowa,
+            Samofakturowanie = annotationCorrection ? chkCorrectionSelfBilling.IsChecked == true : _baseline.Samofakturowanie,
+            OdwrotneObciazenie = annotationCorrection ? chkCorrectionReverseCharge.IsChecked == true : _baseline.OdwrotneObciazenie,
+            MechanizmPodzielonejPlatnosci = annotationCorrection ? chkCorrectionSplitPayment.IsChecked == true : _baseline.MechanizmPodzielonejPlatnosci,
+            ProceduraTrojstronnaUproszczona = annotationCorrection ? chkCorrectionTriangular.IsChecked == true : _baseline.ProceduraTrojstronnaUproszczona,
+            PodstawaZwolnieniaVat = annotationCorrection ? txtCorrectionExemptionBasis.Text.Trim() : _baseline.PodstawaZwolnieniaVat,
+            ProceduraMarzy = annotationCorrection ? (cmbCorrectionMargin.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? string.Empty : _baseline.ProceduraMarzy,
             CzyKorektaDanychNabywcy = buyerCorrection,
             NabywcaNazwaPrzedKorekta = buyerCorrection ? txtBuyerNameBefore.Text : null,
             NabywcaNipPrzedKorekta = buyerCorrection ? txtBuyerNipBefore.Text : null,
             NabywcaAdresPrzedKorekta = buyerCorrection ? txtBuyerAddressBefore.Text : null,
-            WartoscOpakowanWydanychPrzedKorekta = _original.WartoscOpakowanWydanych,
-            WartoscOpakowanZwroconychPrzedKorekta = _original.WartoscOpakowanZwroconych,
-            WartoscOpakowanWydanych = _original.WartoscOpakowanWydanych,
-            WartoscOpakowanZwroconych = _original.WartoscOpakowanZwroconych,
-            DodatkoweRozliczeniaPrzedKorekta = (_original.DodatkoweRozliczenia ?? new List<PozycjaDodatkowegoRozliczenia>()).Select(x => new PozycjaDodatkowegoRozliczenia { Rodzaj = x.Rodzaj, Powod = x.Powod, Kwota = x.Kwota }).ToList(),
-            DodatkoweRozliczenia = (_original.DodatkoweRozliczenia ?? new List<PozycjaDodatkowegoRozliczenia>()).Select(x => new PozycjaDodatkowegoRozliczenia { Rodzaj = x.Rodzaj, Powod = x.Powod, Kwota = x.Kwota }).ToList(),
+            WartoscOpakowanWydanychPrzedKorekta = _baseline.WartoscOpakowanWydanych,
+            WartoscOpakowanZwroconychPrzedKorekta = _baseline.WartoscOpakowanZwroconych,
+            WartoscOpakowanWydanych = _baseline.WartoscOpakowanWydanych,
+            WartoscOpakowanZwroconych = _baseline.WartoscOpakowanZwroconych,
+            DodatkoweRozliczeniaPrzedKorekta = (_baseline.DodatkoweRozliczenia ?? new List<PozycjaDodatkowegoRozliczenia>()).Select(x => new PozycjaDodatkowegoRozliczenia { Rodzaj = x.Rodzaj, Powod = x.Powod, Kwota = x.Kwota }).ToList(),
+            DodatkoweRozliczenia = (_baseline.DodatkoweRozliczenia ?? new List<PozycjaDodatkowegoRozliczenia>()).Select(x => new PozycjaDodatkowegoRozliczenia { Rodzaj = x.Rodzaj, Powod = x.Powod, Kwota = x.Kwota }).ToList(),
             Pozycje = _lines.Select((line, index) => new PozycjaFaktury
             {
                 Lp = index + 1,
@@ -406,7 +406,7 @@ public partial class CorrectionWindow : Window
             }).ToList()
         };
         if (annotationCorrection)
-            Correction.OpisZmianFormalnych = FormalCorrectionFormatter.Build(_original, Correction);
+            Correction.OpisZmianFormalnych = FormalCorrectionFormatter.Build(_baseline, Correction);
         DialogResult = true;
     }
 
