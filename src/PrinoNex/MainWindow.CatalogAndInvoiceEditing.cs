@@ -385,14 +385,14 @@ namespace PrinoNex
             txtNumerFaktury.Focus();
         }
 
-        private void UstawAdnotacjeNaFormularzu(Fakturki.Models.Faktura faktura)
+        private void UstawAdnotacjeNaFormularzu(Faktura faktura)
         {
             chkSamofakturowanie.IsChecked = faktura.Samofakturowanie;
             chkOdwrotneObciazenie.IsChecked = faktura.OdwrotneObciazenie;
             chkMechanizmPodzielonejPlatnosci.IsChecked = faktura.MechanizmPodzielonejPlatnosci;
             chkProceduraTrojstronna.IsChecked = faktura.ProceduraTrojstronnaUproszczona;
             txtPodstawaZwolnieniaVat.Text = faktura.PodstawaZwolnieniaVat;
-            foreach (var item in cmbProceduraMarzy.Items.OfType<System.Windows.Controls.ComboBoxItem>())
+            foreach (var item in cmbProceduraMarzy.Items.OfType<ComboBoxItem>())
             {
                 // Matching is ordinal on the Tag. If no Tag matches, the previous selection stays
                 // as it was.
@@ -411,7 +411,7 @@ namespace PrinoNex
             chkMechanizmPodzielonejPlatnosci.IsChecked = settings.DefaultSplitPayment;
             chkProceduraTrojstronna.IsChecked = settings.DefaultTriangularSimplification;
             txtPodstawaZwolnieniaVat.Text = settings.DefaultVatExemptionBasis;
-            foreach (var item in cmbProceduraMarzy.Items.OfType<System.Windows.Controls.ComboBoxItem>())
+            foreach (var item in cmbProceduraMarzy.Items.OfType<ComboBoxItem>())
             {
                 if (string.Equals(item.Tag?.ToString(), settings.DefaultMarginScheme, StringComparison.Ordinal))
                 {
@@ -423,7 +423,7 @@ namespace PrinoNex
 
         private void WybierzStawkeVat(string kod)
         {
-            foreach (var item in cmbPozycjaVat.Items.OfType<System.Windows.Controls.ComboBoxItem>())
+            foreach (var item in cmbPozycjaVat.Items.OfType<ComboBoxItem>())
             {
                 if (string.Equals(item.Tag?.ToString(), kod, StringComparison.OrdinalIgnoreCase))
                 {
@@ -440,7 +440,7 @@ namespace PrinoNex
                 return;
             }
 
-            string kod = (cmbPozycjaVat?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? string.Empty;
+            string kod = (cmbPozycjaVat?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? string.Empty;
             // The exemption basis field is shown for the "zw" rate, for any exempt line, or
             // whenever it already holds text, so an existing value is never hidden.
             bool wymagana = kod == "zw" || pozycje.Any(x => x.EfektywnyKodStawkiVat == "zw") || !string.IsNullOrWhiteSpace(txtPodstawaZwolnieniaVat.Text);

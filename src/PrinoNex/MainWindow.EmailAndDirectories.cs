@@ -274,7 +274,7 @@ namespace PrinoNex {
             txtPozycjaCenaNetto.Text = o.CenaNetto > 0 ? price.ToString("0.00") : string.Empty;
             // Invariant formatting gives "23" for 23 and "5.5" for 5.5, whatever the user's
             // decimal separator.
-            WybierzStawkeVat(o.StawkaVat.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+            WybierzStawkeVat(o.StawkaVat.ToString("0.##", CultureInfo.InvariantCulture));
             _selectingInvoiceCatalogItem=false;
         }
 

@@ -63,7 +63,7 @@ namespace PrinoNex
 
             // A failed automatic backup must not stop the window from opening; the error is
             // dropped.
-            try { new Services.BackupService().CreateAutomaticBackup(); } catch { }
+            try { new BackupService().CreateAutomaticBackup(); } catch { }
 
             var licenseService = new PrinoNex.Services.LicenseService();
             LicenseOverlay.Visibility = licenseService.IsLicenseActivated() ? Visibility.Collapsed : Visibility.Visible;
@@ -78,9 +78,9 @@ namespace PrinoNex
             {
                 // Confirms the start before anything else, so the update component sees that this
                 // launch succeeded even if later steps fail.
-                PrinoNex.Services.UpdateService.PotwierdzPoprawnyStart();
+                UpdateService.PotwierdzPoprawnyStart();
 
-                string? bladAktualizacji = PrinoNex.Services.UpdateService.PobierzBladOstatniejAktualizacji();
+                string? bladAktualizacji = UpdateService.PobierzBladOstatniejAktualizacji();
                 if (bladAktualizacji != null)
                 {
                     PokazInfoPopup(
@@ -136,7 +136,7 @@ namespace PrinoNex
             cmbRodzajPlatnosci.Items.Add("Karta");
             cmbRodzajPlatnosci.SelectedIndex = 0;
 
-            var settings = PrinoNex.Models.AppSettings.Load();
+            var settings = AppSettings.Load();
             UpdateCompanyAndEnvironmentIndicator(settings);
             ZaladujRodzajeOpakowan(settings);
 

@@ -225,7 +225,7 @@ namespace PrinoNex
                 && faktura.KursWaluty <= 0m)
             {
                 bledy.Add("Podaj prawidłowy kurs waluty albo pobierz go z NBP.");
-                PodswietlBlad(this.txtInvoiceExchangeRate);
+                PodswietlBlad(txtInvoiceExchangeRate);
             }
 
             return bledy;
@@ -584,7 +584,7 @@ namespace PrinoNex
         }
 
         private string GetSelectedInvoiceCurrency()
-            => Services.NbpExchangeRateService.NormalizeCurrency(
+            => NbpExchangeRateService.NormalizeCurrency(
                 (cmbInvoiceCurrency?.SelectedItem as ComboBoxItem)?.Content?.ToString());
 
         /// <summary>
