@@ -165,8 +165,7 @@ namespace PrinoNex {
                     SentAt = attemptedAt
                 });
                 EmailComposerOverlay.Visibility = Visibility.Collapsed;
-                var selectedListItem = dgvFaktury.SelectedItem as FakturaListaItem;
-                AktualizujPanelSzczegolow(selectedListItem);
+                AktualizujPanelSzczegolow(dgvFaktury.SelectedItem as FakturaListaItem);
                 // Read before the fields are reset on the next line, since the popup text needs
                 // them.
                 var recipient = txtEmailRecipient.Text.Trim();

@@ -729,8 +729,7 @@ namespace PrinoNex
 
         private async void btnUsunPozycje_Click(object sender, RoutedEventArgs e)
         {
-            object? selected = dgvPozycje.SelectedItem;
-            if (selected is PozycjaFaktury selectedItem)
+            if (dgvPozycje.SelectedItem is PozycjaFaktury selectedItem)
             {
                 bool deleteItem = await PokazConfirmPopupAsync(
                     "Usuń pozycję",
