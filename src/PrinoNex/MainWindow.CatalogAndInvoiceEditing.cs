@@ -217,11 +217,11 @@ namespace PrinoNex
             // An empty price is allowed and is stored as 0. A non-empty price must parse and must
             // not be negative. VAT must always parse.
             string cenaText = txtKartPozycjaCena.Text.Trim();
-            decimal p = 0;
+            decimal cena = 0;
             if (string.IsNullOrWhiteSpace(txtKartPozycjaNazwa.Text) ||
                 (!string.IsNullOrWhiteSpace(cenaText) &&
-                 (!decimal.TryParse(cenaText, out p) || p < 0)) ||
-                !decimal.TryParse(txtKartPozycjaVat.Text, out decimal v))
+                 (!decimal.TryParse(cenaText, out cena) || cena < 0)) ||
+                !decimal.TryParse(txtKartPozycjaVat.Text, out decimal stawkaVat))
             { PokazInfoPopup(PopupType.Warning, "Nieprawidłowe dane", "Wpisz nazwę i prawidłowy VAT. Domyślna cena sprzedaży jest opcjonalna, ale nie może być ujemna."); return; }
             long? warehouseId = null;
             string warehouseSku = string.Empty;
@@ -245,8 +245,8 @@ namespace PrinoNex
                 Id = _edytowanaPozycjaKatalogowaId,
                 Nazwa = txtKartPozycjaNazwa.Text,
                 JednostkaMiary = txtKartPozycjaJednostka.Text,
-                CenaNetto = p,
-                StawkaVat = v,
+                CenaNetto = cena,
+                StawkaVat = stawkaVat,
                 IsWarehouseItem = warehouseId.HasValue,
                 WarehouseProductId = warehouseId,
                 Sku = warehouseSku

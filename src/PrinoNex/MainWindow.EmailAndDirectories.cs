@@ -259,21 +259,21 @@ namespace PrinoNex {
         }
 
         private void PozycjaZKatalogu_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-            if (!(txtPozycjaNazwa.SelectedItem is PozycjaKatalogowa o)) return;
+            if (!(txtPozycjaNazwa.SelectedItem is PozycjaKatalogowa pozycja)) return;
             // Set while fields are filled in code so the text and key handlers do not treat this
             // as manual typing and drop the warehouse link.
             _selectingInvoiceCatalogItem = true;
-            txtPozycjaNazwa.Text = o.Nazwa; txtPozycjaJednostka.Text = o.JednostkaMiary; _selectedInvoiceWarehouseProductId=o.WarehouseProductId;
-            txtSelectedWarehouseStock.Foreground=new SolidColorBrush(o.IsWarehouseItem ? WpfColor.FromRgb(22,122,74) : WpfColor.FromRgb(100,116,139));
-            txtSelectedWarehouseStock.Text=o.IsWarehouseItem ? $"Magazyn: {o.WarehouseQuantity:0.####} {o.JednostkaMiary} · SKU {o.Sku}" : "Pozycja z Kartoteki · bez magazynu";
+            txtPozycjaNazwa.Text = pozycja.Nazwa; txtPozycjaJednostka.Text = pozycja.JednostkaMiary; _selectedInvoiceWarehouseProductId=pozycja.WarehouseProductId;
+            txtSelectedWarehouseStock.Foreground=new SolidColorBrush(pozycja.IsWarehouseItem ? WpfColor.FromRgb(22,122,74) : WpfColor.FromRgb(100,116,139));
+            txtSelectedWarehouseStock.Text=pozycja.IsWarehouseItem ? $"Magazyn: {pozycja.WarehouseQuantity:0.####} {pozycja.JednostkaMiary} · SKU {pozycja.Sku}" : "Pozycja z Kartoteki · bez magazynu";
             // In gross mode the net price gets its VAT added and is rounded half away from zero.
             // Example: 12.34 net at 23% gives 15.1782, shown as 15.18.
-            var price=AktualnyTrybCeny=="Brutto"?Math.Round(o.CenaNetto*(1m+(o.StawkaVat/100m)),2,MidpointRounding.AwayFromZero):o.CenaNetto;
+            var price=AktualnyTrybCeny=="Brutto"?Math.Round(pozycja.CenaNetto*(1m+(pozycja.StawkaVat/100m)),2,MidpointRounding.AwayFromZero):pozycja.CenaNetto;
             // A zero or negative catalogue price leaves the field empty for manual entry.
-            txtPozycjaCenaNetto.Text = o.CenaNetto > 0 ? price.ToString("0.00") : string.Empty;
+            txtPozycjaCenaNetto.Text = pozycja.CenaNetto > 0 ? price.ToString("0.00") : string.Empty;
             // Invariant formatting gives "23" for 23 and "5.5" for 5.5, whatever the user's
             // decimal separator.
-            WybierzStawkeVat(o.StawkaVat.ToString("0.##", CultureInfo.InvariantCulture));
+            WybierzStawkeVat(pozycja.StawkaVat.ToString("0.##", CultureInfo.InvariantCulture));
             _selectingInvoiceCatalogItem=false;
         }
 
