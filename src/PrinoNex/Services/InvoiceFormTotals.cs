@@ -22,7 +22,7 @@ public sealed record InvoiceFormTotals(
         IEnumerable<PozycjaDodatkowegoRozliczenia> dodatkoweRozliczenia)
     {
         var kaucje = pozycjeKaucji.ToList();
-        // Deposits split as the saved invoice splits them (MainWindow.xaml.App.cs).
+        // Deposits split as the saved invoice splits them (MainWindow.InvoiceFromForm.cs).
         var faktura = new Faktura
         {
             Pozycje = pozycje.ToList(),

@@ -35,7 +35,7 @@ public sealed class PurchaseRegisterSummary
     public decimal TotalDeductibleVat => IncludedItems.Sum(x => x.DeductibleVat);
 
     /// <summary>
-    /// Status "Zatwierdzony", set by the cost editor (MainWindow.7.xaml.cs:53).
+    /// Status "Zatwierdzony", set by the cost editor (MainWindow.CostEditor.cs:53).
     /// </summary>
     public static bool IsApproved(KosztListaItem item) =>
         string.Equals(item.Status?.Trim(), "Zatwierdzony", StringComparison.OrdinalIgnoreCase);
