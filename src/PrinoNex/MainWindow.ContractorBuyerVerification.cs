@@ -413,7 +413,7 @@ namespace PrinoNex
                 MfLookupOverlay.Visibility = Visibility.Visible;
                 // Yields at Render priority so the overlay and wait cursor are painted before the
                 // network call starts.
-                await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
+                await Dispatcher.Yield(DispatcherPriority.Render);
 
                 var settings = AppSettings.Load();
                 var service = new WhiteListService();

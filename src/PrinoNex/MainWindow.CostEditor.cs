@@ -23,7 +23,7 @@ namespace PrinoNex
 {
     public partial class MainWindow : Window
     {
-        private async Task ShowCostEditorAsync(Fakturki.Models.KosztListaItem cost)
+        private async Task ShowCostEditorAsync(KosztListaItem cost)
         {
             _selectedCost = cost;
             if (cost.IsNew)
@@ -38,7 +38,7 @@ namespace PrinoNex
                 : $"Historia: wpłynęła do KSeF {cost.KsefReceivedDate:dd.MM.yyyy HH:mm} • pobrana {cost.DownloadDate:dd.MM.yyyy HH:mm}";
 
             cmbCostCategory.Items.Clear();
-            foreach (var category in PrinoNex.Models.AppSettings.Load().CostCategories)
+            foreach (var category in AppSettings.Load().CostCategories)
                 cmbCostCategory.Items.Add(category);
             // The stored category is added when the configured list lacks it, so a category
             // removed from settings still shows. "Nieprzypisany" is never added. Matching ignores
@@ -51,7 +51,7 @@ namespace PrinoNex
             // A cost waiting for classification opens with "Zatwierdzony" preselected, so saving
             // confirms it. Other costs keep their own status.
             var editorStatus = IsCostPendingClassification(cost) ? "Zatwierdzony" : cost.Status;
-            cmbCostStatus.SelectedItem = cmbCostStatus.Items.OfType<System.Windows.Controls.ComboBoxItem>()
+            cmbCostStatus.SelectedItem = cmbCostStatus.Items.OfType<ComboBoxItem>()
                 .FirstOrDefault(x => string.Equals(x.Content?.ToString(), editorStatus, StringComparison.OrdinalIgnoreCase));
             // If no item matches the status text, the first item is selected.
             if (cmbCostStatus.SelectedItem == null)
@@ -98,7 +98,7 @@ namespace PrinoNex
             await LoadCostInvoiceDetailsAsync(cost, requestId);
         }
 
-        private async Task LoadCostInvoiceDetailsAsync(Fakturki.Models.KosztListaItem cost, int requestId)
+        private async Task LoadCostInvoiceDetailsAsync(KosztListaItem cost, int requestId)
         {
             try
             {
@@ -149,7 +149,7 @@ namespace PrinoNex
 
                 txtCostPdfStatus.Text = "Tworzenie oficjalnej wizualizacji…";
                 txtCostPdfMessage.Text = "Lokalny generator CIRF/MF tworzy PDF ze źródłowego XML KSeF…";
-                var previewFolder = Path.Combine(PrinoNex.Models.CompanyManager.ActiveEnvironmentFolder, "Previews");
+                var previewFolder = Path.Combine(CompanyManager.ActiveEnvironmentFolder, "Previews");
                 Directory.CreateDirectory(previewFolder);
                 // The first 12 hex characters (48 bits) of the XML's SHA-256 are part of the file
                 // name. A cached PDF is reused only for identical XML, and changed XML gets a new
@@ -223,7 +223,7 @@ namespace PrinoNex
             _selectedCost = null;
         }
 
-        private static bool IsCostPendingClassification(Fakturki.Models.KosztListaItem cost) =>
+        private static bool IsCostPendingClassification(KosztListaItem cost) =>
             string.Equals(cost.Status, "Do sprawdzenia", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(cost.Status, "Do klasyfikacji", StringComparison.OrdinalIgnoreCase);
 
@@ -280,7 +280,7 @@ namespace PrinoNex
             {
                 // The rule is keyed by the seller's NIP as stored on the cost, not the digits-only
                 // form used to enable the checkbox.
-                db.SaveRegulaKosztu(new Fakturki.Models.RegulaKosztu
+                db.SaveRegulaKosztu(new RegulaKosztu
                 {
                     SprzedawcaNip = _selectedCost.SellerNip,
                     SprzedawcaNazwa = _selectedCost.SellerName,
@@ -390,7 +390,7 @@ namespace PrinoNex
                 var xml = await ksefService.PobierzXmlFakturyAsync(faktura.KsefNumber, _ksefCancellation.Token);
 
                 // XML is stored in the folder of the invoice's own issue date.
-                var path = PrinoNex.Services.DocumentStorageService.GetDownloadedXmlPath(PrinoNex.Models.AppSettings.Load(), faktura.IssueDate, faktura.InvoiceNumber, faktura.KsefNumber);
+                var path = DocumentStorageService.GetDownloadedXmlPath(AppSettings.Load(), faktura.IssueDate, faktura.InvoiceNumber, faktura.KsefNumber);
                 // XmlPath is set only after the file has been written, so a failed save leaves it
                 // unchanged.
                 xml.Save(path);

@@ -205,11 +205,11 @@ namespace PrinoNex
                 return;
             }
 
-            Fakturki.Models.Faktura faktura = db.GetFakturaById(wybrana.Id);
+            Faktura faktura = db.GetFakturaById(wybrana.Id);
             await WyslijZapisanaFaktureDoKsefAsync(faktura);
         }
 
-        private async Task WyslijZapisanaFaktureDoKsefAsync(Fakturki.Models.Faktura faktura)
+        private async Task WyslijZapisanaFaktureDoKsefAsync(Faktura faktura)
         {
             try
             {
@@ -307,7 +307,7 @@ namespace PrinoNex
         private async Task OfferEmailAfterKsefAsync(long invoiceId)
         {
             AppSettings settings = AppSettings.Load();
-            Fakturki.Models.Faktura acceptedInvoice;
+            Faktura acceptedInvoice;
 
             try
             {
@@ -432,7 +432,7 @@ namespace PrinoNex
                 if (submission.Status == "Offline – oczekuje na wysłanie") continue;
                 try
                 {
-                    Fakturki.Models.Faktura faktura = db.GetFakturaById(submission.InvoiceId);
+                    Faktura faktura = db.GetFakturaById(submission.InvoiceId);
                     var api = new KsefApiService();
                     // No cancellation token is passed, so each startup check runs until the API
                     // call finishes or throws.

@@ -275,7 +275,7 @@ public partial class MainWindow
         {
             Header = "Status KSeF",
             Binding = new System.Windows.Data.Binding("Status"),
-            ElementStyle = (System.Windows.Style)FindResource("InvoiceStatusText"),
+            ElementStyle = (Style)FindResource("InvoiceStatusText"),
             Width = new System.Windows.Controls.DataGridLength(1, System.Windows.Controls.DataGridLengthUnitType.Star)
         });
 

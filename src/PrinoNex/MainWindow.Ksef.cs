@@ -83,7 +83,7 @@ namespace PrinoNex
                     return;
 
                 // --- Zapisz / aktualizuj w historii po potwierdzeniu ---
-                Fakturki.Models.Faktura faktura;
+                Faktura faktura;
                 // Saving happens only after the user confirms, so cancelling leaves the database
                 // untouched. The form object is reused and given the stored id.
                 if (AktualnaFakturaId.HasValue)
@@ -157,7 +157,7 @@ namespace PrinoNex
                 var xmlGen = new KsefXmlGenerator();
                 xmlGen.ZapiszXmlDoPliku(faktura, xmlPath);
 
-                var ksef = new Fakturki.Services.KsefApiService();
+                var ksef = new KsefApiService();
                 // StatusChanged may be raised off the UI thread, so it is marshalled through the
                 // Dispatcher before touching popups.
                 ksef.StatusChanged = status =>
@@ -219,7 +219,7 @@ namespace PrinoNex
         /// appended.
         /// </summary>
         private bool TryUseAutomaticOffline24(
-            Fakturki.Models.Faktura invoice,
+            Faktura invoice,
             string xmlPath,
             PrinoNex.Models.AppSettings settings,
             string onlineFailure,
@@ -393,7 +393,7 @@ namespace PrinoNex
                     try
                     {
                         var invoice = db.GetFakturaById(submission.InvoiceId);
-                        var ksef = new Fakturki.Services.KsefApiService();
+                        var ksef = new KsefApiService();
                         var result = await ksef.WyslijFaktureKompletnaAsync(
                             invoice.Id,
                             invoice.Numer ?? string.Empty,
@@ -611,7 +611,7 @@ namespace PrinoNex
             OpenEmailComposer(db.GetFakturaById(item.Id), "Przypomnienie", item.PozostaloDoZaplaty);
         }
 
-        private void OpenEmailComposer(Fakturki.Models.Faktura invoice, string messageType, decimal? amountOverride = null)
+        private void OpenEmailComposer(Faktura invoice, string messageType, decimal? amountOverride = null)
         {
             var settings = PrinoNex.Models.AppSettings.Load();
             var configErrors = PrinoNex.Services.EmailService.ValidateConfiguration(settings);
@@ -681,7 +681,7 @@ namespace PrinoNex
             }
         }
 
-        private string GeneratePdfForEmail(Fakturki.Models.Faktura invoice, PrinoNex.Models.AppSettings settings)
+        private string GeneratePdfForEmail(Faktura invoice, PrinoNex.Models.AppSettings settings)
         {
             var xmlPath = PrinoNex.Services.DocumentStorageService.GetInvoiceXmlPath(settings, invoice);
             var submission = db.GetKsefSubmission(invoice.Id);

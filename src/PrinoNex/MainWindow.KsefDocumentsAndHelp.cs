@@ -640,7 +640,7 @@ namespace PrinoNex
                 {
                     var list = new List
                     {
-                        MarkerStyle = System.Windows.TextMarkerStyle.Disc,
+                        MarkerStyle = TextMarkerStyle.Disc,
                         Margin = new Thickness(18, 2, 0, 8)
                     };
 

@@ -508,7 +508,7 @@ private async Task SprawdzAktualizacjeAsync()
             var culture = new CultureInfo("pl-PL");
 
             // --- Sprzedaż (z rejestru sprzedaży) ---
-            var salesService = new PrinoNex.Services.SalesRegisterReportService();
+            var salesService = new SalesRegisterReportService();
             var salesSummary = salesService.GenerateSummary(year, month, db);
 
             txtJpkSalesCount.Text  = salesSummary.TotalInvoiceCount.ToString();
@@ -516,15 +516,15 @@ private async Task SprawdzAktualizacjeAsync()
             txtJpkSalesVat.Text    = salesSummary.TotalVat.ToString("N2", culture) + " zł";
 
             // --- Zakupy (z rejestru zakupów) ---
-            var jpkService = new PrinoNex.Services.JpkV7MService();
+            var jpkService = new JpkV7MService();
             var period     = new DateTime(year, month, 1);
             // periodEnd is the last day of the month. For example, month 2 of a non-leap year ends
             // on day 28.
             var periodEnd  = period.AddMonths(1).AddDays(-1);
             var purchases  = db.GetKoszty(period, periodEnd)
                                .Where(k => k.IssueDate.Year == year && k.IssueDate.Month == month)
-                               .Where(PrinoNex.Services.PurchaseRegisterSummary.IsApproved)
-                               .Where(PrinoNex.Services.PurchaseRegisterSummary.IsPln)
+                               .Where(PurchaseRegisterSummary.IsApproved)
+                               .Where(PurchaseRegisterSummary.IsPln)
                                .ToList();
 
             txtJpkPurchaseCount.Text  = purchases.Count.ToString();
@@ -564,18 +564,18 @@ private async Task SprawdzAktualizacjeAsync()
         /// When this returns false, sales and purchases are null and must not be used. Settings are
         /// loaded in both cases.
         /// </summary>
-        private bool TryGetVatReportData(out PrinoNex.Services.SalesRegisterSummary sales, out PrinoNex.Services.PurchaseRegisterSummary purchases, out PrinoNex.Models.AppSettings settings)
+        private bool TryGetVatReportData(out SalesRegisterSummary sales, out PurchaseRegisterSummary purchases, out AppSettings settings)
         {
             sales = null!;
             purchases = null!;
-            settings = PrinoNex.Models.AppSettings.Load();
+            settings = AppSettings.Load();
             if (!(cmbJpkMonth.SelectedValue is int month) || !(cmbJpkYear.SelectedItem is int year))
             {
                 PokazInfoPopup(PopupType.Warning, "Raport VAT", "Wybierz miesiąc i rok.");
                 return false;
             }
-            sales = new PrinoNex.Services.SalesRegisterReportService().GenerateSummary(year, month, db);
-            purchases = new PrinoNex.Services.PurchaseRegisterReportService().GenerateSummary(year, month, db);
+            sales = new SalesRegisterReportService().GenerateSummary(year, month, db);
+            purchases = new PurchaseRegisterReportService().GenerateSummary(year, month, db);
             return true;
         }
     }

@@ -83,7 +83,7 @@ namespace PrinoNex
             try
             {
                 folder = DocumentStorageService.GetReportsFolder(settings, summary.Year);
-                System.IO.Directory.CreateDirectory(folder);
+                Directory.CreateDirectory(folder);
             }
             catch (Exception ex)
             {
@@ -233,7 +233,7 @@ namespace PrinoNex
 
                 var folder = DocumentStorageService.GetReportsFolder(settings, year);
 
-                var dialog = new Microsoft.Win32.SaveFileDialog
+                var dialog = new SaveFileDialog
                 {
                     FileName = $"JPK_V7M_{year}_{month:D2}.xml",
                     Filter = "Pliki XML|*.xml",
@@ -255,7 +255,7 @@ namespace PrinoNex
                     "Błąd podczas generowania JPK_V7M:\n\n" + ex.Message);
                 // Not awaited. The error popup has already been shown, so the report is sent
                 // without a second dialog.
-                _ = PrinoNex.Services.CrashReporterService.ReportExceptionAsync(ex, "Generowanie JPK_V7M", showUser: false);
+                _ = CrashReporterService.ReportExceptionAsync(ex, "Generowanie JPK_V7M", showUser: false);
             }
         }
 
@@ -269,8 +269,8 @@ namespace PrinoNex
         {
             if (string.IsNullOrWhiteSpace(text)) return 0m;
             text = string.Concat(text.Where(c => !char.IsWhiteSpace(c))).Replace(",", ".");
-            return decimal.TryParse(text, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out var result) ? result : 0m;
+            return decimal.TryParse(text, NumberStyles.Any,
+                CultureInfo.InvariantCulture, out var result) ? result : 0m;
         }
     }
 }

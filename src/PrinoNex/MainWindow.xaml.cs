@@ -29,7 +29,7 @@ namespace PrinoNex
         private bool _formularzZmodyfikowany = false;
         private bool _pomijajSledzenieZmian = false;
         private bool _zamykaniePotwierdzone = false;
-        private Fakturki.Models.FakturaKsef? WybranaFakturaKsef = null;
+        private FakturaKsef? WybranaFakturaKsef = null;
         private CancellationTokenSource? _ksefCancellation = null;
         private CancellationTokenSource? _ksefSendCancellation = null;
         /// <summary>
@@ -37,7 +37,7 @@ namespace PrinoNex
         /// choice.
         /// </summary>
         private TaskCompletionSource<bool>? _confirmTcs = null;
-        private PrinoNex.Services.UpdateService.UpdateInfo? _dostepnaAktualizacja;
+        private UpdateService.UpdateInfo? _dostepnaAktualizacja;
 
         /// <summary>
         /// Reports only major.minor.build of the executing assembly; if the assembly has no
@@ -61,7 +61,7 @@ namespace PrinoNex
         private DateTime? _contractorKrsRiskCheckedAt;
         private bool? _dashboardKsefConnected;
         private DateTime? _dashboardKsefCheckedAt;
-        private Fakturki.Models.KosztListaItem? _selectedCost;
+        private KosztListaItem? _selectedCost;
         /// <summary>
         /// Incremented per request so a slower, older cost-details load can be told apart from the
         /// latest one.
@@ -73,7 +73,7 @@ namespace PrinoNex
         private DateTime? _invoiceExchangeRateDate;
         private bool _updatingInvoiceCurrency;
         private bool _restoringDraft;
-        private Fakturki.Models.Faktura? _emailInvoice;
+        private Faktura? _emailInvoice;
         private FakturaListaItem? _paymentInvoice;
         private bool _warehouseEnabled;
         private bool _invoiceMatchingEnabled;
