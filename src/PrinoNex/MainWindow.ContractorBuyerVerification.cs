@@ -367,15 +367,13 @@ namespace PrinoNex
 
         private static (Brush Background, Brush Foreground) GetVatColors(string status)
         {
-            var (background, secondary) = status.Trim().ToLowerInvariant() switch
+            return status.Trim().ToLowerInvariant() switch
             {
                 "czynny" => (new SolidColorBrush(Color.FromRgb(220, 252, 231)), new SolidColorBrush(Color.FromRgb(22, 101, 52))),
                 "zwolniony" => (new SolidColorBrush(Color.FromRgb(254, 243, 199)), new SolidColorBrush(Color.FromRgb(146, 64, 14))),
                 "niezarejestrowany" or "wykreślony" => (new SolidColorBrush(Color.FromRgb(254, 226, 226)), new SolidColorBrush(Color.FromRgb(153, 27, 27))),
                 _ => (new SolidColorBrush(Color.FromRgb(226, 232, 240)), new SolidColorBrush(Color.FromRgb(71, 85, 105)))
             };
-
-            return (background, secondary);
         }
 
         /// <summary>

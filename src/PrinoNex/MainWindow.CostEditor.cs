@@ -134,8 +134,7 @@ namespace PrinoNex
                 }
                 if (requestId != _costDetailsRequestId || CostEditorOverlay.Visibility != Visibility.Visible)
                     return;
-                var loadedXml = xml;
-                var parsedFaktura = new KsefXmlParser().Parse(XDocument.Parse(loadedXml));
+                var parsedFaktura = new KsefXmlParser().Parse(XDocument.Parse(xml));
                 var items = parsedFaktura.Pozycje ?? new List<PozycjaFaktury>();
                 // Gaps in the parsed XML are filled from the list item before the PDF data is
                 // built. An empty sale date falls back to the issue date, which may itself come
@@ -154,12 +153,12 @@ namespace PrinoNex
                 // The first 12 hex characters (48 bits) of the XML's SHA-256 are part of the file
                 // name. A cached PDF is reused only for identical XML, and changed XML gets a new
                 // file.
-                var xmlHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(loadedXml))).Substring(0, 12);
+                var xmlHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(xml))).Substring(0, 12);
                 var pdfPath = Path.Combine(previewFolder, BezpiecznaNazwaPliku(cost.InvoiceNumber) + "_" + xmlHash + "_CIRF1131.pdf");
                 // A zero-length file counts as missing, so a PDF left empty by an earlier write is
                 // generated again.
                 if (!File.Exists(pdfPath) || new FileInfo(pdfPath).Length == 0)
-                    await KsefOfficialPdfService.GenerateAsync(loadedXml, CreateOfficialKsefPdfData(cost, parsedFaktura), pdfPath);
+                    await KsefOfficialPdfService.GenerateAsync(xml, CreateOfficialKsefPdfData(cost, parsedFaktura), pdfPath);
                 if (requestId != _costDetailsRequestId || CostEditorOverlay.Visibility != Visibility.Visible)
                     return;
 

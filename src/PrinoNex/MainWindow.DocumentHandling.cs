@@ -236,8 +236,7 @@ namespace PrinoNex
 
                 string xmlPath = DocumentStorageService.GetInvoiceXmlPath(settings, faktura);
 
-                var kg = new KsefXmlGenerator();
-                kg.ZapiszXmlDoPliku(faktura, xmlPath);
+                new KsefXmlGenerator().ZapiszXmlDoPliku(faktura, xmlPath);
 
                 var api = new KsefApiService { StatusChanged = status => Dispatcher.Invoke(() => PokazKsefPopup(status, false)) };
 

@@ -44,7 +44,7 @@ public partial class MainWindow
 
         // Empty date pickers fall back to today, and the payment due date falls back to today plus
         // 7 days.
-        var faktura = new Faktura
+        return new Faktura
         {
             Numer = txtNumerFaktury.Text ?? string.Empty,
             DataWystawienia = dtpDataWystawienia.SelectedDate ?? DateTime.Today,
@@ -87,7 +87,5 @@ public partial class MainWindow
             OpisOpakowan = System.Text.Json.JsonSerializer.Serialize(pozycjeKaucji.ToList()),
             DodatkoweRozliczenia = dodatkoweRozliczenia.ToList()
         };
-
-        return faktura;
     }
 }
