@@ -239,10 +239,10 @@ namespace PrinoNex
 
             txtContractorVatStatus.Text = label;
 
-            var (background, secondary) = GetVatColors(_contractorVatStatus);
+            var (background, foreground) = GetVatColors(_contractorVatStatus);
 
             ContractorVatBadge.Background = background;
-            txtContractorVatStatus.Foreground = secondary;
+            txtContractorVatStatus.Foreground = foreground;
             ContractorVatBadge.ToolTip =
                 checkedAt.HasValue
                     ? $"Status sprawdzony: {checkedAt.Value:dd.MM.yyyy HH:mm}"
@@ -252,9 +252,9 @@ namespace PrinoNex
         private static void SetVatBadge(Button badge, string status, DateTime? checkedAt)
         {
             badge.Content = GetVatLabel(status);
-            var (background, secondary) = GetVatColors(status);
+            var (background, foreground) = GetVatColors(status);
             badge.Background = background;
-            badge.Foreground = secondary;
+            badge.Foreground = foreground;
             badge.ToolTip = checkedAt.HasValue
                 ? $"Status sprawdzony: {checkedAt.Value:dd.MM.yyyy HH:mm}. Kliknij, aby odświeżyć."
                 : "Status VAT nie został jeszcze sprawdzony. Kliknij, aby sprawdzić.";

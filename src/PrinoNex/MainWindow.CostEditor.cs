@@ -194,11 +194,11 @@ namespace PrinoNex
         /// </summary>
         private static string FormatCostItemCount(int count)
         {
-            var reminder100 = count % 100;
-            var reminder10 = count % 10;
+            var remainder100 = count % 100;
+            var remainder10 = count % 10;
             var word = count == 1
                 ? "pozycja"
-                : reminder10 is >= 2 and <= 4 && reminder100 is < 12 or > 14
+                : remainder10 is >= 2 and <= 4 && remainder100 is < 12 or > 14
                     ? "pozycje"
                     : "pozycji";
             return $"{count} {word}";

@@ -78,7 +78,7 @@ public partial class MainWindow
             // All searchable fields are joined into one string, so a single phrase matches any of
             // them. The amount is formatted with N2 in the current culture so the typed text
             // matches what the user sees. Null fields join as empty text.
-            var spalonyTekst = string.Join(" ", new[]
+            var scalonyTekst = string.Join(" ", new[]
             {
                 faktura.Numer,
                 faktura.NabywcaNazwa,
@@ -91,7 +91,7 @@ public partial class MainWindow
             });
 
             // Matching is a substring search that ignores case under the current culture.
-            return spalonyTekst.Contains(szukaj, StringComparison.CurrentCultureIgnoreCase);
+            return scalonyTekst.Contains(szukaj, StringComparison.CurrentCultureIgnoreCase);
         };
 
         widok.Refresh();

@@ -19,7 +19,6 @@ using Microsoft.Web.WebView2.Wpf;
 using Ellipse = System.Windows.Shapes.Ellipse;
 using Border = System.Windows.Controls.Border;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using ContentAlignment = System.Windows.HorizontalAlignment;
 using Clipboard = System.Windows.Clipboard;
 using DataFormats = System.Windows.DataFormats;
 using MessageBox = System.Windows.MessageBox;
