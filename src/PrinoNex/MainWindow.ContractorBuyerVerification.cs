@@ -239,10 +239,10 @@ namespace PrinoNex
 
             txtContractorVatStatus.Text = label;
 
-            var (background, secondary) = GetVatColors(_contractorVatStatus);
+            var (background, foreground) = GetVatColors(_contractorVatStatus);
 
             ContractorVatBadge.Background = background;
-            txtContractorVatStatus.Foreground = secondary;
+            txtContractorVatStatus.Foreground = foreground;
             ContractorVatBadge.ToolTip =
                 checkedAt.HasValue
                     ? $"Status sprawdzony: {checkedAt.Value:dd.MM.yyyy HH:mm}"
@@ -252,9 +252,9 @@ namespace PrinoNex
         private static void SetVatBadge(Button badge, string status, DateTime? checkedAt)
         {
             badge.Content = GetVatLabel(status);
-            var (background, secondary) = GetVatColors(status);
+            var (background, foreground) = GetVatColors(status);
             badge.Background = background;
-            badge.Foreground = secondary;
+            badge.Foreground = foreground;
             badge.ToolTip = checkedAt.HasValue
                 ? $"Status sprawdzony: {checkedAt.Value:dd.MM.yyyy HH:mm}. Kliknij, aby odświeżyć."
                 : "Status VAT nie został jeszcze sprawdzony. Kliknij, aby sprawdzić.";
@@ -367,15 +367,13 @@ namespace PrinoNex
 
         private static (Brush Background, Brush Foreground) GetVatColors(string status)
         {
-            var (background, secondary) = status.Trim().ToLowerInvariant() switch
+            return status.Trim().ToLowerInvariant() switch
             {
                 "czynny" => (new SolidColorBrush(Color.FromRgb(220, 252, 231)), new SolidColorBrush(Color.FromRgb(22, 101, 52))),
                 "zwolniony" => (new SolidColorBrush(Color.FromRgb(254, 243, 199)), new SolidColorBrush(Color.FromRgb(146, 64, 14))),
                 "niezarejestrowany" or "wykreślony" => (new SolidColorBrush(Color.FromRgb(254, 226, 226)), new SolidColorBrush(Color.FromRgb(153, 27, 27))),
                 _ => (new SolidColorBrush(Color.FromRgb(226, 232, 240)), new SolidColorBrush(Color.FromRgb(71, 85, 105)))
             };
-
-            return (background, secondary);
         }
 
         /// <summary>
@@ -413,7 +411,7 @@ namespace PrinoNex
                 MfLookupOverlay.Visibility = Visibility.Visible;
                 // Yields at Render priority so the overlay and wait cursor are painted before the
                 // network call starts.
-                await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
+                await Dispatcher.Yield(DispatcherPriority.Render);
 
                 var settings = AppSettings.Load();
                 var service = new WhiteListService();
