@@ -1,8 +1,7 @@
 using Fakturki.Models;
 using PrinoNex.Models;
-using PrinoNex.Services;
 
-namespace PrinoNex;
+namespace PrinoNex.Services;
 
 /// <summary>
 /// The invoice PDF, drawn by MigraDocInvoiceWriter in the invoice's own template, and the texts
