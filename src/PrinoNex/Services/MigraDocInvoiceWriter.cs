@@ -612,7 +612,7 @@ internal static class MigraDocInvoiceWriter
         // column headers.
         string currency = string.IsNullOrWhiteSpace(invoice.Waluta) ? "PLN" : invoice.Waluta.Trim().ToUpperInvariant();
         var charges = new List<(string Reason, decimal Amount)>();
-        var debits = new List<(string Reason, decimal Amount)>();
+        var deductions = new List<(string Reason, decimal Amount)>();
         foreach (var item in invoice.PozycjeKaucji ?? new List<Fakturki.Models.PozycjaKaucji>())
         {
             // Only an operation type of "Wydane" (trimmed, case-insensitive) counts as a charge.
@@ -620,7 +620,7 @@ internal static class MigraDocInvoiceWriter
             bool issued = string.Equals(item.RodzajOperacji?.Trim(), "Wydane", StringComparison.OrdinalIgnoreCase);
             string capacity = string.IsNullOrWhiteSpace(item.Pojemnosc) ? string.Empty : $" {item.Pojemnosc.Trim()},";
             string reason = $"{(issued ? "Kaucja" : "Zwrot kaucji")}: {item.RodzajOpakowania}{capacity} {item.Ilosc:0.##} szt. x {item.KaucjaJednostkowa:F2} {currency}";
-            (issued ? charges : debits).Add((reason, item.Wartosc));
+            (issued ? charges : deductions).Add((reason, item.Wartosc));
         }
 
         // The aggregate packaging values are used only when there are no detailed deposit items.
@@ -629,34 +629,34 @@ internal static class MigraDocInvoiceWriter
             charges.Add(("Kaucja za wydane opakowania zwrotne", invoice.WartoscOpakowanWydanych));
 
         if (invoice.PozycjeKaucji?.Any() != true && invoice.WartoscOpakowanZwroconych > 0)
-            debits.Add(("Zwrot kaucji za zwrócone opakowania", invoice.WartoscOpakowanZwroconych));
+            deductions.Add(("Zwrot kaucji za zwrócone opakowania", invoice.WartoscOpakowanZwroconych));
 
         foreach (var item in invoice.DodatkoweRozliczenia ?? new List<Fakturki.Models.PozycjaDodatkowegoRozliczenia>())
-            (item.CzyObciazenie ? charges : debits).Add((item.Powod, item.Kwota));
+            (item.CzyObciazenie ? charges : deductions).Add((item.Powod, item.Kwota));
 
         var table = AddTable(section, new double[] { 7.8, 2.0, 7.8, 2.0 },
             "Powód obciążenia", "Kwota (" + currency + ")", "Powód odliczenia", "Kwota (" + currency + ")");
 
         // Charges and deductions are paired by index in one table. The shorter list is padded with
         // blank cells rather than zeros.
-        int rows = Math.Max(charges.Count, debits.Count);
+        int rows = Math.Max(charges.Count, deductions.Count);
         for (int i = 0; i < rows; i++)
         {
             // A nullable tuple separates "no entry on this side" (blank cells) from an entry whose
             // amount is 0.00.
             var charge = i < charges.Count ? charges[i] : default((string Reason, decimal Amount)?);
-            var debit = i < debits.Count ? debits[i] : default((string Reason, decimal Amount)?);
+            var deduction = i < deductions.Count ? deductions[i] : default((string Reason, decimal Amount)?);
             AddRow(table, new[]
             {
                 charge?.Reason ?? string.Empty, charge is null ? string.Empty : charge.Value.Amount.ToString("F2", Pl),
-                debit?.Reason ?? string.Empty, debit is null ? string.Empty : debit.Value.Amount.ToString("F2", Pl)
+                deduction?.Reason ?? string.Empty, deduction is null ? string.Empty : deduction.Value.Amount.ToString("F2", Pl)
             }, 1);
         }
 
         var totals = AddRow(table, new[]
         {
             "Suma obciążeń", charges.Sum(x => x.Amount).ToString("F2", Pl),
-            "Suma odliczeń", debits.Sum(x => x.Amount).ToString("F2", Pl)
+            "Suma odliczeń", deductions.Sum(x => x.Amount).ToString("F2", Pl)
         }, 1);
         totals.Format.Font.Bold = true;
         totals.Shading.Color = AccentBackground;
@@ -708,19 +708,19 @@ internal static class MigraDocInvoiceWriter
                 notesRow.Cells[0].MergeRight = 4;
                 SetCell(notesRow.Cells[0], "Uwagi: " + invoice.Uwagi, false, ParagraphAlignment.Left);
             }
-            var annotationsRow = GetAnnotations(invoice);
-            if (!string.IsNullOrWhiteSpace(annotationsRow))
+            var annotations = GetAnnotations(invoice);
+            if (!string.IsNullOrWhiteSpace(annotations))
             {
-                var annotations = table.AddRow();
-                annotations.Cells[0].MergeRight = 4;
-                SetCell(annotations.Cells[0], "Adnotacje: " + annotationsRow, false, ParagraphAlignment.Left);
-                annotations.Format.Font.Bold = true;
+                var annotationsRow = table.AddRow();
+                annotationsRow.Cells[0].MergeRight = 4;
+                SetCell(annotationsRow.Cells[0], "Adnotacje: " + annotations, false, ParagraphAlignment.Left);
+                annotationsRow.Format.Font.Bold = true;
             }
             // The before row is followed by after, difference and words rows, plus the payment
             // wrapper row that AddPaymentAndQr appends later, which gives the base of 4. The
             // optional notes and annotations rows add one each. If the row order here or in
             // AddPaymentAndQr changes, this count must change with it.
-            beforeRow.KeepWith = 4 + (string.IsNullOrWhiteSpace(invoice.Uwagi) ? 0 : 1) + (string.IsNullOrWhiteSpace(annotationsRow) ? 0 : 1);
+            beforeRow.KeepWith = 4 + (string.IsNullOrWhiteSpace(invoice.Uwagi) ? 0 : 1) + (string.IsNullOrWhiteSpace(annotations) ? 0 : 1);
             return table;
         }
 
@@ -830,7 +830,7 @@ internal static class MigraDocInvoiceWriter
         // after-minus-before gross of the items plus the after-minus-before change in packaging
         // and extra settlements. For example, items 1230.00 → 984.00 with packaging 50.00 → 0.00
         // gives -246.00 - 50.00 = -296.00.
-        decimal topsheet = invoice.CzyKorekta
+        decimal amountDue = invoice.CzyKorekta
             ? Round(invoice.Pozycje.Sum(item =>
                   item.WartoscBruttoKorekty(false) - item.WartoscBruttoKorekty(true))
               + (invoice.WartoscOpakowanWydanych - invoice.WartoscOpakowanZwroconych)
@@ -843,7 +843,7 @@ internal static class MigraDocInvoiceWriter
         // removing spaces and dashes, and for a positive amount. A correction that reduces the
         // amount due, or leaves it unchanged, therefore never gets a payment code.
         bool zbpQr = showPaymentQrCode && string.Equals(invoice.Waluta, "PLN", StringComparison.OrdinalIgnoreCase)
-                     && account.Length >= 26 && topsheet > 0m;
+                     && account.Length >= 26 && amountDue > 0m;
         bool ksefQr = ksefVisualization && !string.IsNullOrWhiteSpace(hash);
         bool offlineCertificateQr = !string.IsNullOrWhiteSpace(offlineCertificateVerificationUrl);
         Table paymentTable;
@@ -875,18 +875,18 @@ internal static class MigraDocInvoiceWriter
         int target = 0;
         if (zbpQr)
         {
-            string code = PdfGenerator.ZbudujTekstKoduPlatnosciZbp(account, topsheet, invoice.Sprzedawca.Nazwa ?? "", "Faktura " + invoice.Numer);
+            string code = PdfGenerator.ZbudujTekstKoduPlatnosciZbp(account, amountDue, invoice.Sprzedawca.Nazwa ?? "", "Faktura " + invoice.Numer);
             // Corrections cap the QR size at 1.8 cm, because the block sits inside the summary
             // table.
             AddQrCard(row.Cells[target++], "PŁATNOŚĆ", code,
-                $"Zeskanuj i zapłać\n{Money(topsheet, invoice.Waluta)}\nTermin: {invoice.TerminPlatnosci:dd.MM.yyyy}",
+                $"Zeskanuj i zapłać\n{Money(amountDue, invoice.Waluta)}\nTermin: {invoice.TerminPlatnosci:dd.MM.yyyy}",
                 temporaryImages, invoice.CzyKorekta ? Math.Min(1.8, Appearance.QrSize) : Appearance.QrSize, paymentCard: true);
         }
         // Words use the absolute value. For corrections the sign is expressed by the description
         // instead.
-        string words = NumberToWordsPL.Convert(Math.Abs(topsheet));
+        string words = NumberToWordsPL.Convert(Math.Abs(amountDue));
         string wordsDescription = invoice.CzyKorekta
-            ? (topsheet < 0 ? "Kwota zmniejszenia słownie" : "Kwota zwiększenia słownie")
+            ? (amountDue < 0 ? "Kwota zmniejszenia słownie" : "Kwota zwiększenia słownie")
             : "Słownie";
         var cell = row.Cells[target];
         if (!invoice.CzyKorekta)
@@ -897,7 +897,7 @@ internal static class MigraDocInvoiceWriter
         }
         // A correction shows the signed amount in figures, while a normal invoice shows the amount
         // in words.
-        SetCell(cell, invoice.CzyKorekta ? "Kwota korekty: " + Money(topsheet, invoice.Waluta) : $"{wordsDescription}: {words} {invoice.Waluta}", invoice.CzyKorekta, ParagraphAlignment.Center);
+        SetCell(cell, invoice.CzyKorekta ? "Kwota korekty: " + Money(amountDue, invoice.Waluta) : $"{wordsDescription}: {words} {invoice.Waluta}", invoice.CzyKorekta, ParagraphAlignment.Center);
         cell.VerticalAlignment = VerticalAlignment.Center;
         cell.Format.Font.Size = 11;
         target++;
