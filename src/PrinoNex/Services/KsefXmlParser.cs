@@ -89,9 +89,9 @@ namespace PrinoNex.Services
             if (f.CzyKorekta)
             {
                 f.PowodKorekty = Element(invoice, "PrzyczynaKorekty")?.Value ?? "";
-                var corrDate = Element(invoice, "DaneFaKorygowanej");
-                f.NumerFakturyKorygowanej = Element(corrDate, "NrFaKorygowanej")?.Value ?? "";
-                f.DataWystawieniaFakturyKorygowanej = PobierzDate(Element(corrDate, "DataWystFaKorygowanej")?.Value);
+                var correctedInvoice = Element(invoice, "DaneFaKorygowanej");
+                f.NumerFakturyKorygowanej = Element(correctedInvoice, "NrFaKorygowanej")?.Value ?? "";
+                f.DataWystawieniaFakturyKorygowanej = PobierzDate(Element(correctedInvoice, "DataWystFaKorygowanej")?.Value);
 
                 // The presence of Podmiot2K alone sets the buyer-correction flag. Only AdresL1 is
                 // kept as the previous address.
