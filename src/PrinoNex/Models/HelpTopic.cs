@@ -8,7 +8,7 @@ public sealed class HelpTopic
     public string Key { get; init; } = "";
     public string Title { get; init; } = "";
     public string Summary { get; init; } = "";
-    public IReadOnlyList<HelpSection> Sections { get; init; } = System.Array.Empty<HelpSection>();
+    public IReadOnlyList<HelpSection> Sections { get; init; } = Array.Empty<HelpSection>();
 
     /// <summary>
     /// Joins title, summary and every section's heading, warning, paragraphs and bullets with
@@ -25,7 +25,7 @@ public sealed class HelpTopic
 public sealed class HelpSection
 {
     public string Heading { get; init; } = "";
-    public IReadOnlyList<string> Paragraphs { get; init; } = System.Array.Empty<string>();
-    public IReadOnlyList<string> Bullets { get; init; } = System.Array.Empty<string>();
+    public IReadOnlyList<string> Paragraphs { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> Bullets { get; init; } = Array.Empty<string>();
     public string? Warning { get; init; }
 }
