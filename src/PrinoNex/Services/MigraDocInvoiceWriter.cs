@@ -264,7 +264,7 @@ internal static class MigraDocInvoiceWriter
         var titleCell = row.Cells[0];
         var heading = titleCell.AddParagraph(invoice.CzyKorekta ? "FAKTURA KORYGUJĄCA" : "FAKTURA VAT");
         heading.Format.Font.Bold = true;
-        heading.Format.Font.Size = compact ? 9 : 9;
+        heading.Format.Font.Size = 9;
         heading.Format.Font.Color = compact ? Colors.White : new Color(32, 78, 65);
         var number = titleCell.AddParagraph(invoice.Numer ?? string.Empty);
         number.Format.Font.Bold = true;
