@@ -12,7 +12,6 @@ using Fakturki.Models;
 using Fakturki.Services;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using PrinoNex.Services;
 using QRCoder;
 using WpfColor = System.Windows.Media.Color;
 using WpfImage = System.Windows.Controls.Image;

@@ -1,4 +1,4 @@
-namespace PrinoNex.Services;
+namespace PrinoNex;
 
 /// <summary>
 /// Kwota słownie, jak na fakturze: złote słowami, grosze jako ułamek, np. 328.50 daje

@@ -1,7 +1,8 @@
 using Fakturki.Models;
 using PrinoNex.Models;
+using PrinoNex.Services;
 
-namespace PrinoNex.Services;
+namespace PrinoNex;
 
 /// <summary>
 /// The invoice PDF, drawn by MigraDocInvoiceWriter in the invoice's own template, and the texts

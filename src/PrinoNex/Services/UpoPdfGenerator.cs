@@ -4,7 +4,7 @@ using MigraDocCore.DocumentObjectModel;
 using MigraDocCore.DocumentObjectModel.Tables;
 using MigraDocCore.Rendering;
 
-namespace PrinoNex.Services;
+namespace PrinoNex;
 
 /// <summary>
 /// Urzędowe Poświadczenie Odbioru jako PDF: każda wartość z XML UPO w kolejności dokumentu, pod
