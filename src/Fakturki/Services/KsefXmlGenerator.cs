@@ -341,7 +341,7 @@ namespace Fakturki.Services
                 fa.Add(new XElement(tns + "PrzyczynaKorekty", faktura.PowodKorekty));
             }
 
-            var daneCk = new XElement(tns + "DaneFaKorygowanej",
+            var daneFaKorygowanej = new XElement(tns + "DaneFaKorygowanej",
                 new XElement(tns + "DataWystFaKorygowanej", faktura.DataWystawieniaFakturyKorygowanej.Value.ToString("yyyy-MM-dd")),
                 new XElement(tns + "NrFaKorygowanej", faktura.NumerFakturyKorygowanej));
 
@@ -349,15 +349,15 @@ namespace Fakturki.Services
             // so exactly one of the two branches always appears.
             if (string.IsNullOrWhiteSpace(faktura.NumerKsefFakturyKorygowanej))
             {
-                daneCk.Add(new XElement(tns + "NrKSeFN", "1"));
+                daneFaKorygowanej.Add(new XElement(tns + "NrKSeFN", "1"));
             }
             else
             {
-                daneCk.Add(new XElement(tns + "NrKSeF", "1"),
+                daneFaKorygowanej.Add(new XElement(tns + "NrKSeF", "1"),
                            new XElement(tns + "NrKSeFFaKorygowanej", faktura.NumerKsefFakturyKorygowanej));
             }
 
-            fa.Add(daneCk);
+            fa.Add(daneFaKorygowanej);
 
             if (faktura.CzyKorektaDanychNabywcy)
             {
